@@ -243,138 +243,138 @@ namespace Northwoods.Go {
         /// Add a GraphObject to this Adornment, accepting multiple arguments.
         /// </summary>
         [Undocumented]
-        public Adornment Add(params GraphObject[] elements) => this._Add(elements);
+        public Adornment Add(params GraphObject[] elements) => this._Add<Adornment>(elements);
         [Undocumented]
-        public Adornment Add(IEnumerable<GraphObject> elements) => this._Add(elements);
+        public Adornment Add(IEnumerable<GraphObject> elements) => this._Add<Adornment>(elements);
         [Undocumented]
-        public Adornment Add(params RowDefinition[] rows) => this._Add(rows);
+        public Adornment Add(params RowDefinition[] rows) => this._Add<Adornment>(rows);
         [Undocumented]
-        public Adornment Add(params ColumnDefinition[] cols) => this._Add(cols);
+        public Adornment Add(params ColumnDefinition[] cols) => this._Add<Adornment>(cols);
 
         [Undocumented]
-        public Adornment Bind(params Binding[] bindings) => this._Bind(bindings);
+        public Adornment Bind(params Binding[] bindings) => this._Bind<Adornment>(bindings);
         [Undocumented]
-        public Adornment Bind(IEnumerable<Binding> bindings) => this._Bind(bindings);
+        public Adornment Bind(IEnumerable<Binding> bindings) => this._Bind<Adornment>(bindings);
 
         [Undocumented]
         public Adornment Bind(string prop, TargetConversion conv = null, BackConversion backconv = null) =>
-          this._Bind(prop, prop, conv, backconv);
+          this._Bind<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment Bind(string prop, TargetConversion conv, SimpleConversion backconv) =>
-          this._Bind(prop, prop, conv, backconv);
+          this._Bind<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment Bind(string prop, SimpleConversion conv, BackConversion backconv = null) =>
-          this._Bind(prop, prop, conv, backconv);
+          this._Bind<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment Bind(string prop, SimpleConversion conv, SimpleConversion backconv) =>
-          this._Bind(prop, prop, conv, backconv);
+          this._Bind<Adornment>(prop, prop, conv, backconv);
 
         [Undocumented]
         public Adornment BindTwoWay(string prop, TargetConversion conv = null, BackConversion backconv = null) =>
-          this._BindTwoWay(prop, prop, conv, backconv);
+          this._BindTwoWay<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment BindTwoWay(string prop, TargetConversion conv, SimpleConversion backconv) =>
-          this._BindTwoWay(prop, prop, conv, backconv);
+          this._BindTwoWay<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment BindTwoWay(string prop, SimpleConversion conv, BackConversion backconv = null) =>
-          this._BindTwoWay(prop, prop, conv, backconv);
+          this._BindTwoWay<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment BindTwoWay(string prop, SimpleConversion conv, SimpleConversion backconv) =>
-          this._BindTwoWay(prop, prop, conv, backconv);
+          this._BindTwoWay<Adornment>(prop, prop, conv, backconv);
 
         [Undocumented]
         public Adornment BindModel(string prop, TargetConversion conv = null, BackConversion backconv = null) =>
-          this._BindModel(prop, prop, conv, backconv);
+          this._BindModel<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment BindModel(string prop, TargetConversion conv, SimpleConversion backconv) =>
-          this._BindModel(prop, prop, conv, backconv);
+          this._BindModel<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment BindModel(string prop, SimpleConversion conv, BackConversion backconv = null) =>
-          this._BindModel(prop, prop, conv, backconv);
+          this._BindModel<Adornment>(prop, prop, conv, backconv);
         [Undocumented]
         public Adornment BindModel(string prop, SimpleConversion conv, SimpleConversion backconv) =>
-          this._BindModel(prop, prop, conv, backconv);
+          this._BindModel<Adornment>(prop, prop, conv, backconv);
 
         [Undocumented]
         public Adornment BindElement(string prop, TargetConversion conv = null, BackConversion backconv = null, string elementSrcName = "") =>
-          this._BindElement(prop, prop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(prop, prop, conv, backconv, elementSrcName);
         [Undocumented]
         public Adornment BindElement(string prop, TargetConversion conv, SimpleConversion backconv, string elementSrcName = "") =>
-          this._BindElement(prop, prop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(prop, prop, conv, backconv, elementSrcName);
         [Undocumented]
         public Adornment BindElement(string prop, SimpleConversion conv, BackConversion backconv = null, string elementSrcName = "") =>
-          this._BindElement(prop, prop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(prop, prop, conv, backconv, elementSrcName);
         [Undocumented]
         public Adornment BindElement(string prop, SimpleConversion conv, SimpleConversion backconv, string elementSrcName = "") =>
-          this._BindElement(prop, prop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(prop, prop, conv, backconv, elementSrcName);
 
         [Undocumented]
         public Adornment Bind(string targetprop, string sourceprop, TargetConversion conv = null, BackConversion backconv = null) =>
-          this._Bind(targetprop, sourceprop, conv, backconv);
+          this._Bind<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment Bind(string targetprop, string sourceprop, TargetConversion conv, SimpleConversion backconv) =>
-          this._Bind(targetprop, sourceprop, conv, backconv);
+          this._Bind<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment Bind(string targetprop, string sourceprop, SimpleConversion conv, BackConversion backconv = null) =>
-          this._Bind(targetprop, sourceprop, conv, backconv);
+          this._Bind<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment Bind(string targetprop, string sourceprop, SimpleConversion conv, SimpleConversion backconv) =>
-          this._Bind(targetprop, sourceprop, conv, backconv);
+          this._Bind<Adornment>(targetprop, sourceprop, conv, backconv);
 
         [Undocumented]
         public Adornment BindTwoWay(string targetprop, string sourceprop, TargetConversion conv = null, BackConversion backconv = null) =>
-          this._BindTwoWay(targetprop, sourceprop, conv, backconv);
+          this._BindTwoWay<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment BindTwoWay(string targetprop, string sourceprop, TargetConversion conv, SimpleConversion backconv) =>
-          this._BindTwoWay(targetprop, sourceprop, conv, backconv);
+          this._BindTwoWay<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment BindTwoWay(string targetprop, string sourceprop, SimpleConversion conv, BackConversion backconv = null) =>
-          this._BindTwoWay(targetprop, sourceprop, conv, backconv);
+          this._BindTwoWay<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment BindTwoWay(string targetprop, string sourceprop, SimpleConversion conv, SimpleConversion backconv) =>
-          this._BindTwoWay(targetprop, sourceprop, conv, backconv);
+          this._BindTwoWay<Adornment>(targetprop, sourceprop, conv, backconv);
 
         [Undocumented]
         public Adornment BindModel(string targetprop, string sourceprop, TargetConversion conv = null, BackConversion backconv = null) =>
-          this._BindModel(targetprop, sourceprop, conv, backconv);
+          this._BindModel<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment BindModel(string targetprop, string sourceprop, TargetConversion conv, SimpleConversion backconv) =>
-          this._BindModel(targetprop, sourceprop, conv, backconv);
+          this._BindModel<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment BindModel(string targetprop, string sourceprop, SimpleConversion conv, BackConversion backconv = null) =>
-          this._BindModel(targetprop, sourceprop, conv, backconv);
+          this._BindModel<Adornment>(targetprop, sourceprop, conv, backconv);
         [Undocumented]
         public Adornment BindModel(string targetprop, string sourceprop, SimpleConversion conv, SimpleConversion backconv) =>
-          this._BindModel(targetprop, sourceprop, conv, backconv);
+          this._BindModel<Adornment>(targetprop, sourceprop, conv, backconv);
 
         [Undocumented]
         public Adornment BindElement(string targetprop, string sourceprop, TargetConversion conv = null, BackConversion backconv = null, string elementSrcName = "") =>
-          this._BindElement(targetprop, sourceprop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(targetprop, sourceprop, conv, backconv, elementSrcName);
         [Undocumented]
         public Adornment BindElement(string targetprop, string sourceprop, TargetConversion conv, SimpleConversion backconv, string elementSrcName = "") =>
-          this._BindElement(targetprop, sourceprop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(targetprop, sourceprop, conv, backconv, elementSrcName);
         [Undocumented]
         public Adornment BindElement(string targetprop, string sourceprop, SimpleConversion conv, BackConversion backconv = null, string elementSrcName = "") =>
-          this._BindElement(targetprop, sourceprop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(targetprop, sourceprop, conv, backconv, elementSrcName);
         [Undocumented]
         public Adornment BindElement(string targetprop, string sourceprop, SimpleConversion conv, SimpleConversion backconv, string elementSrcName = "") =>
-          this._BindElement(targetprop, sourceprop, conv, backconv, elementSrcName);
+          this._BindElement<Adornment>(targetprop, sourceprop, conv, backconv, elementSrcName);
 
         [Undocumented]
-        public Adornment Set(string propertyname, object value) => this._Set(propertyname, value);
+        public Adornment Set(string propertyname, object value) => this._Set<Adornment>(propertyname, value);
         [Undocumented]
-        public Adornment Set(Adornment obj) => this._Set(obj);
+        public Adornment Set(Adornment obj) => this._Set<Adornment>(obj);
         [Undocumented]
-        public Adornment Set(object props) => this._Set(props);
+        public Adornment Set(object props) => this._Set<Adornment>(props);
         [Undocumented]
-        public Adornment Apply(Action<Adornment> func) => this._Apply(func);
+        public Adornment Apply(Action<Adornment> func) => this._Apply<Adornment>(func);
 
         [Undocumented]
-        public Adornment Trigger(params AnimationTrigger[] triggers) => this._Trigger(triggers);
+        public Adornment Trigger(params AnimationTrigger[] triggers) => this._Trigger<Adornment>(triggers);
         [Undocumented]
-        public Adornment Trigger(IEnumerable<AnimationTrigger> triggers) => this._Trigger(triggers);
+        public Adornment Trigger(IEnumerable<AnimationTrigger> triggers) => this._Trigger<Adornment>(triggers);
         [Undocumented]
-        public Adornment Trigger(string propertyName, (int? duration, Action<Animation> func, EasingFunction easing)? animationSettings = null, AnimationManager.StartCondition? startCondition = null) => this._Trigger(propertyName, animationSettings, startCondition);
+        public Adornment Trigger(string propertyName, (int? duration, Action<Animation> func, EasingFunction easing)? animationSettings = null, StartCondition? startCondition = null) => this._Trigger<Adornment>(propertyName, animationSettings, startCondition);
 
         #endregion
     }

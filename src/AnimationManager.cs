@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Avalonia.Input;
 using Avalonia.Media;
 
@@ -488,7 +490,7 @@ namespace Northwoods.Go
       // should also stop all other animations
       if (stopsAllAnimations)
       {
-        foreach (Animation a in _ActiveAnimations)
+        foreach (Animation a in new List<Animation>(_ActiveAnimations)) // completion removes from the set
         {
           a.DoCompletion(true);
         }
@@ -595,7 +597,7 @@ namespace Northwoods.Go
           go.SetPosInplace(
             x: easing.Invoke(currentTime, fstart.X, (fend.X-fstart.X), duration),
             y: easing.Invoke(currentTime, fstart.Y, (fend.Y-fstart.Y), duration),
-            canUndable: false
+            setloc: false
             );
         }
         else
@@ -617,7 +619,7 @@ namespace Northwoods.Go
           part.SetPosInplace(
             x: easing.Invoke(currentTime, fstart.X, (fend.X-fstart.X), duration),
             y: easing.Invoke(currentTime, fstart.Y, (fend.Y-fstart.Y), duration),
-            canUndable: true
+            setloc: true
             );
         }
         else
@@ -638,7 +640,7 @@ namespace Northwoods.Go
           go.SetPosInplace(
             x: easing.Invoke(currentTime, fstart.X, (fend.X-fstart.X), duration),
             y: easing.Invoke(currentTime, fstart.Y, (fend.Y-fstart.Y), duration),
-            canUndable: false
+            setloc: false
             );
         }
         else
@@ -667,7 +669,7 @@ namespace Northwoods.Go
           part.SetPosInplace(
             x: easing.Invoke(currentTime, fstart.X, (fendx-fstart.X), duration),
             y: easing.Invoke(currentTime, fstart.Y, (fendy-fstart.Y), duration),
-            canUndable: false
+            setloc: false
             );
         }
         else
@@ -902,7 +904,7 @@ namespace Northwoods.Go
       double sat = easing.Invoke(currentTime, start1, (end1 - start1), duration);
       double light = easing.Invoke(currentTime, start2, (end2 - start2), duration);
       double alpha = easing.Invoke(currentTime, start3, (end3 - start3), duration);
-      return "hsla(" + hue + ", " + sat + "%, " + light + "%, " + alpha + ")";
+      return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"hsla({hue}, {sat}%, {light}%, {alpha})");
 
     }
   }

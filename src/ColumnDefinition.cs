@@ -1063,7 +1063,7 @@ namespace Northwoods.Go
     public ColumnDefinition Set(string propertyname, object? value)
     {
       // A null property name is ignored and the method still returns this instance for chaining.
-      if (propertyname != null) ModelHelper.PropertySet(this, propertyname, value, initing: false);
+      if (propertyname != null) ModelHelper.PropertySet(this, propertyname, value, safe: false);
       return this;
     }
 

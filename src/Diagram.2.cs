@@ -972,6 +972,8 @@ namespace Northwoods.Go
                 });
             }
             _InvalidParts.Remove(part);
+            // a removed node no longer occupies cells of the routing grids
+            if (part is Node) InvalidatePositionArray(part);
 
             if (part.CanIncludeBounds())
             {

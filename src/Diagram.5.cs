@@ -89,7 +89,7 @@ namespace Northwoods.Go
 				try
 				{
 					// if not in the middle of anything, do updates before freeing up IsUpdatingModel
-					if (e.ModelChange == ModelChange.None && ch == ChangeType.Transaction)
+					if (e.ModelChange == ModelChangeType.None && ch == ChangeType.Transaction)
 					{
 						if (prop == "FinishedUndo" || prop == "FinishedRedo")
 						{
@@ -458,7 +458,7 @@ namespace Northwoods.Go
 						// canvas at Scale 2 spans 400 units.
 						double cw_ = _CanvasWidth / scale_;
 						double ch_ = _CanvasHeight / scale_;
-						_SetupPos(_DocumentBounds, cw_, ch_, _ContentAlignment);
+						_SetupPos(_DocumentBounds, cw_, ch_, _ContentAlignment, false);
 						_IsAligning = false;
 					}
 					else

@@ -67,7 +67,7 @@ namespace Northwoods.Go {
           // quarter circle of radius r.
           double k_r = r * Geo.KAPPA;
           Geometry geo = new Geometry(GeometryType.Path)
-            .Add(new PathFigure(r, 0, fill: true, stroke: true)
+            .Add(new PathFigure(r, 0, filled: true, shadowed: true)
               .Add(new PathSegment(SegmentType.Line, w - r, 0))
               .Add(new PathSegment(SegmentType.Bezier, w, r, w - k_r, 0, w, k_r))
               .Add(new PathSegment(SegmentType.Line, w, h - r))
@@ -138,7 +138,7 @@ namespace Northwoods.Go {
       // fractional corners for Spot1 and Spot2, and here these bound the area left of the tip.
       Geo.DefineFigureGeneratorSimple("TriangleRight", (Shape shape, double w, double h) => {
         Geometry geo = new Geometry(GeometryType.Path)
-          .Add(new PathFigure(0, 0, fill: true, stroke: true)
+          .Add(new PathFigure(0, 0, filled: true, shadowed: true)
             .Add(new PathSegment(SegmentType.Line, w, h * 0.5))
             .Add(new PathSegment(SegmentType.Line, 0, h).Close()))
           .SetSpots(0, 0.25, 0.5, 0.75);
@@ -147,7 +147,7 @@ namespace Northwoods.Go {
 
       Geo.DefineFigureGeneratorSimple("TriangleDown", (Shape shape, double w, double h) => {
         Geometry geo = new Geometry(GeometryType.Path)
-          .Add(new PathFigure(0, 0, fill: true, stroke: true)
+          .Add(new PathFigure(0, 0, filled: true, shadowed: true)
             .Add(new PathSegment(SegmentType.Line, w, 0))
             .Add(new PathSegment(SegmentType.Line, w * 0.5, h).Close()))
           .SetSpots(0.25, 0, 0.75, 0.5);
@@ -156,7 +156,7 @@ namespace Northwoods.Go {
 
       Geo.DefineFigureGeneratorSimple("TriangleLeft", (Shape shape, double w, double h) => {
         Geometry geo = new Geometry(GeometryType.Path)
-          .Add(new PathFigure(w, h, fill: true, stroke: true)
+          .Add(new PathFigure(w, h, filled: true, shadowed: true)
             .Add(new PathSegment(SegmentType.Line, 0, h * 0.5))
             .Add(new PathSegment(SegmentType.Line, w, 0).Close()))
           .SetSpots(0.5, 0.25, 1, 0.75);
@@ -165,7 +165,7 @@ namespace Northwoods.Go {
 
       Geo.DefineFigureGeneratorSimple("TriangleUp", (Shape shape, double w, double h) => {
         Geometry geo = new Geometry(GeometryType.Path)
-          .Add(new PathFigure(w, h, fill: true, stroke: true)
+          .Add(new PathFigure(w, h, filled: true, shadowed: true)
             .Add(new PathSegment(SegmentType.Line, 0, h))
             .Add(new PathSegment(SegmentType.Line, w * 0.5, 0).Close()))
           .SetSpots(0.25, 0.5, 0.75, 1);
@@ -179,7 +179,7 @@ namespace Northwoods.Go {
       // rectangle lies inside all four edges.
       Geo.DefineFigureGeneratorSimple("Diamond", (Shape shape, double w, double h) => {
         Geometry geo = new Geometry(GeometryType.Path)
-          .Add(new PathFigure(w * 0.5, 0, fill: true, stroke: true)
+          .Add(new PathFigure(w * 0.5, 0, filled: true, shadowed: true)
             .Add(new PathSegment(SegmentType.Line, 0, h * 0.5))
             .Add(new PathSegment(SegmentType.Line, w * 0.5, h))
             .Add(new PathSegment(SegmentType.Line, w, h * 0.5).Close()))
@@ -210,7 +210,7 @@ namespace Northwoods.Go {
       // unfilled figure without a joining line.
       Geo.DefineFigureGeneratorSimple("PlusLine", (Shape shape, double w, double h) => {
         return new Geometry(GeometryType.Path)
-          .Add(new PathFigure(0, h / 2, fill: false, stroke: true)
+          .Add(new PathFigure(0, h / 2, filled: false, shadowed: true)
           .Add(new PathSegment(SegmentType.Line, w, h / 2))
           .Add(new PathSegment(SegmentType.Move, w / 2, 0))
           .Add(new PathSegment(SegmentType.Line, w / 2, h)));
@@ -219,7 +219,7 @@ namespace Northwoods.Go {
       // The two diagonals are drawn as one unfilled figure, with a Move between them.
       Geo.DefineFigureGeneratorSimple("XLine", (Shape shape, double w, double h) => {
         return new Geometry(GeometryType.Path)
-          .Add(new PathFigure(0, h, fill: false, stroke: true)
+          .Add(new PathFigure(0, h, filled: false, shadowed: true)
           .Add(new PathSegment(SegmentType.Line, w, 0))
           .Add(new PathSegment(SegmentType.Move, 0, 0))
           .Add(new PathSegment(SegmentType.Line, w, h)));
@@ -229,28 +229,28 @@ namespace Northwoods.Go {
       // axis, from 0.25 to 0.75.
       Geo.DefineFigureGeneratorSimple("LineRight", (Shape shape, double w, double h) => {
         return new Geometry(GeometryType.Path)
-          .Add(new PathFigure(w * 0.25, 0, fill: false, stroke: true)
+          .Add(new PathFigure(w * 0.25, 0, filled: false, shadowed: true)
           .Add(new PathSegment(SegmentType.Line, w * 0.75, h * 0.5))
           .Add(new PathSegment(SegmentType.Line, w * 0.25, h)));
       });
 
       Geo.DefineFigureGeneratorSimple("LineDown", (Shape shape, double w, double h) => {
         return new Geometry(GeometryType.Path)
-          .Add(new PathFigure(0, h * 0.25, fill: false, stroke: true)
+          .Add(new PathFigure(0, h * 0.25, filled: false, shadowed: true)
           .Add(new PathSegment(SegmentType.Line, w * 0.5, h * 0.75))
           .Add(new PathSegment(SegmentType.Line, w, h * 0.25)));
       });
 
       Geo.DefineFigureGeneratorSimple("LineLeft", (Shape shape, double w, double h) => {
         return new Geometry(GeometryType.Path)
-          .Add(new PathFigure(w * 0.75, 0, fill: false, stroke: true)
+          .Add(new PathFigure(w * 0.75, 0, filled: false, shadowed: true)
           .Add(new PathSegment(SegmentType.Line, w * 0.25, h * 0.5))
           .Add(new PathSegment(SegmentType.Line, w * 0.75, h)));
       });
 
       Geo.DefineFigureGeneratorSimple("LineUp", (Shape shape, double w, double h) => {
         return new Geometry(GeometryType.Path)
-          .Add(new PathFigure(0, h * 0.75, fill: false, stroke: true)
+          .Add(new PathFigure(0, h * 0.75, filled: false, shadowed: true)
           .Add(new PathSegment(SegmentType.Line, w * 0.5, h * 0.25))
           .Add(new PathSegment(SegmentType.Line, w, h * 0.75)));
       });

@@ -9,7 +9,7 @@ using Northwoods.Go.PanelLayouts;
 namespace Northwoods.Go {
 
   // various flags kept on a GraphObject
-  internal enum Flags : ushort {
+  internal enum Flags : int {
     Visible = (1 << 0),
     Pickable = (1 << 1),
     FromLinkableDuplicates = (1 << 2),
@@ -67,7 +67,7 @@ namespace Northwoods.Go {
     internal Point _Position;
     internal Rect _MeasuredBounds;
     internal ReshapingBehavior _ReshapingBehavior;
-    internal Flags _Flags;
+    internal GraphObjectFlags _Flags;
     internal double _Opacity;
     internal Panel _Panel;
     internal Brush _Background;
@@ -1534,7 +1534,8 @@ namespace Northwoods.Go {
     // this sets an appropriate stroke or fill brush,
     // but does not make use of BeginPath nor Fill/Stroke/Rect,
     // as those are used in the calling methods
-    internal void SetBrush(IDrawingContext context, Brush brush, bool fill, Rect nb, Rect ab) {
+    internal void SetBrush(IDrawingContext context, Brush? nbrush, bool fill, Rect nb, Rect ab) {
+      if (nbrush is not Brush brush) return;  // no brush: nothing to set
       // Solid colours are set directly. Gradients are built in local coordinates sized to the
       // natural bounds plus stroke, and cached per brush and size on the context so they are not
       // rebuilt for every draw.
@@ -1799,7 +1800,7 @@ namespace Northwoods.Go {
     }
 
     // the below methods are to account for if the object's angle is 90 or 270
-    internal Stretch GetEffectiveStretch(bool localcoords) {
+    internal Stretch GetEffectiveStretch(bool localcoords = false) {
       // Stretch depends on context. Table cells take it from row, column and panel. The main
       // element of an Auto panel always fills. Default falls back to the main element of a Spot
       // panel filling, then to the panel's DefaultStretch, then to None.
@@ -1835,7 +1836,7 @@ namespace Northwoods.Go {
     }
 
     // RowDefinition/ColumnDefinition are participating in the decision whether to Stretch or not
-    internal Stretch GetEffectiveTableStretch(RowDefinition row, ColumnDefinition col, bool localcoords) {
+    internal Stretch GetEffectiveTableStretch(RowDefinition row, ColumnDefinition col, bool localcoords = false) {
       Stretch es = this.Stretch;
       if (es != Stretch.Default) return AmendStretch(es, localcoords);
 

@@ -148,7 +148,7 @@ namespace Northwoods.Go
             var all = group.FindSubGraphParts();
             foreach (var part in group._MemberParts)
             {
-                part.InvalidateMeasure(alsoSelf: false);
+                part.InvalidateMeasure(parent: false);
                 part.InvalidateLayout(LayoutConditions.Hidden);
                 part.ClearAdornments();
                 var node = part as Node;
@@ -501,7 +501,7 @@ namespace Northwoods.Go
             // around its members; otherwise the group itself is.
             GraphObject target = this._Placeholder;
             target ??= this;
-            target.InvalidateMeasure(alsoSelf: false);
+            target.InvalidateMeasure(parent: false);
         }
 
         /// <summary>
@@ -537,7 +537,7 @@ namespace Northwoods.Go
             }
             GraphObject target = this._Placeholder;
             target ??= this;
-            target.InvalidateMeasure(alsoSelf: false);
+            target.InvalidateMeasure(parent: false);
         }
 
         internal override void DeleteCascade()
@@ -1203,7 +1203,7 @@ namespace Northwoods.Go
                     // is collapsed or expanded again.
                     if (diagram != null && diagram.UndoManager.IsUndoingRedoing)
                     {
-                        if (this._Placeholder != null) this._Placeholder.InvalidateMeasure(alsoSelf: false);
+                        if (this._Placeholder != null) this._Placeholder.InvalidateMeasure(parent: false);
                         foreach (var m in this.MemberParts)
                         {
                             m.UpdateAdornments();

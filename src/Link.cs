@@ -399,21 +399,21 @@ namespace Northwoods.Go {
         // Upright variants flip angles between 90 and 270 by 180 so text never reads upside down,
         // e.g. 200 becomes 20.
         case Orientation.Upright:
-          a = Models.Geo.NormalizeAngle(angle);
+          a = Geo.NormalizeAngle(angle);
           if (a > 90 && a < 270) a -= 180;
           break;
         case Orientation.Plus90Upright:
-          a = Models.Geo.NormalizeAngle(angle + 90);
+          a = Geo.NormalizeAngle(angle + 90);
           if (a > 90 && a < 270) a -= 180;
           break;
         case Orientation.Minus90Upright:
-          a = Models.Geo.NormalizeAngle(angle - 90);
+          a = Geo.NormalizeAngle(angle - 90);
           if (a > 90 && a < 270) a -= 180;
           break;
         // Upright45 keeps labels horizontal (angle 0) on near-vertical segments, i.e. 45..135 and
         // 225..315 exclusive.
         case Orientation.Upright45:
-          a = Models.Geo.NormalizeAngle(angle);
+          a = Geo.NormalizeAngle(angle);
           if (a > 45 && a < 135) return 0;
           if (a > 225 && a < 315) return 0;
           if (a > 90 && a < 270) a -= 180;
@@ -422,7 +422,7 @@ namespace Northwoods.Go {
           a = 0;
           break;
       }
-      return Models.Geo.NormalizeAngle(a);
+      return Geo.NormalizeAngle(a);
     }
 
     /// <summary>
@@ -1464,7 +1464,7 @@ namespace Northwoods.Go {
           Point p = this.GetPoint(2);
           minx = Math.Min(p.X, minx);
           miny = Math.Min(p.Y, miny);
-          Northwoods.Go.Models.Geo.BezierBounds(p0.X, p0.Y, cp.X, cp.Y, cp.X, cp.Y, p.X, p.Y, 0.5, ref r);
+          Geo.BezierBounds(p0.X, p0.Y, cp.X, cp.Y, cp.X, cp.Y, p.X, p.Y, 0.5, ref r);
         }
         else
         {
@@ -1476,7 +1476,7 @@ namespace Northwoods.Go {
             if (i + 3 >= n) i = n - 1;  // remaining bezier curve uses fewer points
             Point cp2 = this.GetPoint(i - 1);  // control point 2
             Point p1 = this.GetPoint(i);
-            Northwoods.Go.Models.Geo.BezierBounds(p0.X, p0.Y, cp1.X, cp1.Y, cp2.X, cp2.Y, p1.X, p1.Y, 0.5, ref r);
+            Geo.BezierBounds(p0.X, p0.Y, cp1.X, cp1.Y, cp2.X, cp2.Y, p1.X, p1.Y, 0.5, ref r);
             minx = Math.Min(p1.X, minx);
             miny = Math.Min(p1.Y, miny);
             p0 = p1;
@@ -1554,7 +1554,7 @@ namespace Northwoods.Go {
           Point p0 = this.GetPoint(0);
           Point cp1 = this.GetPoint(1);
           Point p1 = this.GetPoint(2);
-          return Northwoods.Go.Models.Geo.BezierMidPoint(p0.X, p0.Y, cp1.X, cp1.Y, cp1.X, cp1.Y, p1.X, p1.Y, out _);
+          return Geo.BezierMidPoint(p0.X, p0.Y, cp1.X, cp1.Y, cp1.X, cp1.Y, p1.X, p1.Y, out _);
         }
         else
         {
@@ -1572,7 +1572,7 @@ namespace Northwoods.Go {
             Point cp2 = this.GetPoint(si);
             si = s + 3;
             Point p1 = this.GetPoint(si);
-            return Northwoods.Go.Models.Geo.BezierMidPoint(p0.X, p0.Y, cp1.X, cp1.Y, cp2.X, cp2.Y, p1.X, p1.Y, out _);
+            return Geo.BezierMidPoint(p0.X, p0.Y, cp1.X, cp1.Y, cp2.X, cp2.Y, p1.X, p1.Y, out _);
           }
           else
           {
@@ -1674,7 +1674,7 @@ namespace Northwoods.Go {
           Point cp2 = this.GetPoint(si);
           si = s + 3;
           Point p1 = this.GetPoint(si);
-          return Northwoods.Go.Models.Geo.BezierMidAngle(p0.X, p0.Y, cp1.X, cp1.Y, cp2.X, cp2.Y, p1.X, p1.Y);
+          return Geo.BezierMidAngle(p0.X, p0.Y, cp1.X, cp1.Y, cp2.X, cp2.Y, p1.X, p1.Y);
         }
         else if (s > 0 && (s + 1) < n)
         {
@@ -1773,13 +1773,13 @@ namespace Northwoods.Go {
         double q = 0.0;
         Point p0 = this.GetPoint(i);
         Point p1 = this.GetPoint(i + 1);
-        if (Northwoods.Go.Models.Geo.IsApproxEqual(p0.X, p1.X))
+        if (Geo.IsApproxEqual(p0.X, p1.X))
         {  // vertical line
           q = p1.Y - p0.Y;
           if (q < 0) q = -q;
           allLengths.Add(q);
         }
-        else if (Northwoods.Go.Models.Geo.IsApproxEqual(p0.Y, p1.Y))
+        else if (Geo.IsApproxEqual(p0.Y, p1.Y))
         {  // horizontal line
           q = p1.X - p0.X;
           if (q < 0) q = -q;
@@ -3328,7 +3328,7 @@ namespace Northwoods.Go {
         double cy = fromPoint.Y + dy / 2;
         double rx = cx;
         double ry = cy;
-        if (Models.Geo.IsApprox(dy, 0))
+        if (Geo.IsApprox(dy, 0))
         {
           if (dx > 0) ry -= c0;
           else ry += c0;
@@ -3394,7 +3394,7 @@ namespace Northwoods.Go {
       double cp0y = fromPoint.Y + dy / 3;
       double cp0xa = cp0x;
       double cp0ya = cp0y;
-      if (Models.Geo.IsApprox(dy, 0))
+      if (Geo.IsApprox(dy, 0))
       {
         if (dx > 0) cp0ya -= c;
         else cp0ya += c;
@@ -3414,7 +3414,7 @@ namespace Northwoods.Go {
       cp0y = fromPoint.Y + 2 * dy / 3;
       double cp0xb = cp0x;
       double cp0yb = cp0y;
-      if (Models.Geo.IsApprox(dy, 0))
+      if (Geo.IsApprox(dy, 0))
       {
         if (dx > 0) cp0yb -= c;
         else cp0yb += c;
@@ -3481,9 +3481,9 @@ namespace Northwoods.Go {
       double x = tx - fx;
       double y = ty - fy;
       double d = Math.Sqrt(x * x + y * y);
-      if (Models.Geo.IsApproxEqual(d, 0)) return true;
+      if (Geo.IsApproxEqual(d, 0)) return true;
       double oa = 0;
-      if (Models.Geo.IsApproxEqual(x, 0))
+      if (Geo.IsApproxEqual(x, 0))
       {
         if (y < 0) oa = -Math.PI / 2;
         else oa = Math.PI / 2;
@@ -3502,7 +3502,7 @@ namespace Northwoods.Go {
       y = ty - fy;
       double nd = Math.Sqrt(x * x + y * y);
       double na = 0;
-      if (Models.Geo.IsApproxEqual(x, 0))
+      if (Geo.IsApproxEqual(x, 0))
       {
         if (y < 0) na = -Math.PI / 2;
         else na = Math.PI / 2;
@@ -3521,9 +3521,9 @@ namespace Northwoods.Go {
         x = p.X - fromPoint.X;
         y = p.Y - fromPoint.Y;
         d = Math.Sqrt(x * x + y * y);
-        if (Models.Geo.IsApproxEqual(d, 0)) continue;
+        if (Geo.IsApproxEqual(d, 0)) continue;
         double oa2 = 0;
-        if (Models.Geo.IsApproxEqual(x, 0))
+        if (Geo.IsApproxEqual(x, 0))
         {
           if (y < 0) oa2 = -Math.PI / 2;
           else oa2 = Math.PI / 2;
@@ -3621,24 +3621,24 @@ namespace Northwoods.Go {
         double y = p1.Y;
         double ox = x;
         double oy = y;
-        if (Models.Geo.IsApprox(p0.Y, p1.Y))
+        if (Geo.IsApprox(p0.Y, p1.Y))
         {
-          if (Models.Geo.IsApprox(p1.X, p2.X))
+          if (Geo.IsApprox(p1.X, p2.X))
           {
             y = newFromPoint.Y;
           }
-          else if (Models.Geo.IsApprox(p1.Y, p2.Y))
+          else if (Geo.IsApprox(p1.Y, p2.Y))
           {
             x = newFromPoint.X;
           }
         }
-        else if (Models.Geo.IsApprox(p0.X, p1.X))
+        else if (Geo.IsApprox(p0.X, p1.X))
         {
-          if (Models.Geo.IsApprox(p1.Y, p2.Y))
+          if (Geo.IsApprox(p1.Y, p2.Y))
           {
             x = newFromPoint.X;
           }
-          else if (Models.Geo.IsApprox(p1.X, p2.X))
+          else if (Geo.IsApprox(p1.X, p2.X))
           {
             y = newFromPoint.Y;
           }
@@ -3652,24 +3652,24 @@ namespace Northwoods.Go {
         double y2 = p1.Y;
         double ox2 = x2;
         double oy2 = y2;
-        if (Models.Geo.IsApprox(p0.Y, p1.Y))
+        if (Geo.IsApprox(p0.Y, p1.Y))
         {
-          if (Models.Geo.IsApprox(p1.X, p2.X))
+          if (Geo.IsApprox(p1.X, p2.X))
           {
             y2 = newToPoint.Y;
           }
-          else if (Models.Geo.IsApprox(p1.Y, p2.Y))
+          else if (Geo.IsApprox(p1.Y, p2.Y))
           {
             x2 = newToPoint.X;
           }
         }
-        else if (Models.Geo.IsApprox(p0.X, p1.X))
+        else if (Geo.IsApprox(p0.X, p1.X))
         {
-          if (Models.Geo.IsApprox(p1.Y, p2.Y))
+          if (Geo.IsApprox(p1.Y, p2.Y))
           {
             x2 = newToPoint.X;
           }
-          else if (Models.Geo.IsApprox(p1.X, p2.X))
+          else if (Geo.IsApprox(p1.X, p2.X))
           {
             y2 = newToPoint.Y;
           }
@@ -4164,19 +4164,19 @@ namespace Northwoods.Go {
         Point clInt = new Point();
         if (!positions.InBounds(startFrom.X, startFrom.Y))
         {
-          if (Northwoods.Go.Models.Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
+          if (Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
                                     startFrom.X, startFrom.Y, m2.X, m2.Y, out clInt))
           {
             extraFrom = startFrom = clInt;
             fromDir = (int)clInt.Direction(m2);
           }
-          else if (Northwoods.Go.Models.Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
+          else if (Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
                                        m2.X, m2.Y, m3.X, m3.Y, out clInt))
           {
             extraFrom = startFrom = clInt;
             fromDir = (int)clInt.Direction(m3);
           }
-          else if (Northwoods.Go.Models.Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
+          else if (Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
                                        m3.X, m3.Y, endTo.X, endTo.Y, out clInt))
           {
             extraFrom = startFrom = clInt;
@@ -4185,19 +4185,19 @@ namespace Northwoods.Go {
         }
         if (!positions.InBounds(endTo.X, endTo.Y))
         {
-          if (Northwoods.Go.Models.Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
+          if (Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
                                    endTo.X, endTo.Y, m3.X, m3.Y, out clInt))
           {
             extraTo = endTo = clInt;
             toDir = (int)m3.Direction(clInt);
           }
-          else if (Northwoods.Go.Models.Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
+          else if (Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
                                        m3.X, m3.Y, m2.X, m2.Y, out clInt))
           {
             extraTo = endTo = clInt;
             toDir = (int)m2.Direction(clInt);
           }
-          else if (Northwoods.Go.Models.Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
+          else if (Geo.GetNearestLineRectIntersection(bnds.X, bnds.Y, bnds.X + bnds.Width, bnds.Y + bnds.Height,
                                        m2.X, m2.Y, startFrom.X, startFrom.Y, out clInt))
           {
             extraTo = endTo = clInt;
@@ -4262,13 +4262,13 @@ namespace Northwoods.Go {
           Point nexp = this.GetPoint(3);
           if (fromDir == fD || fromDir == rD)
           {
-            if (Models.Geo.IsApprox(frp.X, nexp.X))
+            if (Geo.IsApprox(frp.X, nexp.X))
             {
               double x = fromDir == fD ? Math.Max(frp.X, startFrom.X) : Math.Min(frp.X, startFrom.X);
               this.SetPoint(2, x, startFrom.Y);
               this.SetPoint(3, x, nexp.Y);
             }
-            else if (Models.Geo.IsApprox(frp.Y, nexp.Y))
+            else if (Geo.IsApprox(frp.Y, nexp.Y))
             {
               // Points within half a cell of the start line are snapped onto it.
               if (Math.Abs(startFrom.Y - frp.Y) <= positions.CellHeight / 2)
@@ -4285,13 +4285,13 @@ namespace Northwoods.Go {
           }
           else if (fromDir == fr || fromDir == fu)
           {
-            if (Models.Geo.IsApprox(frp.Y, nexp.Y))
+            if (Geo.IsApprox(frp.Y, nexp.Y))
             {
               double y = fromDir == fr ? Math.Max(frp.Y, startFrom.Y) : Math.Min(frp.Y, startFrom.Y);
               this.SetPoint(2, startFrom.X, y);
               this.SetPoint(3, nexp.X, y);
             }
-            else if (Models.Geo.IsApprox(frp.X, nexp.X))
+            else if (Geo.IsApprox(frp.X, nexp.X))
             {
               if (Math.Abs(startFrom.X - frp.X) <= positions.CellWidth / 2)
               {  // replace existing occupied points
@@ -4405,8 +4405,8 @@ namespace Northwoods.Go {
 
     /// <summary>
     /// Walks the distance grid from the end back to the start, keeping the current direction while
-    /// distance decreases by 1, and recursing with a turn when it stalls. Points are added in walk
-    /// order.
+    /// distance decreases by 1, and recursing with a turn when it stalls. Each turn point is added
+    /// after the recursion returns, so the points come in order from the start to the end.
     /// </summary>
     private void TraversePositions(PositionArray positions, double px, double py, int dir, bool first, int oldToDir)
     {
@@ -4462,7 +4462,7 @@ namespace Northwoods.Go {
       {
         if (positions.GetDistance(nextx, nexty) == distance - 1)
         {
-          this.AddPoint(currentx, currenty);
+          // only the turns are added, after the recursion, so the points come in order from the start
           currentx = nextx;
           currenty = nexty;
           if (dir == DOWN)
@@ -4705,7 +4705,7 @@ namespace Northwoods.Go {
       var li = this._Points;
 
       // determine the minimum X and Y coordinates of all the points
-      if (this.ComputeCurve() == LinkCurve.Bezier && n >= 3 && !Models.Geo.IsApproxEqual(this.Smoothness, 0))
+      if (this.ComputeCurve() == LinkCurve.Bezier && n >= 3 && !Geo.IsApproxEqual(this.Smoothness, 0))
       {  // find bounding box
         if (n == 3)
         {
@@ -4795,7 +4795,7 @@ namespace Northwoods.Go {
       }
       sgc.BeginFigure(p0.X, p0.Y, false, false, true);
 
-      if (this.ComputeCurve() == LinkCurve.Bezier && n >= 3 && !Models.Geo.IsApproxEqual(this.Smoothness, 0))
+      if (this.ComputeCurve() == LinkCurve.Bezier && n >= 3 && !Geo.IsApproxEqual(this.Smoothness, 0))
       {
         if (n == 3) // exactly one curve
         {
@@ -4829,9 +4829,9 @@ namespace Northwoods.Go {
               Point p1 = (fstpt!);  // last point
               Point p2 = (midpt!);  // cur point
               Point p3 = (this.GetPoint(_FurthestPoint(midpt, i, false))!);  // next point, vertically if i == 1 else horizontally
-              if (!Models.Geo.IsApproxEqual(p1.X, p2.X) || !Models.Geo.IsApproxEqual(p2.X, p3.X))
+              if (!Geo.IsApproxEqual(p1.X, p2.X) || !Geo.IsApproxEqual(p2.X, p3.X))
               {
-                if (!Models.Geo.IsApproxEqual(p1.Y, p2.Y) || !Models.Geo.IsApproxEqual(p2.Y, p3.Y))
+                if (!Geo.IsApproxEqual(p1.Y, p2.Y) || !Geo.IsApproxEqual(p2.Y, p3.Y))
                 {  // not collinear, draw rounded corner
                   this._GetOrthogonalBezierControls(p1, p2, p3, fraction, ref cp0, ref cp1);
 
@@ -4843,9 +4843,9 @@ namespace Northwoods.Go {
                   }
                   else if (i == 2)  // second corner
                   {
-                    if (Models.Geo.IsApproxEqual(fstpt.X, this.GetPoint(0).X))
+                    if (Geo.IsApproxEqual(fstpt.X, this.GetPoint(0).X))
                     {
-                      if (Models.Geo.IsApproxEqual(fstpt.Y, this.GetPoint(0).Y))
+                      if (Geo.IsApproxEqual(fstpt.Y, this.GetPoint(0).Y))
                       { // adjust to midway between two first points for better transition
                         curpt.X = (fstpt.X + midpt.X) * 0.5;
                         curpt.Y = (fstpt.Y + midpt.Y) * 0.5;
@@ -4964,11 +4964,11 @@ namespace Northwoods.Go {
       {
         y = -y;
       }
-      if (Models.Geo.IsApproxEqual(x, 0.0))
+      if (Geo.IsApproxEqual(x, 0.0))
       {
         return y;
       }
-      if (Models.Geo.IsApproxEqual(y, 0.0))
+      if (Geo.IsApproxEqual(y, 0.0))
       {
         return x;
       }
@@ -4993,7 +4993,7 @@ namespace Northwoods.Go {
       double cy = c.Y;
       double distAB = ratio * _GetDistanceBetweenLinkPoints(ax, ay, bx, by);
       double distBC = ratio * _GetDistanceBetweenLinkPoints(bx, by, cx, cy);
-      if (Models.Geo.IsApproxEqual(ay, by) && Models.Geo.IsApproxEqual(bx, cx))
+      if (Geo.IsApproxEqual(ay, by) && Geo.IsApproxEqual(bx, cx))
       {
         if (bx > ax)
         {
@@ -5027,7 +5027,7 @@ namespace Northwoods.Go {
           cp1.Y = by - distBC;
         }
       }
-      if (Models.Geo.IsApproxEqual(ax, bx) && Models.Geo.IsApproxEqual(by, cy))
+      if (Geo.IsApproxEqual(ax, bx) && Geo.IsApproxEqual(by, cy))
       {
         if (by > ay)
         {
@@ -5061,7 +5061,7 @@ namespace Northwoods.Go {
           cp1.Y = by - distBC;
         }
       }
-      if ((Models.Geo.IsApproxEqual(ax, bx) && Models.Geo.IsApproxEqual(bx, cx)) || (Models.Geo.IsApproxEqual(ay, by) && Models.Geo.IsApproxEqual(by, cy)))
+      if ((Geo.IsApproxEqual(ax, bx) && Geo.IsApproxEqual(bx, cx)) || (Geo.IsApproxEqual(ay, by) && Geo.IsApproxEqual(by, cy)))
       {
         double mx = (ax + cx) * 0.5;
         double my = (ay + cy) * 0.5;
@@ -5125,19 +5125,19 @@ namespace Northwoods.Go {
     {
       int j = this.PointsCount;
       Point b = a;
-      while (Models.Geo.IsApproxEqual(a.X, b.X) && Models.Geo.IsApproxEqual(a.Y, b.Y))
+      while (Geo.IsApproxEqual(a.X, b.X) && Geo.IsApproxEqual(a.Y, b.Y))
       {
         if (i >= j) return j - 1;  // index of last point
         b = this.GetPoint(i++);
       }
       // did not move horizontally nor vertically
-      if (!Models.Geo.IsApproxEqual(a.X, b.X) && !Models.Geo.IsApproxEqual(a.Y, b.Y))
+      if (!Geo.IsApproxEqual(a.X, b.X) && !Geo.IsApproxEqual(a.Y, b.Y))
       {
         return i - 1;  // return index of last point along that line
       }
       Point c = b;
-      while ((Models.Geo.IsApproxEqual(a.X, b.X) && Models.Geo.IsApproxEqual(b.X, c.X) && (!oneway || ((a.Y >= b.Y ? (b.Y >= c.Y) : (b.Y <= c.Y))))) ||
-             (Models.Geo.IsApproxEqual(a.Y, b.Y) && Models.Geo.IsApproxEqual(b.Y, c.Y) && (!oneway || ((a.X >= b.X ? (b.X >= c.X) : (b.X <= c.X))))))
+      while ((Geo.IsApproxEqual(a.X, b.X) && Geo.IsApproxEqual(b.X, c.X) && (!oneway || ((a.Y >= b.Y ? (b.Y >= c.Y) : (b.Y <= c.Y))))) ||
+             (Geo.IsApproxEqual(a.Y, b.Y) && Geo.IsApproxEqual(b.Y, c.Y) && (!oneway || ((a.X >= b.X ? (b.X >= c.X) : (b.X <= c.X))))))
       {
         if (i >= j) return j - 1;  // index of last point
         c = this.GetPoint(i++);
@@ -5152,13 +5152,13 @@ namespace Northwoods.Go {
     private Point _AddLineAndCorner(StreamGeometryContext g, double offx, double offy, Point a, Point b, Point c, Point end, Point origfrom, double corner, bool makeSimplifiedGeo)
     {
       Point temp = new Point(double.NaN, double.NaN);
-      if (Models.Geo.IsApprox(a.Y, b.Y) &&
-          Models.Geo.IsApprox(b.X, c.X))
+      if (Geo.IsApprox(a.Y, b.Y) &&
+          Geo.IsApprox(b.X, c.X))
       {
         // must reduce corner size to midpoint for small segments
         double dist = Math.Min(corner, Math.Abs(b.X - origfrom.X) / 2);
         corner = Math.Min(dist, Math.Abs(c.Y - b.Y) / 2);
-        if (Models.Geo.IsApprox(corner, 0)) // if no diagonal, just continue
+        if (Geo.IsApprox(corner, 0)) // if no diagonal, just continue
         {
           this._AddLine(g, offx, offy, a, b, makeSimplifiedGeo);
           return b;
@@ -5196,12 +5196,12 @@ namespace Northwoods.Go {
         temp.X = h;
         temp.Y = k;
       }
-      else if (Models.Geo.IsApprox(a.X, b.X) && Models.Geo.IsApprox(b.Y, c.Y))
+      else if (Geo.IsApprox(a.X, b.X) && Geo.IsApprox(b.Y, c.Y))
       {
         // must reduce corner size to midpoint for small segments
         double dist = Math.Min(corner, Math.Abs(b.Y - origfrom.Y) / 2);
         corner = Math.Min(dist, Math.Abs(c.X - b.X) / 2);
-        if (Models.Geo.IsApprox(corner, 0)) // if no diagonal, just continue
+        if (Geo.IsApprox(corner, 0)) // if no diagonal, just continue
         {
           this._AddLine(g, offx, offy, a, b, makeSimplifiedGeo);
           return b;
@@ -5280,7 +5280,7 @@ namespace Northwoods.Go {
       double prevy = from.Y;
       if (counter > 0)
       {
-        if (Models.Geo.IsApprox(from.Y, to.Y))
+        if (Geo.IsApprox(from.Y, to.Y))
         {  // Case 1 : Horizontal Jumps
           if (from.X < to.X)
           {
@@ -5349,7 +5349,7 @@ namespace Northwoods.Go {
             }
           }
         }
-        else if (Models.Geo.IsApprox(from.X, to.X))
+        else if (Geo.IsApprox(from.X, to.X))
         {  // Case 2 : Vertical Jumps
           if (from.Y < to.Y)
           {
@@ -5477,7 +5477,7 @@ namespace Northwoods.Go {
     /// </summary>
     private static void _GetIntersections2(Point A, Point B, List<double> vec, Northwoods.Go.Link route)
     {
-      bool o = Models.Geo.IsApprox(A.Y, B.Y);
+      bool o = Geo.IsApprox(A.Y, B.Y);
       int size = route.PointsCount;
       Point ms = route.GetPoint(0);
       Point ds = new Point();
@@ -5525,11 +5525,11 @@ namespace Northwoods.Go {
       double EPSILON = 0.0001;
 
       // points A and B on same horz line, C and D on same vert line
-      if (!Models.Geo.IsApprox(Ax, Bx))
+      if (!Geo.IsApprox(Ax, Bx))
       {
-        if (Models.Geo.IsApprox(Ay, By) && Models.Geo.IsApprox(Cx, Dx) && (Cx - Math.Min(Ax, Bx) > EPSILON &&
+        if (Geo.IsApprox(Ay, By) && Geo.IsApprox(Cx, Dx) && (Cx - Math.Min(Ax, Bx) > EPSILON &&
                                                    Math.Max(Ax, Bx) - Cx > EPSILON && Ay - Math.Min(Cy, Dy) > EPSILON &&
-                                                     Math.Max(Cy, Dy) - Ay > EPSILON) && !Models.Geo.IsApprox(Cy, Dy))
+                                                     Math.Max(Cy, Dy) - Ay > EPSILON) && !Geo.IsApprox(Cy, Dy))
         {
           result.X = Cx;
           result.Y = Ay;
@@ -5537,9 +5537,9 @@ namespace Northwoods.Go {
         }
       }
       // points C and D on same horz line, A and B on same vert line
-      else if (!Models.Geo.IsApprox(Ay, By) && Models.Geo.IsApprox(Cy, Dy) && (Cy - Math.Min(Ay, By) > EPSILON &&
+      else if (!Geo.IsApprox(Ay, By) && Geo.IsApprox(Cy, Dy) && (Cy - Math.Min(Ay, By) > EPSILON &&
                                                    Math.Max(Ay, By) - Cy > EPSILON && Ax - Math.Min(Cx, Dx) > EPSILON &&
-                                                     Math.Max(Cx, Dx) - Ax > EPSILON) && !Models.Geo.IsApprox(Cx, Dx))
+                                                     Math.Max(Cx, Dx) - Ax > EPSILON) && !Geo.IsApprox(Cx, Dx))
       {
         result.X = Ax;
         result.Y = Cy;

@@ -821,6 +821,18 @@ namespace Northwoods.Go
         }
 
         /// <summary>
+        /// Create an image element for the given source, not loaded yet.
+        /// </summary>
+        /// <remarks>
+        /// The ImageManager loads it and then sets the image, size and load state.
+        /// </remarks>
+        /// <param name="uri"></param>
+        public ImageElement(string uri)
+        {
+            _Init(uri);
+        }
+
+        /// <summary>
         /// Internal image
         /// </summary>
         public SkiaSharp.SKImage? Image { get; internal set; }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Northwoods.Go;
 
 /// <summary>
@@ -256,9 +259,9 @@ internal class Transform
   /// Rotation using degrees
   /// </summary>
   /// <param name="angle">Angle in degrees</param>
-  /// <param name="rx">Offset of Rotator X</param>
-  /// <param name="ry">Offset of Rotator Y</param>
-  public Transform Rotate(double angle, double rx, double ry)
+  /// <param name="rx">Offset of Rotator X, 0 by default</param>
+  /// <param name="ry">Offset of Rotator Y, 0 by default</param>
+  public Transform Rotate(double angle, double rx = 0, double ry = 0)
   {
     // Shifts by only one turn. An angle such as 720 or -400 stays out of range and takes the
     // general trig path.

@@ -15,4 +15,18 @@ namespace Northwoods.Go
 		[Undocumented]
 		public UndocumentedAttribute() : base() { }
 	}
+
+	/// <summary>
+	/// This attribute marks public members that are undocumented while under review; the argument names the review status.
+	/// </summary>
+	[Undocumented]
+	[AttributeUsage(AttributeTargets.All)]
+	public class Undocumented1Attribute : Attribute
+	{
+		/// <summary>
+		/// Constructs an Undocumented1Attribute with the review status
+		/// </summary>
+		[Undocumented]
+		public Undocumented1Attribute(string status) : base() { }
+	}
 }

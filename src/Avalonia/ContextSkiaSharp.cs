@@ -14,9 +14,10 @@ namespace Northwoods.Go.Avalonia
 
         public ContextSkiaSharp(global::Avalonia.Media.IBrush bgColor)
         {
-            // Only solid colour brushes are used. Any other brush type gives a white background.
+            // Any solid colour brush, including immutable ones such as Brushes.Transparent, gives the
+            // background colour. Any other brush type, or null, gives a white background.
             _BackColor = SKColors.White;
-            if (bgColor is global::Avalonia.Media.SolidColorBrush br)
+            if (bgColor is global::Avalonia.Media.ISolidColorBrush br)
                 _BackColor = br.Color.ToSKColor();
         }
 

@@ -54,6 +54,10 @@ namespace Northwoods.Go.Avalonia
         private LineJoin _LineJoin;
         private double _MiterLimit = 10;
         public double GlobalAlpha { get; set; } = 1;
+        /// <summary>
+        /// When false, DrawImage and DrawSvg sample the nearest pixel instead of filtering smoothly.
+        /// </summary>
+        public bool ImageSmoothingEnabled { get; set; } = true;
 
         private float _ShadowBlur;
         private string _ShadowColor;
@@ -408,7 +412,7 @@ namespace Northwoods.Go.Avalonia
             SKRect source = new SKRect((float)sx, (float)sy, (float)(sx + sw), (float)(sy + sh));
             SKRect dest = new((float)dx, (float)dy, (float)(dx + dw), (float)(dy + dh));
 
-            using var p = new SKPaint() { FilterQuality = SKFilterQuality.High };
+            using var p = new SKPaint() { FilterQuality = ImageSmoothingEnabled ? SKFilterQuality.High : SKFilterQuality.None };
             if (GlobalAlpha == 1)
                 Canvas.DrawImage(image, source, dest, p);
             else
@@ -433,7 +437,7 @@ namespace Northwoods.Go.Avalonia
             Canvas.Translate(-x, -y);
             Canvas.Scale((float)(dw / sw), (float)(dh / sh));
 
-            using var p = new SKPaint() { FilterQuality = SKFilterQuality.High };
+            using var p = new SKPaint() { FilterQuality = ImageSmoothingEnabled ? SKFilterQuality.High : SKFilterQuality.None };
             if (GlobalAlpha == 1) Canvas.DrawPicture(picture.Picture, p);
             else
             {

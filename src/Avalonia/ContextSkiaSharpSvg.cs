@@ -18,9 +18,10 @@ namespace Northwoods.Go.Avalonia
 
         public ContextSkiaSharpSvg(IBrush bgColor)
         {
-            // White is kept when the brush is not a solid colour or is null.
+            // Any solid colour brush, including immutable ones such as Brushes.Transparent, gives the
+            // background colour. White is kept when the brush is not a solid colour or is null.
             _BackColor = SKColors.White;
-            if (bgColor is SolidColorBrush scb)
+            if (bgColor is ISolidColorBrush scb)
             {
                 _BackColor = scb.Color.ToSKColor();
             }

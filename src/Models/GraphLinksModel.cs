@@ -994,7 +994,7 @@ namespace Northwoods.Go.Models {
           // This event passes the removed key as the old value, which ChangeState reads back when
           // it replays the removal.
           RaiseModelChangedEvent(ModelChangeType.LinkLabelKeys, ChangeType.Remove,
-            propname, linkdata, key);
+            propname, linkdata, key, null);
         }
       } else if (val != null) {
         Trace.Error("" + propname + " property is not a collection; cannot RemoveLabelKeyforLinkData: " + linkdata?.ToString());

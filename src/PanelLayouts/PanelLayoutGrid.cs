@@ -1,7 +1,6 @@
 namespace Northwoods.Go.PanelLayouts;
 
 using Northwoods.Go;
-using Northwoods.Go.Shapes;
 using System.Collections.Generic;
 using System;
 

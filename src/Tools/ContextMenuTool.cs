@@ -157,7 +157,7 @@ namespace Northwoods.Go.Tools
 			GraphObject? go = null;
 			// A passed Diagram skips the element search and falls through to the diagram's own
 			// menu.
-			if (obj is not Diagram)
+			if (obj is not Northwoods.Go.Diagram)
 			{
 				if (obj is GraphObject gr)
 				{
@@ -167,7 +167,7 @@ namespace Northwoods.Go.Tools
 				{
 					// Parts in temporary layers, such as an open menu, are skipped so a click on a
 					// menu does not find the menu itself.
-					go = diagram.FindElementAt<GraphObject>(input.DocumentPoint, predicate: x => { return !x.Layer.IsTemporary; });
+					go = diagram.FindElementAt<GraphObject>(input.DocumentPoint, pred: x => { return !x.Layer.IsTemporary; });
 				}
 			}
 

@@ -204,7 +204,7 @@ namespace Northwoods.Go.Tools
                 }
 
                 shape.DesiredSize = new Size(r.Width, r.Height);
-                Box.SetPosInplace(r.X, r.Y);
+                Box.SetPosInplace(r.X, r.Y, false);
 
                 // scroll if necessary
                 if (diagram.AllowHorizontalScroll || diagram.AllowVerticalScroll)

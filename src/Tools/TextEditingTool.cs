@@ -157,7 +157,7 @@ namespace Northwoods.Go.Tools
                 return false;
             }
 
-            if (obj is not TextBlock)
+            if (obj is not Northwoods.Go.TextBlock)
             { // must be a TextBlock
                 return false;
             }

@@ -1,0 +1,30 @@
+using Northwoods.Go;
+using Northwoods.Go.Models;
+
+namespace Diagrams.Tests;
+
+// The data classes a caller declares for its models.
+public class GModel : GraphLinksModel<NodeData, string, object, LinkData, string, string> { }
+public class NodeData : GModel.NodeData
+{
+    public string Color { get; set; } = "lightblue";
+    public List<string> Items { get; set; } = new();
+}
+public class LinkData : GModel.LinkData { }
+
+public class TModel : TreeModel<TNode, string, object> { }
+public class TNode : TModel.NodeData { }
+
+public static class H
+{
+    public static Diagram Headless(double w = 400, double h = 300)
+    {
+        var d = new Diagram { ViewSize = new Size(w, h) };
+        d.AnimationManager.IsEnabled = false;
+        return d;
+    }
+
+    public static GModel Graph(params string[] keys) => new GModel {
+        NodeDataSource = keys.Select(k => new NodeData { Key = k, Text = k }).ToList(),
+    };
+}
