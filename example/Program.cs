@@ -102,8 +102,8 @@ class App : Application
 		// the Palette above the Overview on the left, the Diagram on the right
 		var grid = new Avalonia.Controls.Grid
 		{
-			ColumnDefinitions = new Avalonia.Controls.ColumnDefinitions("140,*"),
-			RowDefinitions = new Avalonia.Controls.RowDefinitions("*,140"),
+			ColumnDefinitions = new Avalonia.Controls.ColumnDefinitions("160,*"),
+			RowDefinitions = new Avalonia.Controls.RowDefinitions("*,160"),
 		};
 		var paletteControl = new DiagramControl(palette) { Background = Avalonia.Media.Brushes.WhiteSmoke };
 		var overviewControl = new DiagramControl(overview);

@@ -489,9 +489,9 @@ namespace Northwoods.Go
       {
         return new Brush(new RadialGradientPaint(stops!, start, end, startr, endr));
       }
-      Trace.Error("Invalid Brush JSON");
-      // Reached for any other Type, including the JSON null that Write emits for a brush without a
-      // Paint; default(Brush) has a null Paint.
+      // The JSON null that Write emits for a brush without a Paint reads back as default(Brush),
+      // whose Paint is null; any other Type is invalid.
+      if (paintType != null) Trace.Error("Invalid Brush JSON");
       return default;
     }
 

@@ -131,7 +131,7 @@ namespace Northwoods.Go
       {
         var defStroke = SeparatorStroke;
         if (defStroke == null && panel != null) defStroke = panel.DefaultColumnSeparatorStroke;
-        if (defStroke != null)
+        if (defStroke?.Paint != null)
         {
           stroke = SeparatorStrokeWidth;
           // NaN means "inherit the panel's width"; with no panel the stroke contributes nothing.
@@ -181,7 +181,7 @@ namespace Northwoods.Go
       {
         var defStroke = SeparatorStroke;
         if (defStroke == null && panel != null) defStroke = panel.DefaultColumnSeparatorStroke;
-        if (defStroke != null)
+        if (defStroke?.Paint != null)
         {
           stroke = SeparatorStrokeWidth;
           if (double.IsNaN(stroke))

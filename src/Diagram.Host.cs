@@ -26,6 +26,11 @@ namespace Northwoods.Go
 		private ScrollInfo _ScrollInfo;
 
 		/// <summary>
+		/// True after <see cref="_DetachHost"/>, until the diagram is shown again.
+		/// </summary>
+		private bool _HostCleanedUp;
+
+		/// <summary>
 		/// Gets the control that shows this diagram, or null when it is not shown.
 		/// </summary>
 		/// <remarks>
@@ -43,9 +48,27 @@ namespace Northwoods.Go
 			HasHorizontalScrollbar = false;
 			HasVerticalScrollbar = false;
 			Control = ctrl;
+			if (_HostCleanedUp)
+			{
+				// shown again after _DetachHost: undo what Cleanup undid
+				_HostCleanedUp = false;
+				lock (_AllDiagrams) _AllDiagrams[_Uid] = new WeakReference<Diagram>(this);
+				if (_Model != null)
+				{
+					_Model.Changed -= _ModelChangedHandler;
+					_Model.Changed += _ModelChangedHandler;
+					if (_ModelChangedEvent != null)
+					{
+						foreach (EventHandler<Models.ChangedEvent> handler in _ModelChangedEvent.GetInvocationList())
+						{
+							_Model.Changed -= handler;
+							_Model.Changed += handler;
+						}
+					}
+				}
+			}
 			SetContext(new ContextSkiaSharp(background));
 			_Canvas = ctrl;
-			RememberDiagram(this);
 			if (!_ViewSize.IsReal())
 			{
 				// as the ViewSize setter does, a zero client size becomes 1
@@ -60,6 +83,18 @@ namespace Northwoods.Go
 			InvalidateScroll();
 			_InvalidDraw = true;
 			RequestUpdate(true);
+		}
+
+		/// <summary>
+		/// Stops drawing into the control, which has been detached: calls <c>Cleanup</c>.
+		/// </summary>
+		/// <remarks>
+		/// The diagram may be shown again later, by the same or another control.
+		/// </remarks>
+		internal void _DetachHost()
+		{
+			Cleanup();
+			_HostCleanedUp = true;
 		}
 
 		/// <summary>

@@ -739,7 +739,21 @@ namespace Northwoods.Go
                         double t = (target - sum) / len;
                         double x0 = pts[j * 2], y0 = pts[j * 2 + 1];
                         double x1 = pts[j * 2 + 2], y1 = pts[j * 2 + 3];
-                        return (new Point(x0 + (x1 - x0) * t, y0 + (y1 - y0) * t), Point.Direction(x0, y0, x1, y1));
+                        double ang = Point.Direction(x0, y0, x1, y1);
+                        // Exactly at a joint of a flattened curve, the direction is the mean of
+                        // the lines on both sides, so a symmetric curve gives its true tangent.
+                        if (t >= 1 - 1e-9 && j + 1 < l.Count && l[j + 1] > 0)
+                        {
+                            double next = Point.Direction(x1, y1, pts[j * 2 + 4], pts[j * 2 + 5]);
+                            double diff = next - ang;
+                            if (diff > 180) diff -= 360;
+                            else if (diff < -180) diff += 360;
+                            // A sharp corner of the path itself keeps the incoming direction.
+                            if (Math.Abs(diff) < 30) ang += diff / 2;
+                            if (ang < 0) ang += 360;
+                            else if (ang >= 360) ang -= 360;
+                        }
+                        return (new Point(x0 + (x1 - x0) * t, y0 + (y1 - y0) * t), ang);
                     }
                     sum += len;
                 }

@@ -44,9 +44,13 @@ namespace Northwoods.Go
                     case "EndY": geo.EndY = reader.GetDouble(); break;
                     case "Spot1": geo.Spot1 = spotconvert.Read(ref reader, typeof(Spot), options); break;
                     case "Spot2": geo.Spot2 = spotconvert.Read(ref reader, typeof(Spot), options); break;
-                    // A "Path" value replaces the whole geometry, so properties read before it are
-                    // lost. Only those read after it apply to the parsed geometry.
-                    case "Path": geo = Geometry.Parse(reader.GetString()!, false)!; break;
+                    // A "Path" value replaces the geometry; the spots, which Write puts before it, are kept.
+                    case "Path":
+                        var path = Geometry.Parse(reader.GetString()!, false)!;
+                        path.Spot1 = geo.Spot1;
+                        path.Spot2 = geo.Spot2;
+                        geo = path;
+                        break;
                 }
             }
             // Reached only when the input ends before the object's closing brace.

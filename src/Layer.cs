@@ -432,7 +432,7 @@ namespace Northwoods.Go
 			var parts = _Parts;
 			var count = parts.Count;
 			if (index < 0 || index > count) index = count;
-			index = FindZOrderIndex(index, part, out var conflict);
+			index = FindZOrderIndex(index, part, -1, out var conflict);
 			parts.Insert(index, part);
 			part.SetLayer(this);
 			if (conflict)
@@ -512,10 +512,44 @@ namespace Northwoods.Go
 			var parts = _Parts;
 			if (index < 0 || index >= parts.Count || parts[index] != part) index = parts.IndexOf(part);
 			if (index < 0) return;
-			parts.RemoveAt(index);
 			// The Part keeps its place among the Parts it may be drawn before or after,
 			// and only moves as far as needed.
-			var newindex = FindZOrderIndex(index, part, out var conflict);
+			var newindex = FindZOrderIndex(index, part, index, out var conflict);
+			if (conflict || newindex != index) Move(index, newindex, part, conflict);
+			// A Group sorted here usually has a new member. Then its containing Groups, up the
+			// chain, got new members too, which they must stay behind if of the same key.
+			if (part is Group grp)
+			{
+				var visited = new HashSet<Group>();
+				var g = part.ContainingGroup;
+				for (var depth = 0; g != null && depth < 1000; depth++)
+				{
+					if (g.Layer == this)
+					{
+						var gi = IndexWithout(g, -1);
+						var zg = ZKey(g);
+						var min = ZKey(part) == zg ? IndexWithout(part, -1) : int.MaxValue;
+						visited.Clear();
+						min = MinMemberIndex(grp, null, zg, -1, min, visited);
+						if (gi >= 0 && min < gi)
+						{
+							var gnew = FindZOrderIndex(gi, g, gi, out var gconflict);
+							if (gconflict || gnew != gi) Move(gi, gnew, g, gconflict);
+						}
+					}
+					g = g.ContainingGroup;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Moves a Part from one index to another, as found by <see cref="FindZOrderIndex"/>,
+		/// sorting the whole layer if that found no index satisfying all constraints.
+		/// </summary>
+		private void Move(int index, int newindex, Part part, bool conflict)
+		{
+			var parts = _Parts;
+			parts.RemoveAt(index);
 			parts.Insert(newindex, part);
 			if (conflict)
 			{
@@ -526,7 +560,7 @@ namespace Northwoods.Go
 			{
 				Renumber(Math.Min(index, newindex));
 			}
-			if (newindex != index)
+			if (conflict || newindex != index)
 			{
 				_LinksCache = null;
 				_Diagram?.InvalidateDraw();
@@ -584,59 +618,49 @@ namespace Northwoods.Go
 		}
 
 		/// <summary>
-		/// True if <paramref name="container"/> is a containing Group of <paramref name="part"/>,
-		/// directly or through nested Groups.
-		/// </summary>
-		private static bool IsContainerOf(Part container, Part part)
-		{
-			if (!(container is Group)) return false;
-			var g = part.ContainingGroup;
-			// the depth limit guards against a (mistaken) cycle of containing groups
-			for (var depth = 0; g != null && depth < 1000; depth++)
-			{
-				if (g == container) return true;
-				g = g.ContainingGroup;
-			}
-			return false;
-		}
-
-		/// <summary>
 		/// Finds the index, as close as possible to <paramref name="desired"/>, at which the given
-		/// Part (not in the list) may be inserted: after every Part with a lower z-order key and
-		/// after its containing Groups of the same key, and before every Part with a higher key
-		/// and before its members of the same key.
+		/// Part may be in the list: after every Part with a lower z-order key and after its
+		/// containing Groups of the same key, and before every Part with a higher key and before
+		/// its members of the same key.
 		/// </summary>
-		/// <param name="desired">the wanted index, between 0 and the number of Parts</param>
-		/// <param name="part">the Part to insert</param>
+		/// <remarks>
+		/// The Parts are kept sorted by key and their <see cref="Part._LayerIndex"/> up to date,
+		/// so this takes a binary search and a look at the Part's containing Groups and members,
+		/// not a scan of the whole layer.
+		/// </remarks>
+		/// <param name="desired">the wanted index, in the list without the Part</param>
+		/// <param name="part">the Part</param>
+		/// <param name="self">the index of the Part if it is in the list, else -1; indexes are given and returned as if it were not</param>
 		/// <param name="conflict">set to true if no index satisfies all of these, in which case the whole layer needs sorting</param>
-		private int FindZOrderIndex(int desired, Part part, out bool conflict)
+		private int FindZOrderIndex(int desired, Part part, int self, out bool conflict)
 		{
 			conflict = false;
 			var parts = _Parts;
-			var count = parts.Count;
+			var n = parts.Count - (self >= 0 ? 1 : 0);
+			if (desired < 0 || desired > n) desired = n;
 			var z = ZKey(part);
-			// Common fast case: appending a non-Group whose key is not below the last Part's key.
-			// The list is kept sorted by key, so no Part needs to be in front of it.
-			if (desired == count && !(part is Group) && (count == 0 || ZKey(parts[count - 1]) <= z))
+			// Common fast case: appending a non-Group whose key is not below the last Part's key:
+			// no Part needs to be in front of it, and its containing Groups are all behind it.
+			if (self < 0 && desired == n && !(part is Group) && (n == 0 || ZKey(parts[n - 1]) <= z)) return n;
+			// the Parts with a lower key come first, those with a higher key last
+			var lo = SearchKey(z, self, n, false);  // the Part must be at this index or later
+			var hi = SearchKey(z, self, n, true);  // the Part must be at this index or earlier
+			// containing Groups of the same key are behind the Part
+			var g = part.ContainingGroup;
+			for (var depth = 0; g != null && depth < 1000; depth++)
 			{
-				// It must still come after its containing Groups, which are earlier in the list
-				// when they have the same key, or it is already after them.
-				return count;
+				if (g != part && g.Layer == this && ZKey(g) == z)
+				{
+					var gi = IndexWithout(g, self);
+					if (gi >= 0 && gi + 1 > lo) lo = gi + 1;
+				}
+				g = g.ContainingGroup;
 			}
-			var lo = 0;  // the Part must be at this index or later
-			var hi = count;  // the Part must be at this index or earlier
-			for (var i = 0; i < count; i++)
+			// members of the same key, also of nested Groups, are in front of a Group
+			if (part is Group grp)
 			{
-				var q = parts[i];
-				var qz = ZKey(q);
-				if (qz < z || (qz == z && IsContainerOf(q, part)))
-				{
-					lo = i + 1;
-				}
-				else if (qz > z || (qz == z && IsContainerOf(part, q)))
-				{
-					if (i < hi) hi = i;
-				}
+				var visited = new HashSet<Group>();
+				hi = MinMemberIndex(grp, part, z, self, hi, visited);
 			}
 			if (lo > hi)
 			{
@@ -646,6 +670,60 @@ namespace Northwoods.Go
 			if (desired < lo) return lo;
 			if (desired > hi) return hi;
 			return desired;
+		}
+
+		/// <summary>
+		/// Binary search in the key-sorted list, not counting the Part at index
+		/// <paramref name="self"/>: the first index whose key is at least (or, with
+		/// <paramref name="after"/>, greater than) the given key.
+		/// </summary>
+		private int SearchKey(double z, int self, int n, bool after)
+		{
+			var parts = _Parts;
+			var a = 0;
+			var b = n;
+			while (a < b)
+			{
+				var m = (a + b) >> 1;
+				var qz = ZKey(parts[self >= 0 && m >= self ? m + 1 : m]);
+				if (after ? qz <= z : qz < z) a = m + 1;
+				else b = m;
+			}
+			return a;
+		}
+
+		/// <summary>
+		/// The index of a Part of this layer in the list without the Part at index
+		/// <paramref name="self"/>, or -1 if it is that Part or not in the list.
+		/// </summary>
+		private int IndexWithout(Part q, int self)
+		{
+			var parts = _Parts;
+			var li = (int)q._LayerIndex;
+			// _LayerIndex is kept up to date; the check guards against any stale value
+			if (li < 0 || li >= parts.Count || parts[li] != q) li = parts.IndexOf(q);
+			if (li < 0 || li == self) return -1;
+			return self >= 0 && li > self ? li - 1 : li;
+		}
+
+		/// <summary>
+		/// Lowers <paramref name="hi"/> to the index of the first member of the Group (or of its
+		/// nested Groups) in this layer that has the given key.
+		/// </summary>
+		private int MinMemberIndex(Group grp, Part part, double z, int self, int hi, HashSet<Group> visited)
+		{
+			if (!visited.Add(grp)) return hi;
+			foreach (var m in grp.MemberParts)
+			{
+				if (m == part) continue;
+				if (m.Layer == this && ZKey(m) == z)
+				{
+					var mi = IndexWithout(m, self);
+					if (mi >= 0 && mi < hi) hi = mi;
+				}
+				if (m is Group mg) hi = MinMemberIndex(mg, part, z, self, hi, visited);
+			}
+			return hi;
 		}
 
 		/// <summary>
@@ -724,8 +802,9 @@ namespace Northwoods.Go
 		/// Updates whether each Part is in the given viewport, or near it.
 		/// </summary>
 		/// <remarks>
-		/// A Part coming into view gets its adornments updated; one going out of view only
-		/// gets them marked invalid, so they are not rebuilt off screen.
+		/// A Part coming into view gets its adornments updated, and one staying in view gets any
+		/// invalidated ones validated; one going out of view only gets them marked invalid, so they
+		/// are not rebuilt off screen.
 		/// Viewport-aligned layers also align their Parts again, now that they are measured.
 		/// </remarks>
 		/// <param name="diagram">the Diagram being drawn</param>
@@ -754,7 +833,12 @@ namespace Northwoods.Go
 					// clearly outside, so it does not flip while it moves along the edge.
 					inview = part.InView ? drawn.IntersectsRectPlus(viewport, 10) : drawn.Intersects(viewport);
 				}
-				if (inview == part.InView) continue;
+				if (inview == part.InView)
+				{
+					// adornments invalidated while in view, e.g. by a change of selection, are rebuilt here
+					if (inview) part.ValidateAdornments();
+					continue;
+				}
 				part.InView = inview;
 				if (inview) part.UpdateAdornments();
 				else part.InvalidateAdornments();

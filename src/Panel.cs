@@ -1226,7 +1226,7 @@ public class Panel : GraphObject
             if (Double.IsNaN(sepWidth)) sepWidth = DefaultRowSeparatorStrokeWidth;
             var sepBrush = rowdef.SeparatorStroke;
             if (sepBrush == null) sepBrush = DefaultRowSeparatorStroke;
-            if (sepWidth == 0 || sepBrush == null) continue;
+            if (sepWidth == 0 || sepBrush?.Paint == null) continue;
 
             // adjust separator style
             SetBrush(context, sepBrush, false, natBounds, bounds);
@@ -1276,7 +1276,7 @@ public class Panel : GraphObject
             if (Double.IsNaN(sepWidth)) sepWidth = DefaultColumnSeparatorStrokeWidth;
             var sepBrush = coldef.SeparatorStroke;
             if (sepBrush == null) sepBrush = DefaultColumnSeparatorStroke;
-            if (sepWidth == 0 || sepBrush == null) continue;
+            if (sepWidth == 0 || sepBrush?.Paint == null) continue;
 
             // adjust separator style
             SetBrush(context, sepBrush, false, natBounds, bounds);
@@ -1327,7 +1327,7 @@ public class Panel : GraphObject
             if (sepBrush == null) sepBrush = DefaultRowSeparatorStroke;
             // The first defined row, or a row with no separator brush, reserves no separator
             // width. Its background then starts at ActualY instead of just below the separator.
-            if (sepBrush == null || rowdef.Row == rowidx) 
+            if (sepBrush?.Paint == null || rowdef.Row == rowidx) 
                 sepWidth = 0;
             // The background fills the spacing left over after the separator plus the row's own
             // height. For example, spacing 6, separator 2 and height 20 gives y = ActualY+2 and h
@@ -1369,7 +1369,7 @@ public class Panel : GraphObject
             if (sepBrush == null) sepBrush = DefaultColumnSeparatorStroke;
             // The column counterpart of the row rule above: the first defined column, or a column
             // with no separator brush, gets no separator offset.
-            if (sepBrush == null || coldef.Column == colidx)
+            if (sepBrush?.Paint == null || coldef.Column == colidx)
                 sepWidth = 0;
             var extra = spacing - sepWidth;
             var x = coldef.ActualX + sepWidth;

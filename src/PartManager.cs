@@ -1661,8 +1661,8 @@ namespace Northwoods.Go {
       int? idx = (int?)(ins ? e.NewParam : e.OldParam);
       if (!idx.HasValue) return;
       Object val = ins ? e.NewValue! : e.OldValue!;
-      // The indexer throws if no panel has registered this list.
-      List<Panel> list = _ItemListPanelsMap[data!];
+      // A list that no item panel shows has nothing to update.
+      if (!_ItemListPanelsMap.TryGetValue(data!, out var list)) return;
       for (int i = 0; i < list.Count; i++) {
         Panel pan = list[i];
         if (ins) {

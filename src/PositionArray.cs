@@ -43,12 +43,10 @@ namespace Northwoods.Go
 		private int _Rows = 0;
 		private int[] _Distances = Array.Empty<int>();
 		private bool[] _Occupied = Array.Empty<bool>();
+		private int[] _Queue = Array.Empty<int>();
 
-		// the range of cells whose distances were changed since the last clear (empty when _DirtyMinCol > _DirtyMaxCol)
-		private int _DirtyMinCol = 0;
-		private int _DirtyMaxCol = -1;
-		private int _DirtyMinRow = 0;
-		private int _DirtyMaxRow = -1;
+		// the cells reached by the last propagation, which are the cells to clear: _Queue[0 .. _Reached - 1]
+		private int _Reached = 0;
 
 		/// <summary>
 		/// Set when the nodes this grid was built from have moved, changed or gone away, so that the grid must be rebuilt.
@@ -164,7 +162,7 @@ namespace Northwoods.Go
 				_Occupied = Array.Empty<bool>();
 				LargeMarginX = 0;
 				LargeMarginY = 0;
-				ResetDirty();
+				_Reached = 0;
 				return;
 			}
 			// larger cells when the area would need too many of them
@@ -190,7 +188,7 @@ namespace Northwoods.Go
 			for (int i = 0; i < n; i++) _Distances[i] = Unreachable;
 			LargeMarginX = cols;
 			LargeMarginY = rows;
-			ResetDirty();
+			_Reached = 0;
 		}
 
 		/// <summary>
@@ -226,28 +224,6 @@ namespace Northwoods.Go
 		private int RowOf(double y)
 		{
 			return (int)Math.Floor((y - _Bounds.Y) / _CellHeight);
-		}
-
-		private void ResetDirty()
-		{
-			_DirtyMinCol = 0;
-			_DirtyMaxCol = -1;
-			_DirtyMinRow = 0;
-			_DirtyMaxRow = -1;
-		}
-
-		private void MarkDirty(int col, int row)
-		{
-			if (_DirtyMinCol > _DirtyMaxCol)
-			{
-				_DirtyMinCol = _DirtyMaxCol = col;
-				_DirtyMinRow = _DirtyMaxRow = row;
-				return;
-			}
-			if (col < _DirtyMinCol) _DirtyMinCol = col;
-			if (col > _DirtyMaxCol) _DirtyMaxCol = col;
-			if (row < _DirtyMinRow) _DirtyMinRow = row;
-			if (row > _DirtyMaxRow) _DirtyMaxRow = row;
 		}
 
 		/// <summary>
@@ -309,18 +285,16 @@ namespace Northwoods.Go
 		/// </summary>
 		public void ClearAllUnoccupied()
 		{
-			if (_DirtyMinCol <= _DirtyMaxCol)
+			int[] queue = _Queue;
+			int[] dists = _Distances;
+			bool[] occupied = _Occupied;
+			int n = Math.Min(_Reached, queue.Length);
+			for (int k = 0; k < n; k++)
 			{
-				for (int row = _DirtyMinRow; row <= _DirtyMaxRow; row++)
-				{
-					int i = row * _Cols;
-					for (int col = _DirtyMinCol; col <= _DirtyMaxCol; col++)
-					{
-						_Distances[i + col] = _Occupied[i + col] ? OccupiedDistance : Unreachable;
-					}
-				}
+				int i = queue[k];
+				if (i < dists.Length) dists[i] = occupied[i] ? OccupiedDistance : Unreachable;
 			}
-			ResetDirty();
+			_Reached = 0;
 		}
 
 		/// <summary>
@@ -381,45 +355,54 @@ namespace Northwoods.Go
 				noEndFrom = Neighbor(ec, er, dir2 + 180, minc, maxc, minr, maxr);
 			}
 
-			var queue = new Queue<int>();
-			_Distances[start] = 1;
-			MarkDirty(sc, sr);
-			queue.Enqueue(start);
+			// each cell enters the queue at most once, so a plain array holds it
+			int[] queue = _Queue;
+			if (queue.Length < _Distances.Length)
+			{
+				queue = new int[_Distances.Length];
+				_Queue = queue;
+			}
+			int head = 0;
+			int tail = 0;
+			int[] dists = _Distances;
+			bool[] occupied = _Occupied;
+			dists[start] = 1;
+			queue[tail++] = start;
+			_Reached = tail;
 			bool limited = false;
 			int limit = DistanceLimit > 0 ? DistanceLimit : Unreachable - 1;
-			while (queue.Count > 0)
+			while (head < tail)
 			{
-				int i = queue.Dequeue();
+				int i = queue[head++];
 				if (i == end) break;
-				int d = _Distances[i];
+				int d = dists[i];
 				if (d >= limit)
 				{
 					limited = true;
 					continue;
 				}
-				int col = i % cols;
 				int row = i / cols;
+				int col = i - row * cols;
+				int nd = d + 1;
 				for (int k = 0; k < 4; k++)
 				{
-					int nc = col, nr = row;
+					int j;
 					switch (k)
 					{
-						case 0: nc++; break;
-						case 1: nr++; break;
-						case 2: nc--; break;
-						default: nr--; break;
+						case 0: if (col >= maxc) continue; j = i + 1; break;
+						case 1: if (row >= maxr) continue; j = i + cols; break;
+						case 2: if (col <= minc) continue; j = i - 1; break;
+						default: if (row <= minr) continue; j = i - cols; break;
 					}
-					if (nc < minc || nc > maxc || nr < minr || nr > maxr) continue;
-					int j = nr * cols + nc;
-					if (_Occupied[j]) continue;
-					if (_Distances[j] != Unreachable) continue;  // already reached, with a smaller or equal distance
+					if (occupied[j]) continue;
+					if (dists[j] != Unreachable) continue;  // already reached, with a smaller or equal distance
 					if (i == start && j == noStartStep) continue;
 					if (j == end && i == noEndFrom) continue;
-					_Distances[j] = d + 1;
-					MarkDirty(nc, nr);
-					queue.Enqueue(j);
+					dists[j] = nd;
+					queue[tail++] = j;
 				}
 			}
+			_Reached = tail;
 			if (limited && _Distances[end] == Unreachable) Abort = true;
 		}
 

@@ -117,7 +117,7 @@ namespace Northwoods.Go
                 // A null stroke on the row falls back to the panel's default; with neither, no
                 // stroke width is added.
                 if (stroke == null && panel is not null) stroke = panel.DefaultRowSeparatorStroke;
-                if (stroke != null)
+                if (stroke?.Paint != null)
                 {
                     double sw = this.SeparatorStrokeWidth;
                     // NaN means the width comes from the panel, or is zero when there is no panel.
@@ -168,7 +168,7 @@ namespace Northwoods.Go
             {
                 Brush? stroke = this.SeparatorStroke;
                 if (stroke == null && panel is not null) stroke = panel.DefaultRowSeparatorStroke;
-                if (stroke != null)
+                if (stroke?.Paint != null)
                 {
                     double sw = this.SeparatorStrokeWidth;
                     if (double.IsNaN(sw))

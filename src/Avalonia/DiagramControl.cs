@@ -98,7 +98,8 @@ namespace Northwoods.Go.Avalonia
 			_Hooked = false;
 			_DraggingOut = false;
 			_Pointer = null;
-			_Diagram.Cleanup();
+			HideEditor();
+			_Diagram._DetachHost();
 		}
 
 		/// <inheritdoc/>

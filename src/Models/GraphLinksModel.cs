@@ -139,7 +139,8 @@ namespace Northwoods.Go.Models {
     /// </summary>
     private protected IncrementalGLData WriteIncrementalModelData(Transaction txn, bool undo) {
       if (this.LinkKeyProperty == "") Trace.Error("GraphLinksModel.LinkKeyProperty must not be an empty string for .ToIncrementalData() to succeed.");
-      var objdata = base.WriteIncrementalModelData(txn, undo);
+      // The base returns null when no node data changed, as in a transaction that only edits links.
+      var objdata = base.WriteIncrementalModelData(txn, undo) ?? new IncrementalData();
       var obj = new GraphLinksModel<TNodeData, TNodeKey, TSharedData, TLinkData, TLinkKey, TPort>.IncrementalGLData() {
         SharedData = objdata.SharedData,
         InsertedNodeKeys = objdata.InsertedNodeKeys,

@@ -143,8 +143,8 @@ public sealed class PanelLayoutGrid : PanelLayout {
                 }
 
                 if (gridline.Figure == "LineV" && gridline.Stroke != null && gridline.StrokeWidth > 0) {
-                    context.LineWidth = gridline.StrokeWidth;
                     panel.SetBrush(context, gridline.Stroke, false, natrect, actrect);
+                    context.LineWidth = gridline.StrokeWidth;
                     context.BeginPath();
                     // Starting one cell before the origin's cell index guarantees the first line
                     // at or left of x=0 is visited; with origin 25 and width 10, startidx is 1,
@@ -167,8 +167,8 @@ public sealed class PanelLayoutGrid : PanelLayout {
                     context.Stroke();
                 }
                 else if (gridline.Figure == "LineH" && gridline.Stroke != null && gridline.StrokeWidth > 0) {
-                    context.LineWidth = gridline.StrokeWidth;
                     panel.SetBrush(context, gridline.Stroke, false, natrect, actrect);
+                    context.LineWidth = gridline.StrokeWidth;
                     context.BeginPath();
                     int startidx = (int)Math.Floor((gridorgy - gridcellheight) / gridcellheight);
                     int max = startidx + (int)actualnumcellshigh;
