@@ -208,6 +208,10 @@ namespace Northwoods.Go
     internal void Add2(object target, string effect, object start, object end, bool cosmetic)
     {
       if (target == null || effect == null) return;
+      // The default animation only gathers values while an automatic animation is pending;
+      // otherwise nothing would start it and the values would leak into a later animation.
+      var am = _AnimationManager;
+      if (am != null && this == am.DefaultAnimation && !am._PendingAnimation && !_IsAnimating) return;
       object? origEnd = null;
       bool isColor = _ColorEffects.Contains(effect);
       if (isColor)

@@ -73,7 +73,7 @@ namespace Northwoods.Go
 		/// <summary>
 		/// Loads and caches the images of <see cref="Picture"/>s for all diagrams.
 		/// </summary>
-		internal static ImageManager? _ImageManager = null;
+		internal static ImageManager? _ImageManager = new ImageManager();
 
 		/// <summary>
 		/// Measures text for the <see cref="TextBlock"/>s of all diagrams.

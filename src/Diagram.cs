@@ -1018,6 +1018,7 @@ namespace Northwoods.Go
       this._UpdateQueued = false;
       // With no canvas and no real view size, nothing can be measured or drawn.
       if (this._Canvas == null && !this._ViewSize.IsReal()) return;
+      this._FirstUpdate = false;
       this._IsUpdating = true;
       var AM = this.AnimationManager;
       // remeasure all invalidated Pictures

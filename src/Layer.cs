@@ -435,6 +435,7 @@ namespace Northwoods.Go
 			index = FindZOrderIndex(index, part, -1, out var conflict);
 			parts.Insert(index, part);
 			part.SetLayer(this);
+			part.InternalAddProtected(samediagram);
 			if (conflict)
 			{
 				SortAll();
@@ -488,6 +489,7 @@ namespace Northwoods.Go
 			if (index >= parts.Count || parts[index] != part) index = parts.IndexOf(part);
 			if (index < 0) return -1;
 			parts.RemoveAt(index);
+			part.InternalRemoveProtected(samediagram);
 			if (part.Layer == this) part.SetLayer(null);
 			part._LayerIndex = -1;
 			Renumber(index);

@@ -730,8 +730,7 @@ namespace Northwoods.Go {
                 Trace.Debug("No Node template found for category \"" + cat + "\"");
                 Trace.Debug("  Using default node template");
               }
-              // The node branch falls back to _DefaultGroupTemplate, not a node default.
-              template = d._DefaultGroupTemplate;
+              template = d._DefaultNodeTemplate;
             }
           }
         }
@@ -844,11 +843,9 @@ namespace Northwoods.Go {
     /// <param name="cat">link category</param>
     /// <returns></returns>
     public Link? FindLinkTemplateForCategory(string cat) {
-      // This uses the indexer rather than TryGetValue, so the fallback assumes LinkTemplateMap
-      // returns null for a missing category.
-      Link? template = _Diagram.LinkTemplateMap[cat];
+      _Diagram.LinkTemplateMap.TryGetValue(cat, out Link? template);
       if (template == null) {
-        template = _Diagram.LinkTemplateMap[""];
+        _Diagram.LinkTemplateMap.TryGetValue("", out template);
         if (template == null) {
           if (!_WarnedAboutNoLinkTemplate) {
             _WarnedAboutNoLinkTemplate = true;

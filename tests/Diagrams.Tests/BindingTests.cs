@@ -4,7 +4,6 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-[Collection("tmodels")]
 public class BindingTests
 {
     // A node whose location, colour and text come from the data; location and text are saved back.

@@ -129,4 +129,95 @@ public class DraggingTests
         Assert.Single(d.Nodes);
         Assert.Equal(new Point(100, 50), d.FindNodeForKey("A").Location);
     }
+
+    // Job 45: a Palette lays its parts out in a grid and does not let them be moved or deleted.
+    [Fact]
+    public void PaletteGridsFiveNodesAndKeepsThem()
+    {
+        var p = new Palette { ViewSize = new Size(150, 400), NodeTemplate = ViewportTests.Box() };
+        p.AnimationManager.IsEnabled = false;
+        p.Model = new GModel { NodeDataSource = new[] { "A", "B", "C", "D", "E" }.Select(k => new NodeData { Key = k }).ToList() };
+        p.DoUpdate();
+        var bounds = p.Nodes.Select(n => n.ActualBounds).ToList();
+        Assert.Equal(5, bounds.Count);
+        Assert.All(bounds, b => Assert.True(b.IsReal()));
+        for (var i = 0; i < 5; i++)
+            for (var j = i + 1; j < 5; j++)
+                Assert.False(bounds[i].Intersects(bounds[j]), $"{bounds[i]} overlaps {bounds[j]}");
+        // two to a row in 150 units: more than one column and more than one row
+        Assert.Equal(2, bounds.Select(b => b.X).Distinct().Count());
+        Assert.Equal(3, bounds.Select(b => b.Y).Distinct().Count());
+
+        var a = p.FindNodeForKey("A");
+        var loc = a.Location;
+        Gesture.Drag(p, a.ActualBounds.Center, new Point(a.ActualBounds.Center.X + 40, a.ActualBounds.Center.Y + 90));
+        Assert.Equal(loc, a.Location);
+        Assert.Equal(new[] { a }, p.Selection);
+        Gesture.Key(p, "DELETE");
+        Assert.Equal(5, p.Nodes.Count());
+    }
+
+    // Job 30: each gesture starts the first tool of its list that can start.
+    [Fact]
+    public void ToolListsPickTheToolForTheGesture()
+    {
+        var d = ViewportTests.Grid(("A", 0, 0));
+        // a click on a node: the mouse-up list selects it
+        Gesture.Down(d, new Point(25, 25));
+        Assert.Same(d.ToolManager, d.CurrentTool);
+        Gesture.Up(d, new Point(25, 25));
+        Assert.True(d.FindNodeForKey("A").IsSelected);
+        // pressing on a node and moving: the dragging tool
+        Gesture.Down(d, new Point(25, 25));
+        Gesture.Move(d, new Point(40, 40));
+        Assert.Same(d.ToolManager.DraggingTool, d.CurrentTool);
+        Gesture.Up(d, new Point(40, 40));
+        Assert.Same(d.ToolManager, d.CurrentTool);
+        // pressing on the background and moving after a pause: the rubber band
+        Gesture.Down(d, new Point(200, 200));
+        Gesture.Move(d, new Point(250, 250));
+        Assert.Same(d.ToolManager.DragSelectingTool, d.CurrentTool);
+        Gesture.Up(d, new Point(250, 250));
+        Assert.Empty(d.Selection);
+        // a tool put first in the mouse-down list gets the press
+        var mine = new FirstTool();
+        d.ToolManager.MouseDownTools.Insert(0, mine);
+        Gesture.Down(d, new Point(200, 200));
+        Assert.Same(mine, d.CurrentTool);
+        Gesture.Up(d, new Point(200, 200));
+        Assert.Equal(2, mine.Calls);
+        Assert.Same(d.ToolManager, d.CurrentTool);
+    }
+
+    private class FirstTool : Northwoods.Go.Tools.Tool
+    {
+        public int Calls;
+        public override bool CanStart() => true;
+        public override void DoMouseDown() => Calls++;
+        public override void DoMouseUp() { Calls++; StopTool(); }
+    }
+
+    // Job 30: the wheel scrolls or zooms as ToolManager.MouseWheelBehavior and the Control key say.
+    [Theory]
+    [InlineData(Northwoods.Go.Tools.WheelMode.Scroll, 0, "scroll")]
+    [InlineData(Northwoods.Go.Tools.WheelMode.Scroll, 1, "zoom")]
+    [InlineData(Northwoods.Go.Tools.WheelMode.Zoom, 0, "zoom")]
+    [InlineData(Northwoods.Go.Tools.WheelMode.Zoom, 4, "scroll")]
+    [InlineData(Northwoods.Go.Tools.WheelMode.None, 1, "none")]
+    public void WheelScrollsOrZooms(Northwoods.Go.Tools.WheelMode mode, int mods, string result)
+    {
+        var d = ViewportTests.Grid(("A", 0, 0), ("B", 1000, 800));
+        d.ToolManager.MouseWheelBehavior = mode;
+        var pos = d.Position;
+        var e = d.LastInput;
+        e.EventType = "wheel";
+        e.ViewPoint = new Point(200, 150);
+        e.DocumentPoint = d.TransformViewToDoc(e.ViewPoint);
+        e.Modifiers = mods;
+        e.Delta = -1;
+        d.CurrentTool.DoMouseWheel();
+        Assert.Equal(result == "zoom" ? 1 / 1.05 : 1, d.Scale, 6);
+        if (result == "scroll") Assert.NotEqual(pos, d.Position);
+        else if (result == "none") Assert.Equal(pos, d.Position);
+    }
 }

@@ -74,4 +74,80 @@ public class GroupTests
         d.DoUpdate();
         Log($"R expand: {string.Join(",", d.Nodes.Select(n => n.Key + ":" + n.IsVisible()))}");
     }
+
+    [Fact]
+    public void Explore2()
+    {
+        var d = H.Headless(600, 400);
+        d.NodeTemplate = RoutingTests.Box();
+        d.GroupTemplate = new Group("Auto") { Ungroupable = true }.Add(new Shape("Rectangle") { Fill = null }, new Placeholder { Padding = new Margin(10) });
+        var m = new GModel { NodeDataSource = new List<NodeData> {
+            new NodeData { Key = "G", IsGroup = true },
+            new NodeData { Key = "A", Group = "G", Location = new Point(100, 100) },
+            new NodeData { Key = "B", Group = "G", Location = new Point(200, 150) },
+            new NodeData { Key = "C", Location = new Point(400, 100) },
+        } };
+        m.AddLinkData(new LinkData { From = "A", To = "B" });
+        m.AddLinkData(new LinkData { From = "A", To = "C" });
+        d.Model = m;
+        d.DoUpdate();
+        var g = (Group)d.FindNodeForKey("G");
+        Log($"g2: {g.ActualBounds} loc {g.Location} members {string.Join(",", g.MemberParts.Select(p => p.Key ?? p.ToString()))} sub {g.FindSubGraphParts().Count()} ext {g.FindExternalLinksConnected().Count()}");
+        d.Model.Commit(mm => g.Move(new Point(0, 0)));
+        Log($"g2 moved: {g.ActualBounds} A {d.FindNodeForKey("A").ActualBounds} Adata {((NodeData)d.FindNodeForKey("A").Data).Location}");
+        d.Model.Commit(mm => ((GModel)mm).SetGroupKeyForNodeData((NodeData)d.FindNodeForKey("C").Data, "G"));
+        Log($"g2 C added: {g.ActualBounds} C in {d.FindNodeForKey("C").ContainingGroup?.Key} ismember {d.FindNodeForKey("C").IsMemberOf(g)}");
+        int grouped = 0, ungrouped = 0;
+        d.SelectionGrouped += (s, e) => grouped++;
+        d.SelectionUngrouped += (s, e) => ungrouped++;
+        d.Select(g);
+        d.CommandHandler.UngroupSelection();
+        d.DoUpdate();
+        Log($"ungrouped {ungrouped}: G {d.FindNodeForKey("G")} A in {d.FindNodeForKey("A").ContainingGroup?.Key} data {((NodeData)d.FindNodeForKey("A").Data).Group} sel {string.Join(",", d.Selection.Select(p => p.Key ?? p.ToString()))} nodes {d.Nodes.Count()}");
+        d.Select(new Part[] { d.FindNodeForKey("A"), d.FindNodeForKey("B") });
+        d.CommandHandler.GroupSelection();
+        d.DoUpdate();
+        var ng = d.FindNodeForKey("A").ContainingGroup;
+        Log($"grouped {grouped}: newgroup {ng?.Key} data {((NodeData)d.FindNodeForKey("A").Data).Group} bounds {ng?.ActualBounds} modelcount {((GModel)d.Model).NodeDataSource.Count()}");
+        d.UndoManager.IsEnabled = true;
+    }
+
+    [Fact]
+    public void Explore3()
+    {
+        var d = H.Headless(600, 400);
+        d.NodeTemplate = RoutingTests.Box();
+        d.GroupTemplate = new Group("Auto").Add(new Shape("Rectangle") { Fill = null }, new Placeholder { Padding = new Margin(10) });
+        var m = new GModel { NodeDataSource = new List<NodeData> {
+            new NodeData { Key = "O", IsGroup = true },
+            new NodeData { Key = "I", IsGroup = true, Group = "O" },
+            new NodeData { Key = "A", Group = "I", Location = new Point(100, 100) },
+            new NodeData { Key = "B", Group = "O", Location = new Point(200, 150) },
+        } };
+        d.Model = m;
+        d.DoUpdate();
+        var o = (Group)d.FindNodeForKey("O"); var i = (Group)d.FindNodeForKey("I");
+        Log($"nested: O {o.ActualBounds} I {i.ActualBounds}");
+        d.CommandHandler.CollapseSubGraph(i);
+        d.CommandHandler.CollapseSubGraph(o);
+        d.DoUpdate();
+        Log($"nested collapsed: {string.Join(",", d.Nodes.Select(n => n.Key + ":" + n.IsVisible()))} O {o.ActualBounds}");
+        d.CommandHandler.ExpandSubGraph(o);
+        d.DoUpdate();
+        Log($"outer expanded: {string.Join(",", d.Nodes.Select(n => n.Key + ":" + n.IsVisible()))} I exp {i.IsSubGraphExpanded}");
+        Log($"partat: {d.FindPartAt(new Point(120, 120))?.Key} {d.FindPartAt(new Point(220, 170))?.Key} {d.FindPartAt(new Point(95, 95))?.Key}");
+        var t = H.Headless(600, 400);
+        t.NodeTemplate = RoutingTests.Box();
+        t.Model = new TModel { NodeDataSource = new List<TNode> {
+            new TNode { Key = "R" }, new TNode { Key = "A", Parent = "R" }, new TNode { Key = "B", Parent = "A" }, new TNode { Key = "C", Parent = "R" } } };
+        t.DoUpdate();
+        t.FindNodeForKey("A").CollapseTree();
+        t.FindNodeForKey("R").CollapseTree();
+        t.DoUpdate();
+        Log($"tree2 collapsed: {string.Join(",", t.Nodes.Select(n => n.Key + ":" + n.IsVisible()))} links {string.Join(",", t.Links.Select(n => n.IsVisible()))}");
+        t.FindNodeForKey("R").ExpandTree();
+        t.DoUpdate();
+        Log($"tree2 expanded: {string.Join(",", t.Nodes.Select(n => n.Key + ":" + n.IsVisible()))} links {string.Join(",", t.Links.Select(n => n.IsVisible()))}");
+        Log($"tree2 cancollapse R {t.CommandHandler.CanCollapseTree(t.FindNodeForKey("R"))} C {t.CommandHandler.CanCollapseTree(t.FindNodeForKey("C"))} canexpand A {t.CommandHandler.CanExpandTree(t.FindNodeForKey("A"))}");
+    }
 }

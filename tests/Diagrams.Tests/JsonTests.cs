@@ -16,7 +16,6 @@ public class JNode : JModel.NodeData
 public class JLink : JModel.LinkData { }
 public class JShared { public string Title { get; set; } }
 
-[Collection("tmodels")]
 public class JsonTests
 {
     static JModel Sample() => new JModel {
@@ -32,6 +31,7 @@ public class JsonTests
                 Geo = Geometry.Parse("M0 0 L10 0 L10 10 Z"),
             },
             new() { Key = "B", Spot = Spot.BottomRight, Fill = new Brush("green"), Geo = new Geometry(GeometryType.Ellipse) { EndX = 5, EndY = 6 } },
+            new() { Key = "R", Fill = new Brush(new RadialGradientPaint(new Dictionary<float, string> { { 0, "white" }, { 1, "black" } }, Spot.Center, Spot.Center, 2, 9)) },
         },
         LinkDataSource = new List<JLink> { new() { Key = "L1", From = "A", To = "B", FromPort = "out", Text = "x", Category = "c" } },
     };
@@ -43,7 +43,8 @@ public class JsonTests
         var m = JModel.FromJson<JModel>(json);
         Assert.Equal("sample", m.Name);
         Assert.Equal("T", m.SharedData.Title);
-        Assert.Equal(new[] { "G", "A", "B" }, m.NodeDataSource.Select(n => n.Key));
+        Assert.Equal(new[] { "G", "A", "B", "R" }, m.NodeDataSource.Select(n => n.Key));
+        Assert.Null(m.FindNodeDataForKey("G").Fill.Paint);   // an unset brush stays unset
         var a = m.FindNodeDataForKey("A");
         Assert.Equal(("a", "G", new Point(10, 20)), (a.Text, a.Group, a.Location));
         Assert.True(m.FindNodeDataForKey("G").IsGroup);
@@ -55,6 +56,8 @@ public class JsonTests
         Assert.Equal((Spot.Left, Spot.Right), (lin.Start, lin.End));
         Assert.Equal("blue", lin.ColorStops[1]);
         Assert.Equal("green", Assert.IsType<SolidPaint>(m.FindNodeDataForKey("B").Fill.Paint).Color);
+        var rad = Assert.IsType<RadialGradientPaint>(m.FindNodeDataForKey("R").Fill.Paint);
+        Assert.Equal((2.0, 9.0, "black"), (rad.StartRadius, rad.EndRadius, rad.ColorStops[1]));
         Assert.Equal(Font.Stringify(new Font("Arial", 14, FontWeight.Bold)), Font.Stringify(a.Font));
         Assert.Equal(Geometry.Stringify(Geometry.Parse("M0 0 L10 0 L10 10 Z")), Geometry.Stringify(a.Geo));
         var e = m.FindNodeDataForKey("B").Geo;
@@ -88,9 +91,15 @@ public class JsonTests
     {
         var src = Sample();
         var dst = JModel.FromJson<JModel>(src.ToJson());
-        src.UndoManager.IsEnabled = true;
+        var d = H.Headless();
+        d.NodeTemplate = new Node().BindTwoWay("Location").Add(new Shape { Width = 10, Height = 10 });
+        d.Model = src;
+        d.UndoManager.IsEnabled = true;
+        d.DoUpdate();
         var jsons = new List<string>();
         src.Changed += (s, e) => { if (e.IsTransactionFinished) jsons.Add(src.ToIncrementalJson(e)); };
+
+        d.Commit(dd => dd.FindNodeForKey("A").Location = new Point(70, 80), "move");   // through a two-way binding
 
         src.Commit(m => {
             src.Set(src.FindNodeDataForKey("A"), "Text", "changed");
@@ -100,10 +109,11 @@ public class JsonTests
         }, "edit");
         src.Commit(m => src.RemoveLinkData(src.FindLinkDataForKey("L1")), "unlink");   // links only
         src.UndoManager.Undo();    // undoing sends the reverse change
-        Assert.Equal(3, jsons.Count);
+        Assert.Equal(4, jsons.Count);
         foreach (var j in jsons) dst.ApplyIncrementalJson(j);
 
         Assert.Equal("changed", dst.FindNodeDataForKey("A").Text);
+        Assert.Equal(new Point(70, 80), dst.FindNodeDataForKey("A").Location);
         Assert.Equal(Spot.Top, dst.FindNodeDataForKey("C").Spot);
         Assert.Null(dst.FindNodeDataForKey("B"));
         Assert.Equal(("A", "C"), (dst.FindLinkDataForKey("L2").From, dst.FindLinkDataForKey("L2").To));

@@ -52,11 +52,12 @@ public class LifeCycleTests
         d.UndoManager.IsEnabled = true;
         d.Commit(x => m.Set(m.FindNodeDataForKey("A"), "Color", "red"), "color");
         Assert.Equal("red", ((NodeData)m.FindNodeDataForKey("A")).Color);
-        Assert.True(d.IsModified);
+        Assert.Equal("color", d.UndoManager.History.Single().Name);
         Assert.Throws<InvalidOperationException>(() =>
             d.Commit(x => { m.Set(m.FindNodeDataForKey("A"), "Color", "green"); throw new InvalidOperationException(); }, "bad"));
         Assert.Equal("red", ((NodeData)m.FindNodeDataForKey("A")).Color);
         Assert.False(d.UndoManager.IsInTransaction);
+        Assert.Single(d.UndoManager.History);
         d.UndoManager.Undo();
         Assert.Equal("lightblue", ((NodeData)m.FindNodeDataForKey("A")).Color);
     }

@@ -4,7 +4,6 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-[Collection("tmodels")]
 public class ModelTests
 {
     [Fact]
@@ -87,6 +86,17 @@ public class ModelTests
         Assert.Null(m.FindNodeDataForKey("B"));
         Assert.Equal("C", m.FindNodeDataForKey("C")?.Text);
         Assert.Equal(2, m.NodeDataSource.Count());
+
+        var l1 = new LinkData { Key = "L1", From = "A", To = "C" };
+        m.AddLinkData(l1);
+        m.AddLinkData(new LinkData { Key = "L0", From = "C", To = "A" });
+        var l2 = new LinkData { Key = "L2", From = "C", To = "A" };
+        m.MergeLinkData(new List<LinkData> { new() { Key = "L1", From = "C", To = "A" }, l2 });
+        Assert.Same(l1, m.FindLinkDataForKey("L1"));
+        Assert.Equal(("C", "A"), (l1.From, l1.To));
+        Assert.Null(m.FindLinkDataForKey("L0"));
+        Assert.NotSame(l2, m.FindLinkDataForKey("L2"));   // a copy is added
+        Assert.Equal(2, m.LinkDataSource.Count());
     }
 
     [Fact]

@@ -1,6 +1,10 @@
 using Northwoods.Go;
 using Northwoods.Go.Models;
 
+// The library is single-threaded, as a UI library is: its static caches (fonts, images) are not
+// shared across threads, so test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Diagrams.Tests;
 
 // The data classes a caller declares for its models.

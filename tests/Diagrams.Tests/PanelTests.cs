@@ -214,14 +214,14 @@ public class PanelTests
         var labels = new List<double>();
         var scale = new Node(PanelLayoutGraduated.Instance) { Location = new Point(0, 0) };
         var line = new Shape { GeometryString = "M0 0 H100", StrokeWidth = 0, Stroke = "black" };
-        var ticks = new Shape { GeometryString = "M0 0 V10", Interval = 1 };
+        var ticks = new Shape { GeometryString = "M0 0 V10", Interval = 1, Stroke = "red", StrokeWidth = 2, GraduatedSkip = (v, s) => v == 3 };
         var labelTb = new TextBlock { Interval = 5, GraduatedFunction = (v, tb) => { labels.Add(v); return v.ToString(); } };
         scale.Add(line, ticks, labelTb);
         var panel = (Panel)scale;
         panel.GraduatedMin = 0;
         panel.GraduatedMax = 10;
         panel.GraduatedTickUnit = 1;
-        Show(scale);
+        var d = Show(scale);
 
         Assert.Equal(new[] { 0.0, 5, 10 }, labels.Distinct().ToArray());
         Assert.Equal(50, panel.GraduatedPointForValue(5).X - panel.GraduatedPointForValue(0).X, 5);
@@ -229,5 +229,15 @@ public class PanelTests
         // values outside the range are held to its ends
         Near(panel.GraduatedPointForValue(10), panel.GraduatedPointForValue(12));
         Assert.True(double.IsNaN(new Panel(PanelLayoutAuto.Instance).GraduatedValueForPoint(new Point(0, 0))));
+
+        // ticks hang below the line at every unit, except the value the skip function drops
+        var png = d.GetImageData(new ImageDataProperties { Size = new Size(400, 300), Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white" })!;
+        using var bmp = SKBitmap.Decode(Convert.FromBase64String(png));
+        Point Tick(double v) => panel.GetDocumentPoint(panel.GraduatedPointForValue(v)).Offset(0, 6);
+        var at2 = Tick(2);
+        Assert.True(bmp.GetPixel((int)at2.X, (int)at2.Y).Green < 100, bmp.GetPixel((int)at2.X, (int)at2.Y).ToString());
+        Assert.Equal(SKColors.White, bmp.GetPixel((int)at2.X + 5, (int)at2.Y));
+        var at3 = Tick(3);
+        Assert.Equal(SKColors.White, bmp.GetPixel((int)at3.X, (int)at3.Y));
     }
 }

@@ -4,7 +4,6 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-[Collection("tmodels")]
 public class UndoTests
 {
     static (Diagram, GModel) Make()
@@ -17,7 +16,9 @@ public class UndoTests
         d.Model = m;
         d.UndoManager.IsEnabled = true;   // the new model takes the old model's undo settings, so enable it after
         d.DoUpdate();
-        d.IsModified = false;
+        // after the initial layout the diagram counts as unmodified; headless, that is done on a
+        // 1 ms timer on another thread, so wait for it before changing anything
+        Assert.True(SpinWait.SpinUntil(() => !d.IsModified, 5000));
         return (d, m);
     }
 
