@@ -431,7 +431,7 @@ namespace Northwoods.Go {
           // Depth int.MaxValue follows the whole spanning tree and depth 0 takes only the part
           // itself; the HashSet merges parts reached from several selected roots, and parts whose
           // CanDelete is false are left out.
-          Part.GatherCollection(coll, p, true, (DeletesTree ? int.MaxValue : 0), DeletesConnectedLinks ? true : false, x => { return x.CanDelete(); });
+          Part.GatherCollection(coll, p, true, (DeletesTree ? int.MaxValue : 0), DeletesConnectedLinks ? null : false, x => { return x.CanDelete(); });
         }
 
         // then iterate over all the parts to delete and delete them!

@@ -527,6 +527,8 @@ namespace Northwoods.Go
                         part.LayerName = "";
                     }
                 }
+                // the layer no longer belongs to this diagram, so it may be added again
+                layer.Diagram = null;
                 if (_Model != null)
                     RaiseChangedEvent(ChangeType.Remove, "Layers", this, layer, null, oldindex, null);
                 InvalidateDraw();

@@ -135,16 +135,15 @@ public sealed class PanelLayoutGrid : PanelLayout {
                 }
 
                 List<int> ints = intervals[j];
-                bool dashed = false;
+                // The dash goes on the stroke paint, which SetBrush replaces, so it is enabled
+                // after SetBrush in the line branches below.
                 float[]? dash = gridline.StrokeDashArray;
-                if (dash != null) {
-                    dashed = true;
-                    context.EnableDash(dash, gridline.StrokeDashOffset, (float)gridline.StrokeWidth);
-                }
+                bool dashed = dash != null;
 
                 if (gridline.Figure == "LineV" && gridline.Stroke != null && gridline.StrokeWidth > 0) {
                     panel.SetBrush(context, gridline.Stroke, false, natrect, actrect);
                     context.LineWidth = gridline.StrokeWidth;
+                    if (dashed) context.EnableDash(dash, gridline.StrokeDashOffset, (float)gridline.StrokeWidth);
                     context.BeginPath();
                     // Starting one cell before the origin's cell index guarantees the first line
                     // at or left of x=0 is visited; with origin 25 and width 10, startidx is 1,
@@ -169,6 +168,7 @@ public sealed class PanelLayoutGrid : PanelLayout {
                 else if (gridline.Figure == "LineH" && gridline.Stroke != null && gridline.StrokeWidth > 0) {
                     panel.SetBrush(context, gridline.Stroke, false, natrect, actrect);
                     context.LineWidth = gridline.StrokeWidth;
+                    if (dashed) context.EnableDash(dash, gridline.StrokeDashOffset, (float)gridline.StrokeWidth);
                     context.BeginPath();
                     int startidx = (int)Math.Floor((gridorgy - gridcellheight) / gridcellheight);
                     int max = startidx + (int)actualnumcellshigh;

@@ -280,10 +280,10 @@ namespace Northwoods.Go.Tools
 					// was the mouse-up on an adornment in the context menu?
 					var elt = diagram.FindElementAt<GraphObject>(diagram.LastInput.DocumentPoint);
 					// A release on one of the menu's own buttons is treated as a click before the
-					// tool stops.
+					// tool stops; the menu is in a temporary layer, so the click must not skip those.
 					if (elt != null && elt.IsContainedBy(ad))
 					{
-						StandardMouseClick();
+						StandardMouseClick(null, null);
 					}
 				}
 				// always stop the tool

@@ -89,7 +89,14 @@ public class ColorTests
             Figure = "Rectangle", Width = 200, Height = 100, StrokeWidth = 0, Stroke = null,
             Fill = new Brush(new LinearGradientPaint(new[] { (0f, "red"), (1f, "blue") }, Spot.Left, Spot.Right)),
         });
+        // a radial gradient, white in the middle and black at the rim, below the linear one
+        var round = new Node(PanelLayoutAuto.Instance) { Location = new Point(0, 100) };
+        round.Add(new Shape {
+            Figure = "Rectangle", Width = 100, Height = 100, StrokeWidth = 0,
+            Fill = new Brush(new RadialGradientPaint(new[] { (0f, "white"), (1f, "black") })),
+        });
         d.Add(node);
+        d.Add(round);
         d.DoUpdate();
         var png = d.GetImageData(new ImageDataProperties { Scale = 1, Padding = new Margin(0), Background = "white" })!;
         using var bmp = SKBitmap.Decode(Convert.FromBase64String(png));
@@ -101,5 +108,8 @@ public class ColorTests
         Assert.True(right.Blue > 230 && right.Red < 25, right.ToString());
         Assert.InRange(mid.Red, 100, 155);
         Assert.InRange(mid.Blue, 100, 155);
+        Assert.True(bmp.GetPixel(50, 150).Red > 230, bmp.GetPixel(50, 150).ToString());
+        Assert.InRange(bmp.GetPixel(75, 150).Red, 80, 180);
+        Assert.True(bmp.GetPixel(98, 150).Red < 30, bmp.GetPixel(98, 150).ToString());
     }
 }

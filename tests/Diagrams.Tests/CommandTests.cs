@@ -8,9 +8,10 @@ namespace Diagrams.Tests;
 // The clipboard is static, so every clipboard test stays in this class (xunit runs a class's tests one by one).
 public class CommandTests
 {
-    internal static Diagram Make(params string[] keys)
+    internal static Diagram Make(params string[] keys) => Make(H.Headless(), keys);
+
+    internal static Diagram Make(Diagram d, params string[] keys)
     {
-        var d = H.Headless();
         d.NodeTemplate = new Node("Auto").BindTwoWay("Location").Add(
             new Shape("Rectangle") { Fill = "white", DesiredSize = new Size(60, 40) },
             new TextBlock().Bind("Text"));

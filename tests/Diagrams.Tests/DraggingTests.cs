@@ -70,7 +70,7 @@ internal static class Gesture
     }
 }
 
-// Job 31: the dragging tool.
+// Jobs 30 (input dispatch), 31 (dragging tool), 45 (Palette), without a window.
 public class DraggingTests
 {
     [Fact]
@@ -92,6 +92,14 @@ public class DraggingTests
         d.ToolManager.DraggingTool.DragOptions = new DraggingOptions { IsGridSnapEnabled = true, GridSnapCellSize = new Size(40, 40) };
         Gesture.Drag(d, new Point(25, 25), new Point(58, 43));
         Assert.Equal(new Point(40, 0), d.FindNodeForKey("A").Location);
+        // not in real time: the node follows the pointer and snaps on release
+        d.ToolManager.DraggingTool.IsGridSnapRealtime = false;
+        Gesture.Down(d, new Point(60, 20));
+        Gesture.Move(d, new Point(90, 40));
+        Gesture.Move(d, new Point(110, 70));
+        Assert.Equal(new Point(90, 50), d.FindNodeForKey("A").Location);
+        Gesture.Up(d, new Point(110, 70));
+        Assert.Equal(new Point(80, 40), d.FindNodeForKey("A").Location);
     }
 
     [Fact]

@@ -59,18 +59,25 @@ public class HostTests
         return d;
     }
 
+    // Job 2: the control draws the diagram's frames.
     [AvaloniaFact]
     public void FrameShowsTheNodeFill()
     {
         var d = Boxes(("A", 0, 0, "red"), ("B", 200, 100, "blue"));
         var win = Show(new DiagramControl(d));
         var bmp = Flush(win);
-        File.AppendAllText("/tmp/thost/log.txt", $"bmp {bmp.Width}x{bmp.Height} pos {d.Position} vp {d.ViewportBounds}\n");
         var a = At(d, new Point(25, 25));
         var b = At(d, new Point(225, 125));
         Assert.Equal(new SKColor(255, 0, 0), bmp.GetPixel((int)a.X, (int)a.Y));
         Assert.Equal(new SKColor(0, 0, 255), bmp.GetPixel((int)b.X, (int)b.Y));
         Assert.Equal(new SKColor(255, 255, 255), bmp.GetPixel((int)a.X, (int)b.Y));
+        // scrolled and zoomed: view = (doc - Position) * Scale
+        d.Scale = 2;
+        d.Position = new Point(10, 0);
+        bmp = Flush(win);
+        Assert.Equal(new Point(10, 0), d.Position);
+        Assert.Equal(new SKColor(255, 0, 0), bmp.GetPixel(2 * (45 - 10), 2 * 45));
+        Assert.Equal(new SKColor(255, 255, 255), bmp.GetPixel(2 * (55 - 10), 2 * 25));
     }
 
     private static void Drag(Avalonia.Controls.Window win, APoint from, APoint to, RawInputModifiers mods = RawInputModifiers.None)
@@ -83,6 +90,7 @@ public class HostTests
         Flush(win);
     }
 
+    // Jobs 2, 30, 31: pointer and key input reach the tools and the CommandHandler.
     [AvaloniaFact]
     public void MouseDragMovesANodeAndDeleteKeyRemovesIt()
     {
@@ -96,8 +104,13 @@ public class HostTests
         Flush(win);
         Assert.Null(d.FindNodeForKey("A"));
         Assert.Single(((GModel)d.Model).NodeDataSource);
+        // a key with Control: select all
+        win.KeyPress(Key.A, RawInputModifiers.Control);
+        Flush(win);
+        Assert.Equal(new[] { d.FindNodeForKey("B") }, d.Selection);
     }
 
+    // Jobs 2, 30: the wheel scrolls; with Control it zooms around the pointer.
     [AvaloniaFact]
     public void WheelScrollsAndControlWheelZooms()
     {
@@ -110,12 +123,18 @@ public class HostTests
         Flush(win);
         Assert.Equal(1, d.Scale);
         Assert.Equal(pos.X, d.Position.X);
-        Assert.True(d.Position.Y > pos.Y, $"scrolled down: {pos} -> {d.Position}");
+        Assert.Equal(pos.Y + 3 * d.ScrollVerticalLineChange, d.Position.Y);
+        // zooming keeps the document point under the pointer in place
+        var under = d.TransformViewToDoc(new Point(p.X, p.Y));
         win.MouseWheel(p, new Avalonia.Vector(0, 1), RawInputModifiers.Control);
         Flush(win);
-        Assert.True(d.Scale > 1, $"zoomed in: {d.Scale}");
+        Assert.Equal(1.05, d.Scale, 6);
+        var v = d.TransformDocToView(under);
+        Assert.Equal(p.X, v.X, 6);
+        Assert.Equal(p.Y, v.Y, 6);
     }
 
+    // Jobs 31, 45: a Palette item dragged into a Diagram in the same window.
     [AvaloniaFact]
     public void DroppingAPaletteItemAddsItsDataToTheDiagram()
     {
@@ -132,15 +151,26 @@ public class HostTests
         grid.Children.Add(dc);
         var win = Show(grid, 550, 300);
         var item = palette.FindNodeForKey("P");
+        var itemBounds = item.ActualBounds;
         var target = new Point(200, 100);
+        // a diagram that takes no drops is left alone
+        d.AllowDrop = false;
+        Drag(win, At(palette, item.ActualBounds.Center), At(d, target));
+        Assert.Single(d.Nodes);
+        d.AllowDrop = true;
         Drag(win, At(palette, item.ActualBounds.Center), At(d, target));
         Assert.Equal(2, ((GModel)d.Model).NodeDataSource.Count());
         var dropped = d.Nodes.Single(n => n.Data is NodeData nd && nd.Color == "green");
         Assert.Equal(target, dropped.Location);
         Assert.Single(palette.Nodes);
+        Assert.Equal(itemBounds, item.ActualBounds);
         Assert.Equal(new[] { dropped }, d.Selection);
+        // one undo takes the drop back
+        d.UndoManager.Undo();
+        Assert.Single(((GModel)d.Model).NodeDataSource);
     }
 
+    // Job 44: the Overview.
     [AvaloniaFact]
     public void OverviewBoxFollowsTheViewportAndDraggingItScrolls()
     {
@@ -153,20 +183,105 @@ public class HostTests
         grid.Children.Add(oc);
         grid.Children.Add(dc);
         var win = Show(grid, 600, 300);
-        File.AppendAllText("/tmp/thost/log.txt", $"ov scale {ov.Scale} pos {ov.Position} box {ov.Box.ActualBounds} d vp {d.ViewportBounds}\n");
+        Assert.True(ov.ViewportBounds.Contains(d.DocumentBounds));
+        // the overview draws a miniature of the diagram
+        var bmp = Flush(win);
+        var a = At(ov, new Point(25, 25));
+        var b = At(ov, new Point(1025, 825));
+        Assert.Equal(new SKColor(255, 0, 0), bmp.GetPixel((int)a.X, (int)a.Y));
+        Assert.Equal(new SKColor(0, 0, 255), bmp.GetPixel((int)b.X, (int)b.Y));
+        // a click in the overview centres the diagram's viewport there
+        var c = At(ov, new Point(600, 600));
+        win.MouseMove(c, RawInputModifiers.None);
+        win.MouseDown(c, MouseButton.Left, RawInputModifiers.None);
+        win.MouseUp(c, MouseButton.Left, RawInputModifiers.None);
+        Flush(win);
+        Assert.Equal(600, d.ViewportBounds.Center.X, 0);
+        Assert.Equal(600, d.ViewportBounds.Center.Y, 0);
+
         d.Position = new Point(300, 200);
         Flush(win);
-        File.AppendAllText("/tmp/thost/log.txt", $"ov scale {ov.Scale} pos {ov.Position} box {ov.Box.ActualBounds} d vp {d.ViewportBounds}\n");
         var box = ov.Box.ActualBounds;
         Assert.Equal(d.ViewportBounds.Center.X, box.Center.X, 3);
         Assert.Equal(d.ViewportBounds.Center.Y, box.Center.Y, 3);
-        // dragging the box by 50 overview units scrolls the diagram by as much
+        // dragging the box by 50 document units scrolls the diagram by as much
         Drag(win, At(ov, box.Center), At(ov, new Point(box.Center.X - 50, box.Center.Y + 50)));
-        File.AppendAllText("/tmp/thost/log.txt", $"ov scale {ov.Scale} pos {ov.Position} box {ov.Box.ActualBounds} d vp {d.ViewportBounds}\n");
         // the box is drawn half its stroke outside the viewport, which the drag takes with it: one overview pixel
         var px = 1 / ov.Scale;
         Assert.InRange(d.Position.X, 250 - px, 250);
         Assert.InRange(d.Position.Y, 250 - px, 250);
         Assert.Equal(d.ViewportBounds.Center.X, ov.Box.ActualBounds.Center.X, 3);
+    }
+
+    // Jobs 2 and 31: holding a dragged node in the edge of the view scrolls the diagram.
+    [AvaloniaFact]
+    public void DraggingIntoTheEdgeAutoscrolls()
+    {
+        var d = Boxes(("A", 0, 0, "red"), ("B", 1000, 800, "blue"));
+        var win = Show(new DiagramControl(d));
+        var pos = d.Position;
+        var from = At(d, new Point(25, 25));
+        win.MouseMove(from, RawInputModifiers.None);
+        win.MouseDown(from, MouseButton.Left, RawInputModifiers.None);
+        win.MouseMove(new APoint(200, 150), RawInputModifiers.LeftMouseButton);
+        win.MouseMove(new APoint(395, 150), RawInputModifiers.LeftMouseButton);
+        WaitFor(() => d.Position.X > pos.X + 50);
+        var under = d.TransformViewToDoc(new Point(395, 150));
+        win.MouseUp(new APoint(395, 150), MouseButton.Left, RawInputModifiers.None);
+        Flush(win);
+        Assert.True(under.X > 445, $"scrolled to {under}");   // 390 without scrolling
+        Assert.Equal(under.X - 25, d.FindNodeForKey("A").Location.X, 6);
+    }
+
+    // Job 29 with a canvas: ZoomToFit and AutoScale fit the document into the control.
+    [AvaloniaFact]
+    public void ZoomToFitAndAutoScaleFitTheContent()
+    {
+        var d = Boxes(("A", 0, 0, "red"), ("B", 1000, 800, "blue"));   // document 1060x860
+        var win = Show(new DiagramControl(d));
+        d.ZoomToFit();
+        Flush(win);
+        Assert.Equal(Math.Min(400 / 1060.0, 300 / 860.0), d.Scale, 6);
+        Assert.True(d.ViewportBounds.Contains(d.DocumentBounds), $"{d.ViewportBounds} holds {d.DocumentBounds}");
+        // AutoScale fits again when the control changes size
+        d.AutoScale = AutoScale.Uniform;
+        win.Width = 800;
+        win.Height = 600;
+        Flush(win);
+        Assert.Equal(Math.Min(800 / 1060.0, 600 / 860.0), d.Scale, 6);
+        Assert.True(d.ViewportBounds.Contains(d.DocumentBounds), $"{d.ViewportBounds} holds {d.DocumentBounds}");
+    }
+
+    // Job 30: resting the pointer on a node calls its MouseHover, holding the button down its MouseHold.
+    [AvaloniaFact]
+    public void HoverAndHoldCallTheNodeHandlers()
+    {
+        var d = Boxes(("A", 0, 0, "red"));
+        var win = Show(new DiagramControl(d));
+        var calls = new List<string>();
+        var a = d.FindNodeForKey("A");
+        a.MouseHover = (e, o) => calls.Add("hover");
+        a.MouseHold = (e, o) => calls.Add("hold");
+        d.ToolManager.HoverDelay = 30;
+        d.ToolManager.HoldDelay = 30;
+        var p = At(d, new Point(25, 25));
+        win.MouseMove(new APoint(p.X - 10, p.Y - 10), RawInputModifiers.None);
+        win.MouseMove(p, RawInputModifiers.None);
+        WaitFor(() => calls.Count > 0);
+        Assert.Equal(new[] { "hover" }, calls);
+        win.MouseDown(p, MouseButton.Left, RawInputModifiers.None);
+        WaitFor(() => calls.Count > 1);
+        win.MouseUp(p, MouseButton.Left, RawInputModifiers.None);
+        Assert.Equal(new[] { "hover", "hold" }, calls);
+    }
+
+    private static void WaitFor(Func<bool> done)
+    {
+        var until = DateTime.Now.AddSeconds(3);
+        while (!done() && DateTime.Now < until)
+        {
+            Thread.Sleep(10);
+            Dispatcher.UIThread.RunJobs();
+        }
     }
 }

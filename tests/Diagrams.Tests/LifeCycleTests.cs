@@ -1,5 +1,6 @@
 using Northwoods.Go;
 using Northwoods.Go.Models;
+using Avalonia.Headless.XUnit;
 using Xunit;
 
 namespace Diagrams.Tests;
@@ -30,7 +31,7 @@ public class LifeCycleTests
         Assert.Empty(m.NodeDataSource);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void RequestUpdateRunsOnTheNextFrame()
     {
         var d = H.Headless();

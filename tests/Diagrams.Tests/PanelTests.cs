@@ -186,24 +186,38 @@ public class PanelTests
     // ---- job 11 ----
 
     [Fact]
-    public void BackgroundGridIsDrawnInExportedImage()
+    public void GridPanelsAndBackgroundGridAreDrawnInExportedImage()
     {
-        var d = H.Headless(100, 100);
+        var d = H.Headless(300, 100);
         var grid = new Panel(PanelLayoutGrid.Instance) { GridCellSize = new Size(20, 20) };
         grid.Add(new Shape("LineV") { Stroke = "red", StrokeWidth = 2 });
         d.Grid = grid;
         d.Grid.Visible = true;
+        // a grid panel in a node: solid horizontal and dashed vertical lines every 25
+        var cells = new Panel(PanelLayoutGrid.Instance) { Width = 100, Height = 100, GridCellSize = new Size(25, 25) };
+        cells.Add(new Shape("LineH") { Stroke = "blue", StrokeWidth = 2 },
+                  new Shape("LineV") { Stroke = "lime", StrokeWidth = 2, StrokeDashArray = new float[] { 5, 5 } });
+        var node = new Node(PanelLayoutPosition.Instance) { Location = new Point(150, 0) };
+        node.Add(cells);
+        d.Add(node);
         d.DoUpdate();
-        var png = d.GetImageData(new ImageDataProperties { Size = new Size(100, 100), Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white", ShowGrid = true })!;
-        using var bmp = SKBitmap.Decode(Convert.FromBase64String(png));
-        var on = bmp.GetPixel(40, 50);
-        var off = bmp.GetPixel(50, 50);
-        Assert.True(on.Red > 200 && on.Green < 80, string.Join(" ", Enumerable.Range(36, 8).Select(x => bmp.GetPixel(x, 50).ToString())));
-        Assert.Equal(SKColors.White, off);
-        // without ShowGrid the grid layer is left out
-        var png2 = d.GetImageData(new ImageDataProperties { Size = new Size(100, 100), Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white", ShowGrid = false })!;
-        using var bmp2 = SKBitmap.Decode(Convert.FromBase64String(png2));
+        SKBitmap Export(bool showGrid) => SKBitmap.Decode(Convert.FromBase64String(d.GetImageData(new ImageDataProperties {
+            Size = new Size(300, 100), Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white", ShowGrid = showGrid })!));
+        using var bmp = Export(true);
+        // a 2-wide line at x = 40 covers the pixels 39 and 40
+        Assert.Equal(SKColors.Red, bmp.GetPixel(39, 50));
+        Assert.Equal(SKColors.Red, bmp.GetPixel(40, 50));
+        Assert.Equal(SKColors.White, bmp.GetPixel(50, 50));
+        Assert.Equal(SKColors.Blue, bmp.GetPixel(170, 25));
+        Assert.Equal(SKColors.Blue, bmp.GetPixel(170, 49));
+        Assert.Equal(SKColors.White, bmp.GetPixel(170, 37));
+        // the dashed vertical lines: 5 on, 5 off
+        Assert.Equal(SKColors.Lime, bmp.GetPixel(175, 12));
+        Assert.Equal(SKColors.White, bmp.GetPixel(175, 17));
+        // without ShowGrid the background grid is left out, the node's grid panel stays
+        using var bmp2 = Export(false);
         Assert.Equal(SKColors.White, bmp2.GetPixel(40, 50));
+        Assert.Equal(SKColors.Blue, bmp2.GetPixel(170, 25));
     }
 
     // ---- job 12 ----

@@ -1,13 +1,21 @@
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Northwoods.Go;
+using Northwoods.Go.Avalonia;
 using Northwoods.Go.Models;
 using Northwoods.Go.Tools;
 using Xunit;
+using APoint = Avalonia.Point;
 
 namespace Diagrams.Tests;
 
 /// <summary>
 /// Fills the diagram's LastInput as the host control (src/Avalonia/DiagramControl.cs) does, then calls the
-/// diagram's Do* methods. Points are in document coordinates. Each event is 200 ms (or ms) after the previous one.
+/// diagram's Do* methods. Points are in document coordinates. The Timestamps follow a clock of the test's own:
+/// each event is 200 ms (or ms) after the previous one.
 /// </summary>
 internal static class In
 {
@@ -29,9 +37,7 @@ internal static class In
         ev.Up = false;
         ev.ClickCount = 0;
         ev.Delta = 0;
-        var now = DateTime.Now;
-        var prev = d.PreviousInput.Timestamp.AddMilliseconds(ms);
-        ev.Timestamp = ms < 200 || prev > now ? prev : now;
+        ev.Timestamp = d.PreviousInput.Timestamp.AddMilliseconds(ms);
         ev.Handled = false;
         ev.Bubbles = false;
         return ev;
@@ -103,7 +109,7 @@ internal static class In
         ev.Modifiers = Mods(ctrl, shift, alt);
         ev.Down = true;
         ev.Up = false;
-        ev.Timestamp = DateTime.Now;
+        ev.Timestamp = d.PreviousInput.Timestamp.AddMilliseconds(200);
         ev.Handled = false;
         ev.Bubbles = false;
         d.DoKeyDown();
@@ -239,9 +245,13 @@ public class ToolTests
         In.Click(d, 30, 20, clicks: 2);
         Assert.Equal(2, M(d).NodeDataSource.Count());
 
+        // a single click when IsDoubleClick is off; IsGridSnapEnabled snaps the point to the drag grid
         d.ToolManager.ClickCreatingTool.IsDoubleClick = false;
-        In.Click(d, 300, 100);
+        d.ToolManager.ClickCreatingTool.IsGridSnapEnabled = true;
+        d.ToolManager.DraggingTool.GridSnapCellSize = new Size(40, 40);
+        In.Click(d, 290, 109);
         Assert.Equal(3, M(d).NodeDataSource.Count());
+        Assert.Equal(new Point(280, 120), M(d).NodeDataSource.Last().Location);
     }
 
     // ---- job 37 ----
@@ -277,5 +287,602 @@ public class ToolTests
 
         Pan(true, (300, 200), (297, 197), (300, 100));   // Escape puts the position back
         Assert.Equal(new Point(p0.X + 100, p0.Y + 130), d.Position);
+    }
+
+    // ---- jobs 32, 33: linking, relinking, reshaping ----
+
+    // Nodes with an "in" port on the left (ToLinkable) and an "out" port on the right (FromLinkable);
+    // node i is at (i * 150, (i % 2) * 100). Links may be relinked at both ends.
+    private static Diagram Ported(params string[] keys)
+    {
+        var d = H.Headless(600, 400);
+        d.NodeTemplate = new Node("Spot").BindTwoWay("Location").Add(
+            new Shape("Rectangle") { Fill = "white", DesiredSize = new Size(60, 40) },
+            new Shape("Rectangle") { PortId = "in", ToLinkable = true, Alignment = Spot.Left, DesiredSize = new Size(10, 10) },
+            new Shape("Rectangle") { PortId = "out", FromLinkable = true, Alignment = Spot.Right, DesiredSize = new Size(10, 10) });
+        d.LinkTemplate = new Link { RelinkableFrom = true, RelinkableTo = true, Reshapable = true }.Add(new Shape());
+        d.Model = new GModel {
+            NodeDataSource = keys.Select((k, i) => new NodeData { Key = k, Location = new Point(i * 150, (i % 2) * 100) }).ToList(),
+            LinkDataSource = new List<LinkData>(),
+            LinkFromPortIdProperty = "FromPort",
+            LinkToPortIdProperty = "ToPort",
+        };
+        d.DoUpdate();
+        return d;
+    }
+
+    private static Point Port(Diagram d, string key, string port) => N(d, key).FindPort(port).GetDocumentPoint(Spot.Center);
+    private static void DragTo(Diagram d, Point from, Point to) => In.Drag(d, from.X, from.Y, to.X, to.Y);
+    private static LinkData AddLink(Diagram d, string from, string to)
+    {
+        var ld = new LinkData { From = from, FromPort = "out", To = to, ToPort = "in" };
+        M(d).AddLinkData(ld);
+        d.DoUpdate();
+        return ld;
+    }
+    private static (string, string, string, string) Ends(LinkData ld) => (ld.From, ld.FromPort, ld.To, ld.ToPort);
+
+    [Fact]
+    public void DraggingFromAnOutPortToAnInPortDrawsALink()
+    {
+        var d = Ported("A", "B", "C");
+        var drawn = 0;
+        d.LinkDrawn += (s, e) => drawn++;
+        DragTo(d, Port(d, "A", "out"), Port(d, "B", "in"));
+        var ld = Assert.Single(M(d).LinkDataSource);
+        Assert.Equal(("A", "out", "B", "in"), Ends(ld));
+        var link = d.FindLinkForData(ld);
+        Assert.Same(N(d, "B"), link.ToNode);
+        Assert.Same(link, Assert.Single(d.Selection));
+        Assert.Equal(1, drawn);
+        Assert.DoesNotContain(d.Parts.Concat(d.Links), p => p.LayerName == "Tool");   // temporary link and nodes are gone
+        Assert.IsType<ToolManager>(d.CurrentTool);
+
+        // within PortGravity of a port counts as on it; a drop far from any port draws nothing
+        var near = Port(d, "C", "in");
+        DragTo(d, Port(d, "B", "out"), new Point(near.X - 30, near.Y + 20));
+        Assert.Equal(("B", "out", "C", "in"), Ends(M(d).LinkDataSource.Last()));
+        DragTo(d, Port(d, "A", "out"), new Point(100, 350));
+        Assert.Equal(2, M(d).LinkDataSource.Count());
+        // a drag from the node's body (not a port) moves the node instead
+        DragTo(d, new Point(35, 10), new Point(35, 250));
+        Assert.Equal(2, M(d).LinkDataSource.Count());
+        Assert.Equal(new Point(0, 240), M(d).FindNodeDataForKey("A").Location);
+    }
+
+    [Theory]
+    [InlineData("duplicate", "A", "B")]
+    [InlineData("self", "A", "A")]
+    [InlineData("validation", "A", "C")]
+    [InlineData("maxlinks", "C", "B")]
+    [InlineData("cycle", "C", "A")]
+    [InlineData("tree", "C", "B")]
+    public void LinkingRefusesWhatTheRulesForbidUntilTheyAreLifted(string rule, string from, string to)
+    {
+        var d = Ported("A", "B", "C");
+        AddLink(d, "A", "B");
+        var lt = d.ToolManager.LinkingTool;
+        Action lift = rule switch {
+            "duplicate" => () => { N(d, "A").FindPort("out").FromLinkableDuplicates = true; N(d, "B").FindPort("in").ToLinkableDuplicates = true; },
+            "self" => () => { N(d, "A").FindPort("out").FromLinkableSelfNode = true; N(d, "A").FindPort("in").ToLinkableSelfNode = true; },
+            "validation" => () => lt.LinkValidation = null,
+            "maxlinks" => () => N(d, "B").FindPort("in").ToMaxLinks = double.PositiveInfinity,
+            "cycle" or "tree" => () => d.ValidCycle = CycleMode.All,
+            _ => throw new ArgumentException(rule),
+        };
+        switch (rule)
+        {
+            case "validation": lt.LinkValidation = (fn, fp, tn, tp, l) => (string)tn.Key != "C"; break;
+            case "maxlinks": N(d, "B").FindPort("in").ToMaxLinks = 1; break;
+            case "cycle": AddLink(d, "B", "C"); d.ValidCycle = CycleMode.NotDirected; break;
+            case "tree": d.ValidCycle = CycleMode.DestinationTree; break;   // B already has a tree parent
+        }
+        var count = M(d).LinkDataSource.Count();
+        DragTo(d, Port(d, from, "out"), Port(d, to, "in"));
+        Assert.Equal(count, M(d).LinkDataSource.Count());
+        lift();
+        DragTo(d, Port(d, from, "out"), Port(d, to, "in"));
+        Assert.Equal(count + 1, M(d).LinkDataSource.Count());
+        Assert.Equal((from, "out", to, "in"), Ends(M(d).LinkDataSource.Last()));
+    }
+
+    [Fact]
+    public void DraggingARelinkHandleReconnectsThatEnd()
+    {
+        var d = Ported("A", "B", "C");
+        var ld = AddLink(d, "A", "B");
+        var link = d.FindLinkForData(ld);
+        var relinked = 0;
+        d.LinkRelinked += (s, e) => relinked++;
+        d.Select(link);
+        Frames(d);
+        var to = link.FindAdornment("RelinkTo");
+        Assert.NotNull(to);
+        Assert.Equal(link.GetPoint(link.PointsCount - 1), to.Elements.First().GetDocumentPoint(Spot.Center));
+        DragTo(d, link.GetPoint(link.PointsCount - 1), Port(d, "C", "in"));
+        Assert.Equal(("A", "out", "C", "in"), Ends(ld));
+        Assert.Same(N(d, "C"), link.ToNode);
+        Assert.Equal(1, relinked);
+
+        Frames(d);
+        DragTo(d, link.GetPoint(0), Port(d, "B", "out"));       // the from end
+        Assert.Equal(("B", "out", "C", "in"), Ends(ld));
+
+        // dropping an end far from any port leaves the link as it was
+        Frames(d);
+        DragTo(d, link.GetPoint(0), new Point(300, 350));
+        Assert.Equal(("B", "out", "C", "in"), Ends(ld));
+
+        // without RelinkableTo there is no handle at that end
+        link.RelinkableTo = false;
+        Frames(d);
+        Assert.Null(link.FindAdornment("RelinkTo"));
+        Assert.NotNull(link.FindAdornment("RelinkFrom"));
+    }
+
+    [Fact]
+    public void DraggingAReshapeHandleMovesThatRoutePoint()
+    {
+        var d = Ported("A", "B", "C");
+        var link = d.FindLinkForData(AddLink(d, "A", "B"));
+        link.Routing = LinkRouting.Orthogonal;
+        var reshaped = 0;
+        d.LinkReshaped += (s, e) => reshaped++;
+        d.Select(link);
+        Frames(d);
+        var pts = link.Points.ToList();
+        var ad = link.FindAdornment("LinkReshaping");
+        Assert.NotNull(ad);
+        // the handle of the bend after the first end segment; the segment it starts is horizontal here,
+        // so the handle moves that segment up or down only
+        var i = link.FirstPickIndex + 1;
+        Assert.Equal(pts[i].Y, pts[i + 1].Y);
+        var h = ad.Elements.First(e => e.SegmentIndex == i);
+        Assert.Equal(pts[i], h.GetDocumentPoint(Spot.Center));
+        DragTo(d, pts[i], new Point(pts[i].X + 40, pts[i].Y + 20));
+        var now = pts.ToList();
+        now[i] = new Point(pts[i].X, pts[i].Y + 20);
+        now[i + 1] = new Point(pts[i + 1].X, pts[i + 1].Y + 20);
+        Assert.Equal(now, link.Points.ToList());
+        Assert.Equal(1, reshaped);
+        // Escape during a reshape puts the points back
+        Frames(d);
+        var h2 = link.FindAdornment("LinkReshaping").Elements.First(e => e.SegmentIndex == i);
+        var p2 = h2.GetDocumentPoint(Spot.Center);
+        In.Down(d, p2.X, p2.Y);
+        In.Move(d, p2.X + 3, p2.Y + 3);
+        In.Move(d, p2.X + 50, p2.Y + 50);
+        In.Key(d, "ESCAPE");
+        Assert.Equal(now, link.Points.ToList());
+    }
+
+    [Fact]
+    public void DraggingAMidHandleOfAResegmentableLinkAddsAPointAndStraighteningRemovesIt()
+    {
+        var d = Ported("A", "B", "C");
+        var link = d.FindLinkForData(AddLink(d, "A", "C"));
+        link.Resegmentable = true;
+        d.Select(link);
+        Frames(d);
+        var n = link.PointsCount;
+        var mid = link.FindAdornment("LinkReshaping").Elements.First(e => e is Shape s && s.Figure == "Diamond");
+        var at = mid.GetDocumentPoint(Spot.Center);
+        DragTo(d, at, new Point(at.X, at.Y + 60));
+        Assert.Equal(n + 1, link.PointsCount);
+        Assert.Contains(new Point(at.X, at.Y + 60), link.Points);
+        // dragging that bend back onto the line between its neighbours removes it
+        Frames(d);
+        DragTo(d, new Point(at.X, at.Y + 60), new Point(at.X, at.Y + 1));
+        Assert.Equal(n, link.PointsCount);
+    }
+
+    // ---- job 34 ----
+
+    [Fact]
+    public void DraggingTheRotateHandleTurnsThePartAroundItsLocation()
+    {
+        var d = Make("A", "B");
+        var a = N(d, "A");
+        a.Rotatable = true;
+        a.LocationSpot = Spot.Center;
+        a.Location = new Point(100, 100);
+        var rotated = 0;
+        d.PartRotated += (s, e) => rotated++;
+        d.Select(a);
+        Frames(d);
+        var ad = a.FindAdornment("Rotating");
+        Assert.NotNull(ad);
+        var c = a.Location;
+        Assert.Equal(new Point(c.X + 30.5 + 50, c.Y), ad.Location);   // east of the part, HandleDistance away
+        DragTo(d, ad.Location, new Point(c.X, c.Y + 80));
+        Assert.Equal(90, a.Angle);
+        Assert.Equal(c, a.Location);
+        Assert.Equal(1, rotated);
+        Assert.Equal(41, a.ActualBounds.Width, 6);
+
+        // near a multiple of 45 degrees the angle snaps; Shift turns snapping off
+        Frames(d);
+        var h = a.FindAdornment("Rotating").Location;
+        var to = c.Offset(80 * Math.Cos(136 * Math.PI / 180), 80 * Math.Sin(136 * Math.PI / 180));
+        DragTo(d, h, to);
+        Assert.Equal(135, a.Angle, 6);
+        Frames(d);
+        h = a.FindAdornment("Rotating").Location;
+        In.Drag(d, h.X, h.Y, to.X, to.Y, shift: true);
+        Assert.Equal(136, a.Angle, 6);
+
+        a.Rotatable = false;
+        Frames(d);
+        Assert.Null(a.FindAdornment("Rotating"));
+    }
+
+    // ---- job 35 ----
+
+    [Fact]
+    public void DraggingAResizeHandleResizesTheNamedElement()
+    {
+        var d = H.Headless();
+        d.NodeTemplate = new Node("Auto") { Resizable = true, ResizeElementName = "SHAPE" }.BindTwoWay("Location").Add(
+            new Shape("Rectangle") { Name = "SHAPE", Fill = "white", DesiredSize = new Size(60, 40), StrokeWidth = 0 },
+            new TextBlock().Bind("Text"));
+        d.Model = new GModel { NodeDataSource = new List<NodeData> { new() { Key = "A", Text = "A", Location = new Point(0, 0) } } };
+        d.DoUpdate();
+        var a = N(d, "A");
+        var shape = a.FindElement("SHAPE");
+        var resized = 0;
+        d.PartResized += (s, e) => resized++;
+        d.Select(a);
+        Frames(d);
+        var ad = a.FindAdornment("Resizing");
+        Assert.NotNull(ad);
+        GraphObject Handle(Spot s) => a.FindAdornment("Resizing").Elements.First(e => e.Alignment == s);
+        Assert.Equal(new Point(60, 40), Handle(Spot.BottomRight).GetDocumentPoint(Spot.Center));
+
+        // the bottom-right handle: the top-left corner stays
+        DragTo(d, new Point(60, 40), new Point(100, 60));
+        Assert.Equal(new Size(100, 60), shape.DesiredSize);
+        Assert.Equal(new Point(0, 0), a.Location);
+        Assert.Equal(new Point(0, 0), M(d).FindNodeDataForKey("A").Location);
+        Assert.Equal(1, resized);
+
+        // the left handle: only the width changes, and the right side stays
+        Frames(d);
+        var left = Handle(Spot.Left).GetDocumentPoint(Spot.Center);
+        DragTo(d, left, new Point(left.X - 20, left.Y + 15));
+        Assert.Equal(new Size(120, 60), shape.DesiredSize);
+        Assert.Equal(100, a.ActualBounds.Right, 6);
+
+        // ResizeCellSize rounds the size to whole cells; MinSize limits it
+        a.ResizeCellSize = new Size(25, 25);
+        shape.MinSize = new Size(30, 30);
+        Frames(d);
+        var br = Handle(Spot.BottomRight).GetDocumentPoint(Spot.Center);
+        DragTo(d, br, new Point(br.X - 8, br.Y + 12));
+        Assert.Equal(new Size(100, 75), shape.DesiredSize);
+        Frames(d);
+        br = Handle(Spot.BottomRight).GetDocumentPoint(Spot.Center);
+        DragTo(d, br, new Point(br.X - 200, br.Y - 200));
+        Assert.Equal(new Size(50, 50), shape.DesiredSize);
+
+        // Escape puts the size back
+        Frames(d);
+        br = Handle(Spot.BottomRight).GetDocumentPoint(Spot.Center);
+        In.Down(d, br.X, br.Y);
+        In.Move(d, br.X + 3, br.Y + 3);
+        In.Move(d, br.X + 60, br.Y + 60);
+        In.Key(d, "ESCAPE");
+        Assert.Equal(new Size(50, 50), shape.DesiredSize);
+    }
+
+    // ---- job 38 ----
+
+    /// <summary>A text editor a headless caller installs as TextEditingTool.DefaultTextEditor: it "types" Text.</summary>
+    private class Editor : IHostInfo
+    {
+        public string Text = "";
+        public TextBlock? Shown;
+        public void Show(GraphObject obj, Diagram diagram, Tool tool) => Shown = obj as TextBlock;
+        public void Hide(Diagram diagram, Tool tool) => Shown = null;
+        public object Value() => Text;
+    }
+
+    private static (Diagram, Editor, TextBlock) Editable(Diagram? host = null)
+    {
+        var d = host == null ? Make("A", "B") : CommandTests.Make(host, "A", "B");
+        var ed = new Editor();
+        if (host == null) d.ToolManager.TextEditingTool.DefaultTextEditor = ed;
+        d.NodeTemplate = new Node("Auto").BindTwoWay("Location").Add(
+            new Shape("Rectangle") { Fill = "white", DesiredSize = new Size(60, 40) },
+            new TextBlock { Name = "TEXT", Editable = true, IsMultiline = false }.BindTwoWay("Text"));
+        d.RebuildParts();
+        d.DoUpdate();
+        return (d, ed, (TextBlock)N(d, "A").FindElement("TEXT"));
+    }
+
+    [Fact]
+    public void ClickingTheTextOfASelectedNodeEditsItAndAcceptsTheEditorsValue()
+    {
+        var (d, ed, tb) = Editable();
+        var edited = new List<string>();
+        d.TextEdited += (s, e) => edited.Add(((TextBlock)e.Subject).Text + " was " + e.Parameter);
+        tb.TextEdited = (t, o, n) => edited.Add(o + " -> " + n);
+        var c = tb.GetDocumentPoint(Spot.Center);
+        In.Click(d, c.X, c.Y);                    // the first click selects
+        Assert.Null(ed.Shown);
+        In.Click(d, c.X, c.Y);                    // the second one, on a selected part, edits
+        var tool = d.ToolManager.TextEditingTool;
+        Assert.Same(tb, ed.Shown);
+        Assert.Same(tool, d.CurrentTool);
+        Assert.Equal(TextEditingState.Active, tool.State);
+
+        ed.Text = "Alpha";
+        tool.AcceptText(TextEditingAccept.Enter);
+        Assert.Equal("Alpha", tb.Text);
+        Assert.Equal("Alpha", M(d).FindNodeDataForKey("A").Text);   // TwoWay binding
+        Assert.Equal(new[] { "A -> Alpha", "Alpha was A" }, edited);
+        Assert.Null(ed.Shown);
+        Assert.IsType<ToolManager>(d.CurrentTool);
+
+        // a mouse down elsewhere accepts too; F2 edits the selection's first editable TextBlock
+        d.Select(N(d, "B"));
+        In.Key(d, "F2");
+        Assert.Same(N(d, "B").FindElement("TEXT"), ed.Shown);
+        ed.Text = "Beta";
+        In.Click(d, 300, 250);
+        Assert.Equal("Beta", M(d).FindNodeDataForKey("B").Text);
+        Assert.Null(ed.Shown);
+    }
+
+    [Fact]
+    public void InvalidTextKeepsTheEditorOpenAndEscapeCancels()
+    {
+        var (d, ed, tb) = Editable();
+        var errors = new List<string>();
+        tb.TextValidation = (t, o, n) => n.Length > 0;
+        tb.ErrorFunction = (tool, o, n) => errors.Add(o + "|" + n);
+        var tool = d.ToolManager.TextEditingTool;
+        d.Select(N(d, "A"));
+        d.CommandHandler.EditTextBlock();
+        Assert.Same(tb, ed.Shown);
+        ed.Text = "";
+        tool.AcceptText(TextEditingAccept.Tab);
+        Assert.Equal(TextEditingState.Invalid, tool.State);
+        Assert.Equal(new[] { "A|" }, errors);
+        Assert.Same(tb, ed.Shown);                // shown again
+        Assert.Equal("A", tb.Text);
+        tool.TextValidation = (t, o, n) => n != "Z";
+        ed.Text = "Z";
+        tool.AcceptText(TextEditingAccept.Tab);
+        Assert.Equal(TextEditingState.Invalid, tool.State);
+        In.Key(d, "ESCAPE");
+        Assert.Null(ed.Shown);
+        Assert.Equal("A", tb.Text);
+        Assert.IsType<ToolManager>(d.CurrentTool);
+
+        // Starting = DoubleClick: a double click edits even an unselected part, a click on a selected one does not
+        tool.Starting = TextEditingStarting.DoubleClick;
+        tool.TextValidation = null;
+        d.ClearSelection();
+        var c = tb.GetDocumentPoint(Spot.Center);
+        In.Click(d, c.X, c.Y);
+        In.Click(d, c.X, c.Y);
+        Assert.Null(ed.Shown);
+        d.ClearSelection();
+        In.Click(d, c.X, c.Y, clicks: 2);
+        Assert.Same(tb, ed.Shown);
+        In.Key(d, "ESCAPE");                      // no editor is left running: there is only one at a time
+    }
+
+    // In a window (the assembly's AvaloniaTestApplication is in HostTests.cs): the host control's own text editor.
+    private static (Avalonia.Controls.Window, DiagramControl) Window(Diagram d)
+    {
+        var dc = new DiagramControl(d);
+        var win = new Avalonia.Controls.Window { Width = 400, Height = 300, Content = dc };
+        win.Show();
+        Dispatcher.UIThread.RunJobs();
+        win.CaptureRenderedFrame();
+        Dispatcher.UIThread.RunJobs();
+        return (win, dc);
+    }
+
+    private static APoint InWindow(Diagram d, Point doc)
+    {
+        var v = d.TransformDocToView(doc);
+        return Avalonia.VisualExtensions.TranslatePoint(d.Control!, new APoint(v.X, v.Y), (Avalonia.Visual)Avalonia.Controls.TopLevel.GetTopLevel(d.Control)!)!.Value;
+    }
+
+    private static void WaitFor(Func<bool> done)
+    {
+        var until = DateTime.Now.AddSeconds(3);
+        while (!done() && DateTime.Now < until)
+        {
+            Thread.Sleep(10);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    [AvaloniaFact]
+    public void TheHostsTextBoxEditsTheTextAndEnterAcceptsIt()
+    {
+        var d = new Diagram();
+        d.AnimationManager.IsEnabled = false;
+        var (_, _, tb) = Editable(d);
+        var (win, dc) = Window(d);
+        d.Select(N(d, "A"));
+        var p = InWindow(d, tb.GetDocumentPoint(Spot.Center));
+        win.MouseDown(p, MouseButton.Left);
+        win.MouseUp(p, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        var box = dc.GetVisualChildren().OfType<Avalonia.Controls.TextBox>().Single();
+        Assert.Equal("A", box.Text);
+        Assert.Same(d.ToolManager.TextEditingTool, d.CurrentTool);
+        box.Text = "Alpha";
+        win.KeyPress(Key.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Alpha", M(d).FindNodeDataForKey("A").Text);
+        Assert.Empty(dc.GetVisualChildren().OfType<Avalonia.Controls.TextBox>());
+        Assert.IsType<ToolManager>(d.CurrentTool);
+    }
+
+    // ---- job 39 ----
+
+    [AvaloniaFact]
+    public void RestingThePointerOnANodeShowsItsToolTipUntilThePointerLeaves()
+    {
+        var d = new Diagram();
+        d.AnimationManager.IsEnabled = false;
+        CommandTests.Make(d, "A", "B");
+        var tip = new Adornment("Auto").Add(new Shape { Fill = "lightyellow" }, new TextBlock("about A") { Margin = 4 });
+        N(d, "A").ToolTip = tip;
+        d.ToolManager.HoverDelay = 30;
+        var (win, _) = Window(d);
+        var at = new Point(20, 15);
+        var p = InWindow(d, at);
+        win.MouseMove(new APoint(p.X - 10, p.Y - 10), RawInputModifiers.None);
+        win.MouseMove(p, RawInputModifiers.None);
+        Assert.Null(d.ToolManager.CurrentToolTip);     // not before the HoverDelay
+        WaitFor(() => d.ToolManager.CurrentToolTip != null);
+        Assert.Same(tip, d.ToolManager.CurrentToolTip);
+        Assert.Same(d, tip.Diagram);
+        Assert.Same(N(d, "A"), tip.AdornedPart);
+        Assert.Equal(new Point(at.X, at.Y + 20), tip.Position);   // 20 below the pointer
+        var q = InWindow(d, new Point(300, 200));
+        win.MouseMove(q, RawInputModifiers.None);
+        Assert.Null(d.ToolManager.CurrentToolTip);
+        Assert.Null(tip.Diagram);
+    }
+
+    [Fact]
+    public void RightClickShowsTheContextMenuWhoseButtonsAreClickable()
+    {
+        var d = Make("A", "B");
+        var clicked = new List<string>();
+        var button = new TextBlock("Delete") { Name = "DEL", Margin = 4 };
+        button.Click = (e, o) => { clicked.Add("delete"); d.CommandHandler.DeleteSelection(); };
+        var menu = new Adornment("Vertical").Add(button);
+        N(d, "A").ContextMenu = menu;
+        In.Click(d, 30, 20, button: 2);
+        var tool = d.ToolManager.ContextMenuTool;
+        Assert.Same(tool, d.CurrentTool);
+        Assert.Same(menu, tool.CurrentContextMenu);
+        Assert.Same(d, menu.Diagram);
+        Assert.Same(N(d, "A"), menu.AdornedPart);
+        Assert.Equal("Tool", menu.LayerName);
+        Assert.Equal(new[] { "A" }, Keys(d.Selection));   // the right click selected A
+        Frames(d);
+
+        var at = button.GetDocumentPoint(Spot.Center);
+        In.Click(d, at.X, at.Y);
+        Assert.Equal(new[] { "delete" }, clicked);
+        Assert.Null(N(d, "A"));
+        Assert.Null(menu.Diagram);
+        Assert.IsType<ToolManager>(d.CurrentTool);
+
+        // no menu on B: a right click shows nothing; the diagram's own menu shows on the background,
+        // and a left click elsewhere closes it
+        In.Click(d, 130, 20, button: 2);
+        Assert.IsType<ToolManager>(d.CurrentTool);
+        var dmenu = new Adornment("Auto").Add(new TextBlock("Paste"));
+        d.ContextMenu = dmenu;
+        In.Click(d, 300, 200, button: 2);
+        Assert.Same(dmenu, tool.CurrentContextMenu);
+        Assert.Same(d, dmenu.Diagram);
+        In.Click(d, 350, 250);
+        Assert.Null(dmenu.Diagram);
+        Assert.Null(tool.CurrentContextMenu);
+
+        // the context-menu key opens the menu of the selection
+        N(d, "B").ContextMenu = menu;
+        d.Select(N(d, "B"));
+        In.Key(d, "APPS");
+        Assert.Same(menu, tool.CurrentContextMenu);
+        Assert.Same(N(d, "B"), menu.AdornedPart);
+    }
+
+    // ---- job 40 ----
+
+    [Fact]
+    public void ClickHandlersRunFromTheInnermostElementOutwards()
+    {
+        var d = Make("A", "B");
+        var calls = new List<string>();
+        var a = N(d, "A");
+        var shape = (Shape)a.Elements.First();
+        shape.Click = (e, o) => calls.Add("shape click " + e.ClickCount);
+        a.Click = (e, o) => calls.Add("node click");
+        a.DoubleClick = (e, o) => calls.Add("node double");
+        a.ContextClick = (e, o) => calls.Add("node context");
+        d.Click = e => calls.Add("background click");
+        d.ElementSingleClicked += (s, e) => calls.Add("event " + ((GraphObject)e.Subject).GetType().Name);
+        In.Click(d, 5, 5);
+        Assert.Equal(new[] { "event Shape", "shape click 1", "node click" }, calls);
+        calls.Clear();
+        shape.Click = (e, o) => { calls.Add("shape click, handled"); e.Handled = true; };
+        In.Click(d, 5, 5, clicks: 2);
+        Assert.Equal(new[] { "shape click, handled" }, calls);   // DoubleClick falls back to Click; Handled stops the walk
+        calls.Clear();
+        In.Click(d, 5, 5, button: 2);
+        In.Click(d, 300, 250);
+        Assert.Equal(new[] { "node context", "background click" }, calls);
+        calls.Clear();
+        a.IsEnabled = false;                      // a disabled panel's elements get no clicks
+        In.Click(d, 5, 5);
+        Assert.Empty(calls);
+    }
+
+    [Fact]
+    public void ActionToolCallsActionHandlersOfAnActionableElement()
+    {
+        var d = Make("A", "B");
+        var calls = new List<string>();
+        var a = N(d, "A");
+        var shape = (Shape)a.Elements.First();
+        shape.IsActionable = true;
+        shape.ActionDown = (e, o) => calls.Add("down");
+        shape.ActionMove = (e, o) => calls.Add("move");
+        shape.ActionUp = (e, o) => calls.Add("up");
+        shape.ActionCancel = (e, o) => calls.Add("cancel");
+        shape.Click = (e, o) => calls.Add("click");
+        In.Down(d, 5, 5);
+        Assert.IsType<ActionTool>(d.CurrentTool);
+        In.Move(d, 20, 30);                       // an actionable element is not dragged
+        In.Up(d, 5, 5);
+        Assert.Equal(new[] { "down", "move", "up", "click" }, calls);
+        Assert.Equal(new Point(0, 0), a.Location);
+        Assert.Empty(d.Selection);
+        calls.Clear();
+        In.Down(d, 5, 5);
+        In.Up(d, 300, 250);                       // released elsewhere: no click
+        Assert.Equal(new[] { "down", "up" }, calls);
+        calls.Clear();
+        In.Down(d, 5, 5);
+        In.Key(d, "ESCAPE");
+        Assert.Equal(new[] { "down", "cancel" }, calls);
+        Assert.IsType<ToolManager>(d.CurrentTool);
+    }
+
+    [Fact]
+    public void HoveringCallsMouseEnterOverAndLeave()
+    {
+        var d = Make("A", "B");
+        var calls = new List<string>();
+        var a = N(d, "A");
+        var shape = (Shape)a.Elements.First();
+        a.MouseEnter = (e, o, prev) => calls.Add("enter A");
+        a.MouseLeave = (e, o, next) => calls.Add("leave A");
+        shape.MouseEnter = (e, o, prev) => calls.Add("enter shape");
+        shape.MouseLeave = (e, o, next) => calls.Add("leave shape");
+        a.MouseOver = (e, o) => calls.Add("over A");
+        a.Cursor = "pointer";
+        In.Move(d, 300, 250, button: -1);
+        In.Move(d, 5, 5, button: -1);
+        Assert.Equal(new[] { "enter shape", "enter A", "over A" }, calls);
+        Assert.Equal("pointer", d.CurrentCursor);
+        calls.Clear();
+        In.Move(d, 8, 8, button: -1);
+        Assert.Equal(new[] { "over A" }, calls);
+        calls.Clear();
+        In.Move(d, 300, 250, button: -1);
+        Assert.Equal(new[] { "leave shape", "leave A" }, calls);
     }
 }

@@ -42,6 +42,8 @@ public class ViewportTests
         Assert.Equal(new Point(100, 150), d.Position);
         d.Scroll("line", "right", 2);
         Assert.Equal(new Point(100 + 2 * d.ScrollHorizontalLineChange / 2, 150), d.Position);
+        d.Scroll("page", "down");
+        Assert.Equal(150 + (300 - d.ScrollVerticalLineChange) / 2, d.Position.Y);
         d.Scroll("document", "up");
         Assert.Equal(-5, d.Position.Y);
     }

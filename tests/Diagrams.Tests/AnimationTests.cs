@@ -1,0 +1,122 @@
+using System.Diagnostics;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Northwoods.Go;
+using Northwoods.Go.Avalonia;
+using Xunit;
+
+namespace Diagrams.Tests;
+
+// Job 42: animations, which run only in a diagram shown by its host control.
+public class AnimationTests
+{
+    private static Avalonia.Controls.Window Show(Diagram d)
+    {
+        var win = new Avalonia.Controls.Window { Width = 400, Height = 300, Content = new DiagramControl(d) };
+        win.Show();
+        Frames(() => false, 50);
+        return win;
+    }
+
+    // Runs frames until the condition holds or the time is up.
+    private static void Frames(Func<bool> done, int ms = 3000)
+    {
+        var sw = Stopwatch.StartNew();
+        do
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            if (done()) return;
+            Thread.Sleep(5);
+        } while (sw.ElapsedMilliseconds < ms);
+    }
+
+    private static void Near(Point expected, Point actual) =>
+        Assert.True(expected.DistanceSquared(actual) < 1e-6, $"expected {expected}, got {actual}");
+
+    private static Diagram Squares(bool animate, params (string key, Point? loc)[] nodes)
+    {
+        var d = new Diagram { NodeTemplate = LayoutTests.Square() };
+        d.AnimationManager.IsEnabled = animate;
+        d.AnimationManager.Duration = 100;
+        d.Model = new GModel { NodeDataSource = nodes.Select(n => new NodeData { Key = n.key, Location = n.loc ?? new Point(double.NaN, double.NaN) }).ToList() };
+        return d;
+    }
+
+    [AvaloniaFact]
+    public void AnimationOfALocationRunsThenEndsAtTheEndValue()
+    {
+        var d = Squares(false, ("A", new Point(0, 0)));
+        var win = Show(d);
+        d.AnimationManager.IsEnabled = true;
+        var a = d.FindNodeForKey("A");
+        var anim = new Animation { Duration = 200, Easing = Animation.EaseLinear };
+        anim.Add(a, "Location", new Point(0, 0), new Point(100, 50));
+        var seen = new List<Point>();
+        anim.Start();
+        Assert.True(anim.IsAnimating);
+        Frames(() => { seen.Add(a.Location); return !anim.IsAnimating; });
+        Assert.False(anim.IsAnimating);
+        Assert.Equal(new Point(100, 50), a.Location);
+        Assert.Contains(seen, p => p.X > 0 && p.X < 100);   // it went through the places between
+        win.Close();
+    }
+
+    [AvaloniaFact]
+    public void TriggerAnimatesAChangedFillToItsNewValue()
+    {
+        var d = Squares(true, ("A", new Point(0, 0)));
+        d.NodeTemplate = new Node("Auto").Add(new Shape("Rectangle") { Name = "S", Width = 30, Height = 30, Fill = "red" }.Trigger("Fill"));
+        var win = Show(d);
+        Frames(() => !d.AnimationManager.IsAnimating);
+        var s = (Shape)d.FindNodeForKey("A").FindElement("S");
+        var seen = new List<string>();
+        s.Fill = "blue";
+        Frames(() => { seen.Add(((SolidPaint)s.Fill.Paint).Color); return !d.AnimationManager.IsAnimating; });
+        Assert.Equal((Brush)"blue", s.Fill);
+        Assert.Contains(seen, c => c != "blue");             // it did not jump there
+        win.Close();
+    }
+
+    // A chain A->B->C laid out by the ChainLayout, shown; then the link A->B is removed, so B and C move left.
+    private static (Diagram, Avalonia.Controls.Window, List<DiagramEventName>) Relayout(bool animate)
+    {
+        var d = Squares(animate, ("A", null), ("B", null), ("C", null));
+        d.Layout = new ChainLayout();
+        var m = (GModel)d.Model;
+        m.AddLinkData(new LinkData { From = "A", To = "B" });
+        m.AddLinkData(new LinkData { From = "B", To = "C" });
+        var events = new List<DiagramEventName>();
+        d.AnimationStarting += (s, e) => events.Add(e.Name);
+        d.AnimationFinished += (s, e) => events.Add(e.Name);
+        var win = Show(d);
+        Frames(() => !d.AnimationManager.IsAnimating);
+        Assert.Equal(new Point(200, 20), d.FindNodeForKey("C").Location);
+        events.Clear();
+        d.Commit(x => m.RemoveLinkData(m.LinkDataSource.First()), "unlink");
+        return (d, win, events);
+    }
+
+    [AvaloniaFact]
+    public void LayoutsAnimateTheMovesOnlyWhenTheManagerIsEnabled()
+    {
+        var (off, win, events) = Relayout(false);
+        Assert.Equal(new Point(100, 10), off.FindNodeForKey("C").Location);   // at once
+        Assert.Equal(new Point(0, 0), off.FindNodeForKey("B").Location);
+        Frames(() => false, 200);
+        Assert.Empty(events);
+        win.Close();
+
+        var (on, win2, events2) = Relayout(true);
+        var c = on.FindNodeForKey("C");
+        var seen = new List<Point>();
+        Frames(() => { seen.Add(c.Location); return events2.Contains(DiagramEventName.AnimationFinished); });
+        Assert.Equal(new[] { DiagramEventName.AnimationStarting, DiagramEventName.AnimationFinished }, events2);
+        Near(new Point(100, 10), c.Location);
+        Near(new Point(0, 0), on.FindNodeForKey("B").Location);
+        Assert.Contains(seen, p => p.X > 100 && p.X < 200);
+        win2.Close();
+    }
+}
