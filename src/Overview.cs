@@ -474,18 +474,13 @@ namespace Northwoods.Go
         }
 
         /// <summary>
-        /// These static caches are shared by all fonts and are plain Dictionaries, so _GetTypeface
-        /// runs under a lock on the typeface cache; the typeface cache is keyed by family and style.
+        /// These static caches are shared by all fonts and are plain Dictionaries, so they are not
+        /// synchronized across threads; the typeface cache is keyed by family and style.
         /// </summary>
         private static readonly Dictionary<(SkiaSharp.SKFontStyleWeight, SkiaSharp.SKFontStyleWidth, SkiaSharp.SKFontStyleSlant), SkiaSharp.SKFontStyle> _FontStyleCache = new ();
         private static readonly Dictionary<(string, SkiaSharp.SKFontStyle), SkiaSharp.SKTypeface> _TypefaceCache = new ();
         
         private SkiaSharp.SKTypeface _GetTypeface()
-        {
-            lock (_TypefaceCache) return _GetTypefaceCore();
-        }
-
-        private SkiaSharp.SKTypeface _GetTypefaceCore()
         {
             var weight = Weight switch
             {

@@ -11,12 +11,20 @@ namespace Diagrams.Tests;
 // Job 42: animations, which run only in a diagram shown by its host control.
 public class AnimationTests
 {
-    private static Avalonia.Controls.Window Show(Diagram d)
+    // Shows the diagram in a window while the body runs.
+    private static void Shown(Diagram d, Action body)
     {
         var win = new Avalonia.Controls.Window { Width = 400, Height = 300, Content = new DiagramControl(d) };
         win.Show();
-        Frames(() => false, 50);
-        return win;
+        try
+        {
+            Frames(() => false, 50);
+            body();
+        }
+        finally
+        {
+            win.Close();
+        }
     }
 
     // Runs frames until the condition holds or the time is up.
@@ -48,20 +56,20 @@ public class AnimationTests
     [AvaloniaFact]
     public void AnimationOfALocationRunsThenEndsAtTheEndValue()
     {
-        var d = Squares(false, ("A", new Point(0, 0)));
-        var win = Show(d);
-        d.AnimationManager.IsEnabled = true;
-        var a = d.FindNodeForKey("A");
-        var anim = new Animation { Duration = 200, Easing = Animation.EaseLinear };
-        anim.Add(a, "Location", new Point(0, 0), new Point(100, 50));
-        var seen = new List<Point>();
-        anim.Start();
-        Assert.True(anim.IsAnimating);
-        Frames(() => { seen.Add(a.Location); return !anim.IsAnimating; });
-        Assert.False(anim.IsAnimating);
-        Assert.Equal(new Point(100, 50), a.Location);
-        Assert.Contains(seen, p => p.X > 0 && p.X < 100);   // it went through the places between
-        win.Close();
+        var d = Squares(true, ("A", new Point(0, 0)));
+        Shown(d, () =>
+        {
+            var a = d.FindNodeForKey("A");
+            var anim = new Animation { Duration = 200, Easing = Animation.EaseLinear };
+            anim.Add(a, "Location", new Point(0, 0), new Point(100, 50));
+            var seen = new List<Point>();
+            anim.Start();
+            Assert.True(anim.IsAnimating);
+            Frames(() => { seen.Add(a.Location); return !anim.IsAnimating; });
+            Assert.False(anim.IsAnimating);
+            Assert.Equal(new Point(100, 50), a.Location);
+            Assert.Contains(seen, p => p.X > 0 && p.X < 100);   // it went through the places between
+        });
     }
 
     [AvaloniaFact]
@@ -69,19 +77,20 @@ public class AnimationTests
     {
         var d = Squares(true, ("A", new Point(0, 0)));
         d.NodeTemplate = new Node("Auto").Add(new Shape("Rectangle") { Name = "S", Width = 30, Height = 30, Fill = "red" }.Trigger("Fill"));
-        var win = Show(d);
-        Frames(() => !d.AnimationManager.IsAnimating);
-        var s = (Shape)d.FindNodeForKey("A").FindElement("S");
-        var seen = new List<string>();
-        s.Fill = "blue";
-        Frames(() => { seen.Add(((SolidPaint)s.Fill.Paint).Color); return !d.AnimationManager.IsAnimating; });
-        Assert.Equal((Brush)"blue", s.Fill);
-        Assert.Contains(seen, c => c != "blue");             // it did not jump there
-        win.Close();
+        Shown(d, () =>
+        {
+            Frames(() => !d.AnimationManager.IsAnimating);
+            var s = (Shape)d.FindNodeForKey("A").FindElement("S");
+            var seen = new List<string>();
+            s.Fill = "blue";
+            Frames(() => { seen.Add(((SolidPaint)s.Fill.Paint).Color); return !d.AnimationManager.IsAnimating; });
+            Assert.Equal((Brush)"blue", s.Fill);
+            Assert.Contains(seen, c => c != "blue");             // it did not jump there
+        });
     }
 
     // A chain A->B->C laid out by the ChainLayout, shown; then the link A->B is removed, so B and C move left.
-    private static (Diagram, Avalonia.Controls.Window, List<DiagramEventName>) Relayout(bool animate)
+    private static void Relayout(bool animate, Action<Diagram, List<DiagramEventName>> after)
     {
         var d = Squares(animate, ("A", null), ("B", null), ("C", null));
         d.Layout = new ChainLayout();
@@ -91,32 +100,35 @@ public class AnimationTests
         var events = new List<DiagramEventName>();
         d.AnimationStarting += (s, e) => events.Add(e.Name);
         d.AnimationFinished += (s, e) => events.Add(e.Name);
-        var win = Show(d);
-        Frames(() => !d.AnimationManager.IsAnimating);
-        Assert.Equal(new Point(200, 20), d.FindNodeForKey("C").Location);
-        events.Clear();
-        d.Commit(x => m.RemoveLinkData(m.LinkDataSource.First()), "unlink");
-        return (d, win, events);
+        Shown(d, () =>
+        {
+            Frames(() => !d.AnimationManager.IsAnimating);
+            Assert.Equal(new Point(200, 20), d.FindNodeForKey("C").Location);
+            events.Clear();
+            d.Commit(x => m.RemoveLinkData(m.LinkDataSource.First()), "unlink");
+            after(d, events);
+        });
     }
 
     [AvaloniaFact]
     public void LayoutsAnimateTheMovesOnlyWhenTheManagerIsEnabled()
     {
-        var (off, win, events) = Relayout(false);
-        Assert.Equal(new Point(100, 10), off.FindNodeForKey("C").Location);   // at once
-        Assert.Equal(new Point(0, 0), off.FindNodeForKey("B").Location);
-        Frames(() => false, 200);
-        Assert.Empty(events);
-        win.Close();
-
-        var (on, win2, events2) = Relayout(true);
-        var c = on.FindNodeForKey("C");
-        var seen = new List<Point>();
-        Frames(() => { seen.Add(c.Location); return events2.Contains(DiagramEventName.AnimationFinished); });
-        Assert.Equal(new[] { DiagramEventName.AnimationStarting, DiagramEventName.AnimationFinished }, events2);
-        Near(new Point(100, 10), c.Location);
-        Near(new Point(0, 0), on.FindNodeForKey("B").Location);
-        Assert.Contains(seen, p => p.X > 100 && p.X < 200);
-        win2.Close();
+        Relayout(false, (d, events) =>
+        {
+            Assert.Equal(new Point(100, 10), d.FindNodeForKey("C").Location);   // at once
+            Assert.Equal(new Point(0, 0), d.FindNodeForKey("B").Location);
+            Frames(() => false, 200);
+            Assert.Empty(events);
+        });
+        Relayout(true, (d, events) =>
+        {
+            var c = d.FindNodeForKey("C");
+            var seen = new List<Point>();
+            Frames(() => { seen.Add(c.Location); return events.Contains(DiagramEventName.AnimationFinished); });
+            Assert.Equal(new[] { DiagramEventName.AnimationStarting, DiagramEventName.AnimationFinished }, events);
+            Near(new Point(100, 10), c.Location);
+            Near(new Point(0, 0), d.FindNodeForKey("B").Location);
+            Assert.Contains(seen, p => p.X > 100 && p.X < 200);
+        });
     }
 }

@@ -38,11 +38,13 @@ public class ExportTests
         Assert.Equal(0, bmp.GetPixel(70, 20).Alpha);     // between the parts
         Assert.Equal(0, bmp.GetPixel(20, 80).Alpha);
 
-        using var red = Png(d, new ImageDataProperties { Scale = 2, Background = "yellow", Padding = new Margin(5) });
-        Assert.Equal(290, red.Width);
-        Assert.Equal(new SKColor(255, 255, 0), red.GetPixel(140, 40));
-        Assert.Equal(new SKColor(255, 255, 0), red.GetPixel(1, 1));
-        Assert.Equal(new SKColor(255, 0, 0), red.GetPixel(45, 45));
+        // at scale 2 with 5 pixels of padding, on a red background
+        using var big = Png(d, new ImageDataProperties { Scale = 2, Background = "red", Padding = new Margin(5) });
+        Assert.Equal(290, big.Width);
+        Assert.Equal(210, big.Height);
+        Assert.Equal(new SKColor(255, 0, 0), big.GetPixel(145, 45));
+        Assert.Equal(new SKColor(255, 0, 0), big.GetPixel(1, 208));
+        Assert.Equal(new SKColor(0, 0, 255), big.GetPixel(5 + 204, 5 + 124));
     }
 
     [Fact]

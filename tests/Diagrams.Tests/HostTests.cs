@@ -20,11 +20,23 @@ public class TestApp : Avalonia.Application
 }
 
 // Jobs 2 (the host control), 30 (input dispatch), 31 (drag from a Palette), 44 (Overview), 45 (Palette).
-public class HostTests
+public class HostTests : IDisposable
 {
+    // Each test's window is closed when the test ends (Dispose runs inside the test's Avalonia session). A window left
+    // open outlives the session: its diagram's timers (the redraw after a drag, the Overview's update) then run on a
+    // thread-pool thread and ask that window for an animation frame, which makes Avalonia's frame clock outside any
+    // session, bound to no live dispatcher, and every later test inherits it: no more frames, and clicks hit nothing.
+    private static Avalonia.Controls.Window? _Last;
+
+    public void Dispose()
+    {
+        _Last?.Close();
+        _Last = null;
+    }
+
     private static Avalonia.Controls.Window Show(Avalonia.Controls.Control content, double w = 400, double h = 300)
     {
-        var win = new Avalonia.Controls.Window { Width = w, Height = h, Content = content };
+        var win = _Last = new Avalonia.Controls.Window { Width = w, Height = h, Content = content };
         win.Show();
         Flush(win);
         return win;

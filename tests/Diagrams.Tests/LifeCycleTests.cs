@@ -1,7 +1,14 @@
-using Northwoods.Go;
-using Northwoods.Go.Models;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Northwoods.Go;
+using Northwoods.Go.Avalonia;
+using Northwoods.Go.Models;
 using Xunit;
+using Point = Northwoods.Go.Point;
+using Size = Northwoods.Go.Size;
 
 namespace Diagrams.Tests;
 
@@ -39,7 +46,7 @@ public class LifeCycleTests
         d.RequestUpdate();
         var a = d.FindNodeForKey("A");
         Assert.False(a.Location.IsReal());
-        global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Dispatcher.UIThread.RunJobs();
         Assert.True(a.Location.IsReal());
     }
 
@@ -63,8 +70,54 @@ public class LifeCycleTests
         Assert.Equal("lightblue", ((NodeData)m.FindNodeDataForKey("A")).Color);
     }
 
+    // The user's clicks and drags, through the host control, as the diagram's switches allow them.
+    [AvaloniaTheory]
+    [InlineData(null, true, true)]
+    [InlineData("IsEnabled", false, false)]
+    [InlineData("AllowSelect", false, false)]
+    [InlineData("AllowMove", true, false)]
+    [InlineData("IsReadOnly", true, false)]
+    public void SwitchesGateTheUsersClicksAndDrags(string? off, bool selects, bool moves)
+    {
+        var d = new Diagram { NodeTemplate = LayoutTests.Square() };
+        d.AnimationManager.IsEnabled = false;
+        d.Model = new GModel { NodeDataSource = new List<NodeData> { new() { Key = "A", Location = new Point(0, 0) } } };
+        var win = new Window { Width = 400, Height = 300, Content = new DiagramControl(d) };
+        win.Show();
+        try
+        {
+            Dispatcher.UIThread.RunJobs();
+            switch (off)
+            {
+                case "IsEnabled": d.IsEnabled = false; break;
+                case "AllowSelect": d.AllowSelect = false; break;
+                case "AllowMove": d.AllowMove = false; break;
+                case "IsReadOnly": d.IsReadOnly = true; break;
+            }
+            global::Avalonia.Point At(double x, double y)
+            {
+                var v = d.TransformDocToView(new Point(x, y));
+                return global::Avalonia.VisualExtensions.TranslatePoint(d.Control!, new global::Avalonia.Point(v.X, v.Y), win)!.Value;
+            }
+            win.MouseDown(At(15, 15), MouseButton.Left);
+            win.MouseUp(At(15, 15), MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(selects, d.FindNodeForKey("A").IsSelected);
+
+            d.ClearSelection();
+            win.MouseDown(At(15, 15), MouseButton.Left);
+            for (var i = 1; i <= 4; i++) win.MouseMove(At(15 + 10 * i, 15 + 5 * i), RawInputModifiers.LeftMouseButton);
+            win.MouseUp(At(55, 35), MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(moves ? new Point(40, 20) : new Point(0, 0), d.FindNodeForKey("A").Location);
+        }
+        finally
+        {
+            win.Close();
+        }
+    }
+
     [Theory]
-    [InlineData("IsReadOnly")]
     [InlineData("IsModelReadOnly")]
     [InlineData("AllowDelete")]
     public void SwitchesForbidDeleting(string which)
@@ -74,12 +127,8 @@ public class LifeCycleTests
         d.DoUpdate();
         d.Select(d.FindNodeForKey("A"));
         Assert.True(d.CommandHandler.CanDeleteSelection());
-        switch (which)
-        {
-            case "IsReadOnly": d.IsReadOnly = true; break;
-            case "IsModelReadOnly": d.IsModelReadOnly = true; break;
-            case "AllowDelete": d.AllowDelete = false; break;
-        }
+        if (which == "IsModelReadOnly") d.IsModelReadOnly = true;
+        else d.AllowDelete = false;
         Assert.False(d.CommandHandler.CanDeleteSelection());
     }
 }

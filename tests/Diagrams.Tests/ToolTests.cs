@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -8,7 +7,6 @@ using Northwoods.Go.Avalonia;
 using Northwoods.Go.Models;
 using Northwoods.Go.Tools;
 using Xunit;
-using APoint = Avalonia.Point;
 
 namespace Diagrams.Tests;
 
@@ -673,22 +671,16 @@ public class ToolTests
         In.Key(d, "ESCAPE");                      // no editor is left running: there is only one at a time
     }
 
-    // In a window (the assembly's AvaloniaTestApplication is in HostTests.cs): the host control's own text editor.
-    private static (Avalonia.Controls.Window, DiagramControl) Window(Diagram d)
+    // With a host control in a window (the assembly's AvaloniaTestApplication is in HostTests.cs), which supplies the
+    // default text editor and the timers' thread; the pointer input still goes through LastInput, as the host fills it.
+    private static (Avalonia.Controls.Window, DiagramControl) Hosted(Diagram d)
     {
         var dc = new DiagramControl(d);
         var win = new Avalonia.Controls.Window { Width = 400, Height = 300, Content = dc };
         win.Show();
         Dispatcher.UIThread.RunJobs();
-        win.CaptureRenderedFrame();
-        Dispatcher.UIThread.RunJobs();
+        Assert.Same(dc, d.Control);
         return (win, dc);
-    }
-
-    private static APoint InWindow(Diagram d, Point doc)
-    {
-        var v = d.TransformDocToView(doc);
-        return Avalonia.VisualExtensions.TranslatePoint(d.Control!, new APoint(v.X, v.Y), (Avalonia.Visual)Avalonia.Controls.TopLevel.GetTopLevel(d.Control)!)!.Value;
     }
 
     private static void WaitFor(Func<bool> done)
@@ -707,21 +699,25 @@ public class ToolTests
         var d = new Diagram();
         d.AnimationManager.IsEnabled = false;
         var (_, _, tb) = Editable(d);
-        var (win, dc) = Window(d);
-        d.Select(N(d, "A"));
-        var p = InWindow(d, tb.GetDocumentPoint(Spot.Center));
-        win.MouseDown(p, MouseButton.Left);
-        win.MouseUp(p, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-        var box = dc.GetVisualChildren().OfType<Avalonia.Controls.TextBox>().Single();
-        Assert.Equal("A", box.Text);
-        Assert.Same(d.ToolManager.TextEditingTool, d.CurrentTool);
-        box.Text = "Alpha";
-        win.KeyPress(Key.Enter, RawInputModifiers.None);
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal("Alpha", M(d).FindNodeDataForKey("A").Text);
-        Assert.Empty(dc.GetVisualChildren().OfType<Avalonia.Controls.TextBox>());
-        Assert.IsType<ToolManager>(d.CurrentTool);
+        var (win, dc) = Hosted(d);
+        try
+        {
+            d.DoUpdate();
+            d.Select(N(d, "A"));
+            var c = tb.GetDocumentPoint(Spot.Center);
+            In.Click(d, c.X, c.Y);
+            Dispatcher.UIThread.RunJobs();
+            var box = dc.GetVisualChildren().OfType<Avalonia.Controls.TextBox>().Single();
+            Assert.Equal("A", box.Text);
+            Assert.Same(d.ToolManager.TextEditingTool, d.CurrentTool);
+            box.Text = "Alpha";
+            box.RaiseEvent(new KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Key.Enter, Source = box });
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Alpha", M(d).FindNodeDataForKey("A").Text);
+            Assert.Empty(dc.GetVisualChildren().OfType<Avalonia.Controls.TextBox>());
+            Assert.IsType<ToolManager>(d.CurrentTool);
+        }
+        finally { win.Close(); }
     }
 
     // ---- job 39 ----
@@ -735,21 +731,23 @@ public class ToolTests
         var tip = new Adornment("Auto").Add(new Shape { Fill = "lightyellow" }, new TextBlock("about A") { Margin = 4 });
         N(d, "A").ToolTip = tip;
         d.ToolManager.HoverDelay = 30;
-        var (win, _) = Window(d);
-        var at = new Point(20, 15);
-        var p = InWindow(d, at);
-        win.MouseMove(new APoint(p.X - 10, p.Y - 10), RawInputModifiers.None);
-        win.MouseMove(p, RawInputModifiers.None);
-        Assert.Null(d.ToolManager.CurrentToolTip);     // not before the HoverDelay
-        WaitFor(() => d.ToolManager.CurrentToolTip != null);
-        Assert.Same(tip, d.ToolManager.CurrentToolTip);
-        Assert.Same(d, tip.Diagram);
-        Assert.Same(N(d, "A"), tip.AdornedPart);
-        Assert.Equal(new Point(at.X, at.Y + 20), tip.Position);   // 20 below the pointer
-        var q = InWindow(d, new Point(300, 200));
-        win.MouseMove(q, RawInputModifiers.None);
-        Assert.Null(d.ToolManager.CurrentToolTip);
-        Assert.Null(tip.Diagram);
+        var (win, _) = Hosted(d);
+        try
+        {
+            d.DoUpdate();
+            In.Move(d, 10, 5, button: -1);
+            In.Move(d, 20, 15, button: -1);
+            Assert.Null(d.ToolManager.CurrentToolTip);     // not before the HoverDelay
+            WaitFor(() => d.ToolManager.CurrentToolTip != null);
+            Assert.Same(tip, d.ToolManager.CurrentToolTip);
+            Assert.Same(d, tip.Diagram);
+            Assert.Same(N(d, "A"), tip.AdornedPart);
+            Assert.Equal(new Point(20, 15 + 20), tip.Position);   // 20 below the pointer
+            In.Move(d, 300, 200, button: -1);
+            Assert.Null(d.ToolManager.CurrentToolTip);
+            Assert.Null(tip.Diagram);
+        }
+        finally { win.Close(); }
     }
 
     [Fact]

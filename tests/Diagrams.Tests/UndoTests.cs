@@ -46,6 +46,7 @@ public class UndoTests
         Assert.Equal(new Point(0, 0), m.FindNodeDataForKey("A").Location);
         Assert.False(d.IsModified);     // back where it was last saved
         Assert.True(um.CanRedo());
+        Thread.Sleep(50);               // let the 1 ms "unmodified" timer of the undo run before the redo
 
         um.Redo();
         d.DoUpdate();
