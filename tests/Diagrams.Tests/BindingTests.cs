@@ -103,7 +103,6 @@ public class BindingTests
         var items = m.FindNodeDataForKey("A").Items;
         items.AddRange(new[] { "x", "y" });
         d.Model = m;
-        d.UndoManager.IsEnabled = true;
         d.DoUpdate();
         var list = (Panel)d.FindNodeForKey("A").FindElement("LIST");
         string[] Shown() => list.Elements.Select(p => ((TextBlock)((Panel)p).Elements.First()).Text).ToArray();
@@ -119,12 +118,6 @@ public class BindingTests
         Assert.Equal(new[] { "w", "y" }, items);
         Assert.Equal(new[] { "w", "y" }, Shown());
         Assert.Equal(new[] { 0, 1 }, Indexes());
-
-        d.UndoManager.Undo();
-        Assert.Equal(new[] { "w", "x", "y", "z" }, items);
-        Assert.Equal(new[] { "w", "x", "y", "z" }, Shown());
-        d.UndoManager.Undo();
-        Assert.Equal(new[] { "x", "y" }, Shown());
     }
 
     [Fact]

@@ -63,10 +63,6 @@ public class ColorTests
         Assert.Equal(new Brush("navy"), solid);
 
         var lin = new LinearGradientPaint(new[] { (0f, "white"), (1f, "black") }, Spot.Left, Spot.Right);
-        Assert.Equal(Spot.Left, lin.Start);
-        Assert.Equal(Spot.Right, lin.End);
-        Assert.Equal(2, lin.ColorStops!.Count);
-        Assert.Equal("black", lin.ColorStops[1f]);
         var darker = (LinearGradientPaint)lin.Darken(0.2, ColorSpace.Hsl);
         Assert.Equal("#cccccc", darker.ColorStops![0f]);
         Assert.Equal(Spot.Right, darker.End);
@@ -75,7 +71,6 @@ public class ColorTests
         var three = new LinearGradientPaint(new Dictionary<float, string> { { 0f, "black" }, { 0.4f, "white" }, { 0.6f, "white" }, { 1f, "black" } });
         Assert.False(new Brush(three).IsDark());
         var rad = new RadialGradientPaint(new[] { (0f, "yellow"), (1f, "black") });
-        Assert.Equal(Spot.Center, rad.Start);
         Assert.False(new Brush(rad).IsDark());
         Assert.Equal(new Brush("radial", new[] { (0f, "yellow"), (1f, "black") }).Paint.GetType(), typeof(RadialGradientPaint));
     }

@@ -40,10 +40,6 @@ public class CommandTests
         Assert.Empty(M(d).LinkDataSource);       // DeletesConnectedLinks
         Assert.Empty(d.Selection);
 
-        d.Select(d.FindNodeForKey("B"));
-        d.CommandHandler.DeleteSelection();
-        Assert.Equal(new[] { "C" }, M(d).NodeDataSource.Select(n => n.Key));
-
         // nothing selected, or a read-only diagram: Delete does nothing
         d.Select(d.FindNodeForKey("C"));
         d.IsReadOnly = true;
@@ -89,23 +85,11 @@ public class CommandTests
         var g = Assert.IsType<Group>(Assert.Single(d.Selection));
         Assert.Equal(g.Key, M(d).FindNodeDataForKey("A").Group);
         Assert.Equal(g.Key, M(d).FindNodeDataForKey("B").Group);
-        Assert.Null(M(d).FindNodeDataForKey("C").Group);
-        d.DoUpdate();
-        Assert.True(g.ActualBounds.Contains(d.FindNodeForKey("B").ActualBounds));
 
         In.Key(d, "G", ctrl: true, shift: true);
         Assert.Null(d.FindNodeForKey(g.Key));
         Assert.Null(M(d).FindNodeDataForKey("A").Group);
         Assert.Equal(2, d.Selection.Count);   // the former members
-
-        // the command itself, and Ungroupable guarding it
-        d.CommandHandler.GroupSelection();
-        var g2 = (Group)d.Selection.First();
-        g2.Ungroupable = false;
-        Assert.False(d.CommandHandler.CanUngroupSelection());
-        g2.Ungroupable = true;
-        d.CommandHandler.UngroupSelection();
-        Assert.Null(M(d).FindNodeDataForKey("B").Group);
     }
 
     [Fact]

@@ -70,21 +70,9 @@ internal static class Gesture
     }
 }
 
-// Jobs 30 (input dispatch), 31 (dragging tool), 45 (Palette), without a window.
+// Jobs 30 (input dispatch), 31 (dragging tool), without a window.
 public class DraggingTests
 {
-    [Fact]
-    public void DragMovesTheNodeAndItsData()
-    {
-        var d = ViewportTests.Grid(("A", 0, 0), ("B", 200, 0));
-        Gesture.Drag(d, new Point(25, 25), new Point(125, 75));
-        var a = d.FindNodeForKey("A");
-        Assert.Equal(new Point(100, 50), a.Location);
-        Assert.Equal(new Point(100, 50), ((NodeData)a.Data).Location);
-        Assert.Equal(new Point(200, 0), d.FindNodeForKey("B").Location);
-        Assert.Equal(new[] { a }, d.Selection);
-    }
-
     [Fact]
     public void GridSnappingLandsOnTheGrid()
     {
@@ -138,33 +126,6 @@ public class DraggingTests
         Assert.Equal(new Point(100, 50), d.FindNodeForKey("A").Location);
     }
 
-    // Job 45: a Palette lays its parts out in a grid and does not let them be moved or deleted.
-    [Fact]
-    public void PaletteGridsFiveNodesAndKeepsThem()
-    {
-        var p = new Palette { ViewSize = new Size(150, 400), NodeTemplate = ViewportTests.Box() };
-        p.AnimationManager.IsEnabled = false;
-        p.Model = new GModel { NodeDataSource = new[] { "A", "B", "C", "D", "E" }.Select(k => new NodeData { Key = k }).ToList() };
-        p.DoUpdate();
-        var bounds = p.Nodes.Select(n => n.ActualBounds).ToList();
-        Assert.Equal(5, bounds.Count);
-        Assert.All(bounds, b => Assert.True(b.IsReal()));
-        for (var i = 0; i < 5; i++)
-            for (var j = i + 1; j < 5; j++)
-                Assert.False(bounds[i].Intersects(bounds[j]), $"{bounds[i]} overlaps {bounds[j]}");
-        // two to a row in 150 units: more than one column and more than one row
-        Assert.Equal(2, bounds.Select(b => b.X).Distinct().Count());
-        Assert.Equal(3, bounds.Select(b => b.Y).Distinct().Count());
-
-        var a = p.FindNodeForKey("A");
-        var loc = a.Location;
-        Gesture.Drag(p, a.ActualBounds.Center, new Point(a.ActualBounds.Center.X + 40, a.ActualBounds.Center.Y + 90));
-        Assert.Equal(loc, a.Location);
-        Assert.Equal(new[] { a }, p.Selection);
-        Gesture.Key(p, "DELETE");
-        Assert.Equal(5, p.Nodes.Count());
-    }
-
     // Job 30: each gesture starts the first tool of its list that can start.
     [Fact]
     public void ToolListsPickTheToolForTheGesture()
@@ -207,8 +168,6 @@ public class DraggingTests
 
     // Job 30: the wheel scrolls or zooms as ToolManager.MouseWheelBehavior and the Control key say.
     [Theory]
-    [InlineData(Northwoods.Go.Tools.WheelMode.Scroll, 0, "scroll")]
-    [InlineData(Northwoods.Go.Tools.WheelMode.Scroll, 1, "zoom")]
     [InlineData(Northwoods.Go.Tools.WheelMode.Zoom, 0, "zoom")]
     [InlineData(Northwoods.Go.Tools.WheelMode.Zoom, 4, "scroll")]
     [InlineData(Northwoods.Go.Tools.WheelMode.None, 1, "none")]

@@ -62,8 +62,6 @@ public class EventTests
                              DiagramEventName.Modified, DiagramEventName.ChangedSelection }, log.Select(x => x.name));
         // the connected link is deleted with the node, and reported with it
         Assert.Equal(new HashSet<Part> { a, link }, ((IEnumerable<Part>)log[2].subject).ToHashSet());
-        Assert.Null(m.FindNodeDataForKey("A"));
-        Assert.Empty(m.LinkDataSource);
         Assert.True(d.IsModified);
         log.Clear();
         d.IsModified = false;

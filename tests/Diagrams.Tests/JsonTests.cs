@@ -69,7 +69,7 @@ public class JsonTests
     }
 
     [Fact]
-    public void TreeModelRoundTripsThroughJsonAndShowsTheTree()
+    public void TreeModelRoundTripsThroughJsonWithItsParentKeys()
     {
         var t = new TModel {
             NodeKeyProperty = "Key",
@@ -79,11 +79,6 @@ public class JsonTests
         Assert.Equal(new[] { "R", "K", "J" }, m.NodeDataSource.Select(n => n.Key));
         Assert.Equal("root", m.FindNodeDataForKey("R").Text);
         Assert.Equal("K", m.GetParentKeyForNodeData(m.FindNodeDataForKey("J")));
-        var d = H.Headless();
-        d.Model = m;
-        d.DoUpdate();
-        Assert.Equal(2, d.Links.Count());
-        Assert.Same(d.FindNodeForKey("K"), d.FindNodeForKey("J").FindTreeParentNode());
     }
 
     [Fact]

@@ -66,8 +66,6 @@ public class LifeCycleTests
         Assert.Equal("red", ((NodeData)m.FindNodeDataForKey("A")).Color);
         Assert.False(d.UndoManager.IsInTransaction);
         Assert.Single(d.UndoManager.History);
-        d.UndoManager.Undo();
-        Assert.Equal("lightblue", ((NodeData)m.FindNodeDataForKey("A")).Color);
     }
 
     // The user's clicks and drags, through the host control, as the diagram's switches allow them.

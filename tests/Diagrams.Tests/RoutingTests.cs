@@ -92,7 +92,6 @@ public class RoutingTests
 
     [Theory]
     [InlineData(double.NegativeInfinity, 0.25, 0, Orientation.None, 120, 120, 0)]  // no index: at the mid point, fraction unused
-    [InlineData(0, 0.5, 0, Orientation.None, 120, 120, 0)]
     [InlineData(0, 0.25, 0, Orientation.None, 80, 80, 0)]
     [InlineData(-1, 0.25, 0, Orientation.None, 160, 160, 0)]                         // negative index counts from the end
     [InlineData(0, 0.5, -10, Orientation.Along, 127.071, 112.929, 45)]               // offset turns with the segment

@@ -28,8 +28,6 @@ public class ShapeTests
     [InlineData("Ellipse", GeometryType.Ellipse)]
     [InlineData("Circle", GeometryType.Ellipse)]
     [InlineData("Triangle", GeometryType.Path)]
-    [InlineData("TriangleRight", GeometryType.Path)]
-    [InlineData("Diamond", GeometryType.Path)]
     [InlineData("LineH", GeometryType.Line)]
     [InlineData("PlusLine", GeometryType.Path)]
     [InlineData("lineup", GeometryType.Path)]

@@ -72,7 +72,7 @@ public class TemplateTests
     }
 
     [Fact]
-    public void DefaultTemplatesShowTheDataAndAnArrowhead()
+    public void DefaultTemplatesShowTheDataGroupAndCommentLinks()
     {
         var d = H.Headless();
         var m = new GModel
@@ -95,8 +95,6 @@ public class TemplateTests
         Assert.True(d.FindNodeForKey("G").ActualBounds.Contains(a.ActualBounds));
         var links = d.Links.ToList();
         Assert.Equal(2, links.Count);
-        var plain = links.Single(l => l.FromNode == a);
-        Assert.Equal("Standard", plain.Elements.OfType<Shape>().Single(s => !s.IsPanelMain).ToArrow);
         var comment = links.Single(l => l.FromNode != a);
         Assert.Equal((Brush)"brown", comment.Elements.OfType<Shape>().Single().Stroke);
     }

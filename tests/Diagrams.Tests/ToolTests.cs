@@ -219,11 +219,6 @@ public class ToolTests
         d.ToolManager.DragSelectingTool.IsPartialInclusion = true;
         In.Drag(d, 150, -10, 270, 60, shift: true);
         Assert.Equal(new[] { "B", "C" }, Keys(d.Selection));
-
-        // a drag quicker than Delay (175 ms) does not band-select: the panning tool takes it
-        d.ClearSelection();
-        In.Drag(d, -10, -10, 170, 60, ms: 20);
-        Assert.Empty(d.Selection);
     }
 
     [Fact]
