@@ -28,6 +28,22 @@ public static class H
         return d;
     }
 
+    // One node at the origin holding the given elements, in a headless diagram of the given size.
+    public static Diagram Show(double w, double h, params GraphObject[] elts)
+    {
+        var d = Headless(w, h);
+        var node = new Node(Northwoods.Go.PanelLayouts.PanelLayoutPosition.Instance) { Location = new Point(0, 0) };
+        node.Add(elts);
+        d.Add(node);
+        d.DoUpdate();
+        return d;
+    }
+
+    // The view exported as a PNG on white, decoded.
+    public static SkiaSharp.SKBitmap Export(Diagram d) =>
+        SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(d.GetImageData(new ImageDataProperties {
+            Size = d.ViewSize, Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white" })!));
+
     public static GModel Graph(params string[] keys) => new GModel {
         NodeDataSource = keys.Select(k => new NodeData { Key = k, Text = k }).ToList(),
     };

@@ -38,31 +38,17 @@ public class PictureTests : IDisposable
         return path;
     }
 
-    private static Diagram Show(params GraphObject[] elts)
-    {
-        var d = H.Headless(200, 200);
-        var node = new Node(PanelLayoutPosition.Instance) { Location = new Point(0, 0) };
-        node.Add(elts);
-        d.Add(node);
-        d.DoUpdate();
-        return d;
-    }
-
-    private static SKBitmap Export(Diagram d) =>
-        SKBitmap.Decode(Convert.FromBase64String(d.GetImageData(new ImageDataProperties {
-            Size = d.ViewSize, Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white" })!));
-
     [Fact]
     public void BitmapFileGetsItsNaturalSizeAndIsDrawn()
     {
         var png = MakePng();
         object? loaded = null;
         var pic = new Picture { SuccessFunction = (p, e) => loaded = e, Source = png };
-        var d = Show(pic);
+        var d = H.Show(200, 200, pic);
         Assert.NotNull(loaded);
         Assert.Equal(new Size(20, 10), pic.NaturalBounds.Size);
         Assert.Equal(new Size(20, 10), pic.ActualBounds.Size);
-        using var bmp = Export(d);
+        using var bmp = H.Export(d);
         Assert.Equal(SKColors.Red, bmp.GetPixel(3, 5));
         Assert.Equal(SKColors.Lime, bmp.GetPixel(16, 5));
         Assert.Equal(SKColors.White, bmp.GetPixel(25, 5));
@@ -74,9 +60,9 @@ public class PictureTests : IDisposable
         var svg = MakeSvg();
         var natural = new Picture(svg);
         var scaled = new Picture(svg) { Width = 60, Height = 40, Position = new Point(100, 100) };
-        var d = Show(natural, scaled);
+        var d = H.Show(200, 200, natural, scaled);
         Assert.Equal(new Size(30, 20), natural.NaturalBounds.Size);
-        using var bmp = Export(d);
+        using var bmp = H.Export(d);
         Assert.Equal(SKColors.Blue, bmp.GetPixel(15, 10));
         Assert.Equal(SKColors.White, bmp.GetPixel(35, 10));
         Assert.Equal(SKColors.Blue, bmp.GetPixel(155, 135));
@@ -92,7 +78,7 @@ public class PictureTests : IDisposable
         // a second picture with the same source gets the saved error too
         var again = new Picture { ErrorFunction = (p, e) => errors.Add(e) };
         again.Source = missing;
-        Show(pic, again);
+        H.Show(200, 200, pic, again);
         Assert.Equal(2, errors.Count);
         Assert.False(loaded);
         Assert.Equal(new Size(0, 0), pic.NaturalBounds.Size);
@@ -109,9 +95,9 @@ public class PictureTests : IDisposable
         // fill: stretched to 40x40
         var fill = new Picture(png) { Width = 40, Height = 40, ImageStretch = ImageStretch.Fill, Position = new Point(100, 0) };
         var flipped = new Picture(png) { Flip = Flip.Horizontal, Position = new Point(0, 100) };
-        var d = Show(crop, uniform, fill, flipped);
+        var d = H.Show(200, 200, crop, uniform, fill, flipped);
         Assert.Equal(new Size(10, 10), crop.NaturalBounds.Size);
-        using var bmp = Export(d);
+        using var bmp = H.Export(d);
         Assert.Equal(SKColors.Lime, bmp.GetPixel(2, 5));
         Assert.Equal(SKColors.White, bmp.GetPixel(60, 5));
         Assert.Equal(SKColors.Red, bmp.GetPixel(55, 20));

@@ -8,20 +8,6 @@ namespace Diagrams.Tests;
 // Job 14: predefined figures, path strings through Geometry, GeometryStretch, strokes, dashes, hit-testing.
 public class ShapeTests
 {
-    private static Diagram Show(double w, double h, params GraphObject[] elts)
-    {
-        var d = H.Headless(w, h);
-        var node = new Node(PanelLayoutPosition.Instance) { Location = new Point(0, 0) };
-        node.Add(elts);
-        d.Add(node);
-        d.DoUpdate();
-        return d;
-    }
-
-    private static SKBitmap Export(Diagram d) =>
-        SKBitmap.Decode(Convert.FromBase64String(d.GetImageData(new ImageDataProperties {
-            Size = d.ViewSize, Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white" })!));
-
     [Theory]
     [InlineData("Rectangle", GeometryType.Rectangle)]
     [InlineData("RoundedRectangle", GeometryType.Path)]
@@ -34,7 +20,7 @@ public class ShapeTests
     public void FiguresFillTheirSize(string figure, GeometryType type)
     {
         var s = new Shape(figure) { Width = 60, Height = 40, StrokeWidth = 2 };
-        Show(200, 200, s);
+        H.Show(200, 200, s);
         Assert.Equal(type, s.Geometry.Type);
         var b = s.Geometry.Bounds;
         Assert.True(b.X >= 0 && b.Y >= 0 && b.Right <= 60.001 && b.Bottom <= 40.001, b.ToString());
@@ -48,7 +34,7 @@ public class ShapeTests
     {
         var tri = new Shape("Triangle") { Width = 100, Height = 100, Fill = "red", StrokeWidth = 0 };
         var ring = new Shape("Ellipse") { Width = 100, Height = 100, Fill = null, Stroke = "black", StrokeWidth = 4, Position = new Point(200, 0) };
-        var d = Show(400, 200, tri, ring);
+        var d = H.Show(400, 200, tri, ring);
         // inside the triangle near its base; an upper corner of its bounds is empty
         Assert.Same(tri, d.FindElementAt(new Point(50, 90)));
         Assert.Same(tri, d.FindElementAt(new Point(50, 10)));
@@ -56,7 +42,7 @@ public class ShapeTests
         // an unfilled ellipse is hit on its outline only
         Assert.Same(ring, d.FindElementAt(new Point(202, 50)));
         Assert.NotSame(ring, d.FindElementAt(new Point(250, 50)));
-        using var bmp = Export(d);
+        using var bmp = H.Export(d);
         Assert.Equal(SKColors.Red, bmp.GetPixel(50, 90));
         Assert.Equal(SKColors.White, bmp.GetPixel(5, 5));
     }
@@ -69,7 +55,7 @@ public class ShapeTests
         var fill = new Shape { GeometryString = path, StrokeWidth = 0, Width = 200, Height = 200, GeometryStretch = GeometryStretch.Fill, Position = new Point(0, 100) };
         var uniform = new Shape { GeometryString = path, StrokeWidth = 0, Width = 200, Height = 200, GeometryStretch = GeometryStretch.Uniform, Position = new Point(0, 400) };
         var none = new Shape { GeometryString = path, StrokeWidth = 0, Width = 200, Height = 200, GeometryStretch = GeometryStretch.None, Position = new Point(0, 700) };
-        Show(300, 1000, natural, fill, uniform, none);
+        H.Show(300, 1000, natural, fill, uniform, none);
 
         Assert.Equal(new Size(100, 50), natural.ActualBounds.Size);
         Assert.Equal(new Rect(0, 0, 200, 200), fill.Geometry.Bounds);
@@ -85,8 +71,8 @@ public class ShapeTests
     {
         var solid = new Shape("LineH") { Width = 200, Height = 0, Stroke = "blue", StrokeWidth = 6, Position = new Point(0, 20) };
         var dashed = new Shape("LineH") { Width = 200, Height = 0, Stroke = "blue", StrokeWidth = 6, StrokeDashArray = new float[] { 20, 20 }, Position = new Point(0, 60) };
-        var d = Show(220, 100, solid, dashed);
-        using var bmp = Export(d);
+        var d = H.Show(220, 100, solid, dashed);
+        using var bmp = H.Export(d);
         // the solid line's centre is at y = 23, six pixels thick
         Assert.Equal(SKColors.Blue, bmp.GetPixel(30, 21));
         Assert.Equal(SKColors.Blue, bmp.GetPixel(30, 25));

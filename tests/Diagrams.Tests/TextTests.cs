@@ -102,10 +102,6 @@ public class TextTests
         Assert.True(tb.NaturalBounds.Width <= 60);
     }
 
-    private static SKBitmap Export(Diagram d) =>
-        SKBitmap.Decode(Convert.FromBase64String(d.GetImageData(new ImageDataProperties {
-            Size = d.ViewSize, Position = new Point(0, 0), Scale = 1, Padding = new Margin(0), Background = "white" })!));
-
     private static bool DarkRow(SKBitmap bmp, int x0, int x1, int y)
     {
         for (var x = x0; x <= x1; x++) if (bmp.GetPixel(x, y).Red > 128) return false;
@@ -121,7 +117,7 @@ public class TextTests
         var strike = new TextBlock("i    i") { Font = font, Stroke = "black", IsStrikethrough = true };
         var right = new TextBlock("i") { Font = font, Stroke = "black", Width = 300, TextAlign = TextAlign.Right };
         var d = Show(plain, under, strike, right);
-        using var bmp = Export(d);
+        using var bmp = H.Export(d);
         var h = plain.NaturalBounds.Height;
         var w = (int)plain.NaturalBounds.Width;
         int underY = (int)(h * 0.8), strikeY = (int)Math.Floor(h - h / 2.2);
