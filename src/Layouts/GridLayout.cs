@@ -97,19 +97,7 @@ public class GridLayout : Layout
                     cy += rowheight + 20;
                     rowheight = 0;
                 }
-                // The part's actual top-left corner lies inside its layout bounds by its Margin
-                // (or as BoundsComputation has it).
-                var ab = part.ActualBounds;
-                double offx = ab.X - bounds.X;
-                double offy = ab.Y - bounds.Y;
-                if (double.IsNaN(offx) || double.IsNaN(offy))
-                {
-                    offx = part.Margin.Left;
-                    offy = part.Margin.Top;
-                }
-                part.Move(cx + offx, cy + offy, false);
-                if (part is Group grp)
-                    grp.NeedsLocation = false;
+                MoveLayoutBounds(part, bounds, cx, cy);
                 cx += cellw + 20;
                 rowheight = Math.Max(rowheight, Math.Max(h, 50));
                 col++;

@@ -527,6 +527,29 @@ public class Layout
     }
 
     /// <summary>
+    /// Moves a part so that its layout bounds, as <see cref="GetLayoutBounds" /> gave them,
+    /// start at the given point, and marks a moved Group as placed.
+    /// </summary>
+    /// <remarks>
+    /// The part's actual top-left corner lies inside its layout bounds by its Margin
+    /// (or as <see cref="BoundsComputation" /> has it).
+    /// </remarks>
+    internal void MoveLayoutBounds(Part part, Rect layoutbounds, double x, double y)
+    {
+        var ab = part.ActualBounds;
+        double offx = ab.X - layoutbounds.X;
+        double offy = ab.Y - layoutbounds.Y;
+        if (double.IsNaN(offx) || double.IsNaN(offy))
+        {
+            offx = part.Margin.Left;
+            offy = part.Margin.Top;
+        }
+        part.Move(x + offx, y + offy, false);
+        if (part is Group grp)
+            grp.NeedsLocation = false;
+    }
+
+    /// <summary>
     /// Gets or sets a function for determining the <see cref="Rect" /> bounds used when laying out a given
     /// <see cref="Part" />.
     /// The function takes the <see cref="Part" /> and a <see cref="Layout" />

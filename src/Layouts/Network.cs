@@ -337,19 +337,8 @@ public class Network<V, E, Y>
         {
             var node = _Node;
             if (node == null) return;
-            // The node's position is its actual top-left corner, which lies inside its layout
-            // bounds by the Margin (or as the layout's BoundsComputation has it).
-            var lb = _Network.Layout.GetLayoutBounds(node);
-            var ab = node.ActualBounds;
-            double offx = ab.X - lb.X;
-            double offy = ab.Y - lb.Y;
-            if (double.IsNaN(offx) || double.IsNaN(offy))
-            {
-                offx = node.Margin.Left;
-                offy = node.Margin.Top;
-            }
-            node.Move(new Point(_Bounds.X + offx, _Bounds.Y + offy));
-            if (node is Group g) g.NeedsLocation = false;
+            var layout = _Network.Layout;
+            layout.MoveLayoutBounds(node, layout.GetLayoutBounds(node), _Bounds.X, _Bounds.Y);
         }
     }
 
