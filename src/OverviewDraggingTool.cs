@@ -107,9 +107,9 @@ internal class OverviewDraggingTool : DraggingTool
         if (!_Offset.HasValue)
         {
             // The offset is computed once per drag from the first mouse-down point relative to the
-            // box location, then reused for every later move.
+            // observed viewport position, then reused for every later move.
             var doc = overview.FirstInput.DocumentPoint;
-            var bloc = box.Location;
+            var bloc = observed.Position;
             _Offset = new Point(doc.X - bloc.X, doc.Y - bloc.Y);
         }
         var p = overview.LastInput.DocumentPoint;

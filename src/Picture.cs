@@ -417,6 +417,7 @@ namespace Northwoods.Go
                 if (!old.Equals(value))
                 {
                     this._SourceRect = value;
+                    this.InvalidateMeasure();
                     this.InvalidateDraw();
                     this.RaiseChanged(nameof(SourceRect), old, value);
                 }

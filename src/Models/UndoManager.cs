@@ -527,6 +527,7 @@ namespace Northwoods.Go.Models {
               if (len == 0) {
                 // A length of zero keeps nothing, and the append below is skipped too.
                 his.Clear(); // no history to keep
+                HistoryIndex = -1;
               }
               else if (his.Count >= len) {
                 Transaction? t = his[0];

@@ -218,10 +218,10 @@ public class HostTests : IDisposable
         Assert.Equal(d.ViewportBounds.Center.Y, box.Center.Y, 3);
         // dragging the box by 50 document units scrolls the diagram by as much
         Drag(win, At(ov, box.Center), At(ov, new Point(box.Center.X - 50, box.Center.Y + 50)));
-        // the box is drawn half its stroke outside the viewport, which the drag takes with it: one overview pixel
-        var px = 1 / ov.Scale;
-        Assert.InRange(d.Position.X, 250 - px, 250);
-        Assert.InRange(d.Position.Y, 250 - px, 250);
+        // to within the rounding of the pointer to an overview pixel
+        var px = 0.5 / ov.Scale;
+        Assert.Equal(250, d.Position.X, px);
+        Assert.Equal(250, d.Position.Y, px);
         Assert.Equal(d.ViewportBounds.Center.X, ov.Box.ActualBounds.Center.X, 3);
     }
 

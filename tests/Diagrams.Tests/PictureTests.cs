@@ -106,5 +106,12 @@ public class PictureTests : IDisposable
         Assert.Equal(SKColors.Red, bmp.GetPixel(105, 35));
         Assert.Equal(SKColors.Lime, bmp.GetPixel(3, 105));
         Assert.Equal(SKColors.Red, bmp.GetPixel(16, 105));
+        // a new SourceRect after measuring measures anew: the whole image, unsqueezed
+        crop.SourceRect = new Rect(0, 0, 20, 10);
+        d.DoUpdate();
+        Assert.Equal(new Size(20, 10), crop.NaturalBounds.Size);
+        using var whole = H.Export(d);
+        Assert.Equal(SKColors.Red, whole.GetPixel(8, 5));
+        Assert.Equal(SKColors.Lime, whole.GetPixel(12, 5));
     }
 }

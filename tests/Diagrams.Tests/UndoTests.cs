@@ -60,6 +60,17 @@ public class UndoTests
         d.Commit(dd => d.FindNodeForKey("B").Move(200, 0), "move B");
         Assert.Equal(new[] { "move B" }, um.History.Select(h => h.Name));
         Assert.False(um.CanRedo());
+
+        // a history emptied by a zero length takes its index with it
+        um.MaxHistoryLength = 0;
+        d.Commit(dd => a.Move(60, 0), "dropped");
+        Assert.Empty(um.History);
+        um.MaxHistoryLength = 999;
+        d.Commit(dd => a.Move(90, 0), "kept");
+        Assert.Equal(0, um.HistoryIndex);
+        Assert.True(um.CanUndo());
+        um.Undo();
+        Assert.Equal(new Point(60, 0), a.Location);
     }
 
     [Fact]
