@@ -663,11 +663,15 @@ namespace Northwoods.Go.Avalonia
 
         private void MaybeShadow(bool fill)
         {
-            if (!HasShadowsOn) return;
-            if (_ShadowColor == null) return;
+            if (!HasShadowsOn || _ShadowColor == null)
+            {
+                if (fill) _CurrentFill.ImageFilter = null;
+                else _CurrentStroke.ImageFilter = null;
+                return;
+            }
             if (fill)
             {
-                // The drop shadow is set on the paint and stays there until the paint is replaced.
+                // The drop shadow is set on the paint and is cleared from it when shadows are off.
                 // The offsets are divided by the document scale, while the blur is not.
                 _CurrentFill.ImageFilter = SKImageFilter.CreateDropShadow(_ShadowOffsetX / _DocumentScale, _ShadowOffsetY / _DocumentScale, _ShadowBlur, _ShadowBlur, PlatformConverters.StringToColor(_ShadowColor));
             }
