@@ -280,6 +280,7 @@ namespace Northwoods.Go
               distTo = dist;
             }
           }
+          if (from < 0) return to >= 0 && Colors.IsDark(d[to]);
           if (from > to)
           {
             var f = from;
