@@ -230,7 +230,6 @@ namespace Northwoods.Go
                 {
                     var pp = new HashSet<Part>();
                     var enumerator = parts.GetEnumerator();
-                    enumerator.Reset();
                     while (enumerator.MoveNext())
                     {
                         var p = enumerator.Current;
