@@ -175,10 +175,11 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
             if (scale.HasValue) {
                 // first take care of NaN width or NaN height
                 var szscale = scale.Value;
-                // A NaN scale is replaced by the default scale. The widths below still use
-                // szscale, the original value read before this replacement.
+                // A NaN scale is replaced by the default scale. The widths below use szscale,
+                // which gets the same replacement.
                 if (double.IsNaN(szscale)) { // presumably width can't be NaN
                     scale = scaleFactor;
+                    szscale = scaleFactor;
                 }
 
                 // Size is only partly real, so one dimension is requested and the other is derived
@@ -339,7 +340,8 @@ public partial class Diagram : IDiagram, IHasContextMenu, IHasToolTip {
 
         // The page has the same integer pixel size as the computed image. The document must be
         // closed so the file is completed.
-        var document = SkiaSharp.SKDocument.CreatePdf(SkiaSharp.SKFileWStream.OpenStream(path));
+        using var stream = SkiaSharp.SKFileWStream.OpenStream(path);
+        using var document = SkiaSharp.SKDocument.CreatePdf(stream);
         var canvas = document.BeginPage(w, h);
         canvas.Clear(ctx._BackColor);
         canvas.DrawPicture(ctx._Picture);
