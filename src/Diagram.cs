@@ -660,7 +660,7 @@ namespace Northwoods.Go
     {
       var pred = default(System.Predicate<Part>);
       if (selectable) pred = (part) => part != null && part.CanSelect();
-      return this.FindElementsAtNoTemp<T, S>(p, (x) => (T)x.Part, pred, coll);
+      return this.FindElementsAtNoTemp<T, S>(p, (x) => x.Part as T, pred, coll);
     }
 
     /// <summary>Finds all Parts that are at the given point, if any.</summary>
