@@ -693,9 +693,9 @@ namespace Northwoods.Go
 
       // The intersection must lie within the extent of the segment
       double n;
-      // The extent is checked along whichever axis the ray spans less of, taken from F and G.
-      double F = (p1x - p2x);
-      double G = (p1y - p2y);
+      // The extent is checked along whichever axis the chord spans more of, taken from F and G.
+      double F = (sx - ex);
+      double G = (sy - ey);
       if (System.Math.Abs(F) < System.Math.Abs(G))
       {
         if (sy < ey)
