@@ -132,7 +132,7 @@ namespace Northwoods.Go
                 if (copy._Layout != null) copy._Layout.Group = null;
                 copy._Layout = null;
             }
-            this._ExternalLinksConnected = null;
+            copy._ExternalLinksConnected = null;
         }
 
         /// <summary>
