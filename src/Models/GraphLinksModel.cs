@@ -834,7 +834,7 @@ namespace Northwoods.Go.Models {
     /// C# 8 is too old to directly implement the update
     /// of an interface via a default implementation.
     void ILinkPortsModel.SetPortIdForLinkData(object linkdata, object portid, bool isfrom) {
-      if (portid == null) { SetPortIdForLinkData((TLinkData)linkdata, default(TPort), isfrom); return; }
+      if (portid == null || (portid is string ps && ps.Length == 0 && !(portid is TPort))) { SetPortIdForLinkData((TLinkData)linkdata, default(TPort), isfrom); return; }
       SetPortIdForLinkData((TLinkData)linkdata, (TPort)portid, isfrom);
     }
 
