@@ -798,7 +798,7 @@ namespace Northwoods.Go.Models
 
         private void ReadSharedModelData(IncrementalData obj)
         {
-            SharedData = obj.SharedData;
+            if (obj.SharedData != null) SharedData = obj.SharedData;
         }
 
         internal Dictionary<object, HashSet<object>> _NestedDataPartDataMap;
@@ -1053,6 +1053,7 @@ namespace Northwoods.Go.Models
             // Returns null for events that are not finished transactions.
             if (!e.IsTransactionFinished || !(val is Transaction)) return null;
             var incremental = ToIncrementalData(e);
+            if (incremental == null) return null;
             JsonSerializerOptions options = _JsonSerializerOptions;
             return JsonSerializer.Serialize(incremental, incremental.GetType(), options);
 
