@@ -68,9 +68,9 @@ namespace Northwoods.Go.Models
 
       // next check for Dictionary property
       System.Collections.IDictionary? di = obj as System.Collections.IDictionary;
-      // The first generic argument is checked on the concrete dictionary type, so a non-generic
-      // IDictionary such as Hashtable makes GetGenericArguments()[0] throw.
-      if (di != null && di.GetType().GetGenericArguments()[0] == typeof(string))
+      // The first generic argument is checked on the concrete dictionary type. A type without
+      // generic arguments, such as Hashtable, is indexed directly with the string key.
+      if (di != null && (di.GetType().GetGenericArguments().FirstOrDefault() ?? typeof(string)) == typeof(string))
         return di[prop!];
 
       return null;
@@ -159,9 +159,9 @@ namespace Northwoods.Go.Models
 
       // next check for Dictionary property
       System.Collections.IDictionary? di = obj as System.Collections.IDictionary;
-      // The same string-key check as the getter, so a non-generic dictionary also fails here when
-      // GetGenericArguments is indexed.
-      if (di != null && di.GetType().GetGenericArguments()[0] == typeof(string))
+      // The same string-key check as the getter, so a type without generic arguments is also
+      // indexed directly with the string key.
+      if (di != null && (di.GetType().GetGenericArguments().FirstOrDefault() ?? typeof(string)) == typeof(string))
       {
         pi = di.GetType().GetProperty("Item");
         if (pi != null)
