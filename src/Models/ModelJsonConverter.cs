@@ -151,9 +151,10 @@ namespace Northwoods.Go.Models
             break;
           default:
             // Whether an unknown property stops the read depends on Trace.Error, since its result
-            // is not thrown. If reading continues, the property's value is left unread and the
-            // next loop pass lands on that value token.
+            // is not thrown. If reading continues, the property's value is skipped so the next
+            // loop pass lands on the following property.
             Trace.Error(new JsonException("Unknown model property in JSON:" + propertyName));
+            reader.Skip();
             break;
         }
       }
