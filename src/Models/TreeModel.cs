@@ -30,6 +30,10 @@ public class TreeModel<TNodeData, TNodeKey, TSharedData>
   public TreeModel(IEnumerable<TNodeData>? nodedatasource = null) : base(nodedatasource) {
   }
 
+  /// Parameterless constructor, so the closed type can be created by the JSON converter.
+  public TreeModel() : this((IEnumerable<TNodeData>?)null) {
+  }
+
   /// Copying constructor.
   protected TreeModel(TreeModel<TNodeData, TNodeKey, TSharedData>? model) : base(model) {
     if (model != null) {
@@ -437,6 +441,10 @@ internal class TModelJsonConverter : ModelJsonConverter
     // accepted; other generics are rejected at once.
     if (typeToConvert.IsGenericType && typeToConvert.GetGenericTypeDefinition() != typeof(TreeModel<,,>)) {
       return false;
+    }
+
+    if (typeToConvert.IsGenericType && !typeToConvert.IsGenericTypeDefinition) {
+      return true;
     }
 
     var baseType = typeToConvert.BaseType;
