@@ -38,7 +38,7 @@ namespace Northwoods.Go
             ctx.ClearRect(0.0, 0.0, _CanvasWidth, _CanvasHeight); // clear the whole canvas in device coordinates
             // The observed diagram is drawn first and this Overview's layers after it, so the Box
             // is painted on top of the miniature.
-            DrawObserved(_Ctx); // draw within this Overview, everything that the Observed Diagram draws
+            DrawObserved(ctx); // draw within this Overview, everything that the Observed Diagram draws
             foreach (Layer layer in _Layers)
             {
                 layer.Draw(ctx, this, true); // draw within this Overview the Box Part and any templated tools in case they should be drawn in transformed coordinates
