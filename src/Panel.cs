@@ -1546,7 +1546,7 @@ public class Panel : GraphObject
             }
             // maindist2 stays at infinity when the main element was not hit, so mainpt never wins
             // in that case.
-            if (clip && maindist2 > mindist2)
+            if (clip && maindist2 < mindist2)
             {
                 result = mainpt;
             }
@@ -2614,9 +2614,8 @@ public class Panel : GraphObject
 
         if (ItemList != null)
         {
-            // In an item panel, every element added, including the leading template elements, is
-            // cast to Panel. This cast fails for an element that is not a Panel.
-            var d = ((Panel)element).Data;
+            // In an item panel, only elements that are Panels can carry item data.
+            var d = (element as Panel)?.Data;
             if (d != null)
             {
                 if (_ItemElementMap == null) _ItemElementMap = new Dictionary<object, Panel>();
@@ -2803,7 +2802,7 @@ public class Panel : GraphObject
                 break;
             }
         }
-        if (index != -1) InternalRemove(index);
+        if (index != -1) InternalRemove(index, true);
     }
 
     /// <summary>
@@ -2815,7 +2814,7 @@ public class Panel : GraphObject
     /// </remarks>
     public void RemoveAt(int idx)
     {
-        // Remove does not remove connected links (removelinks is false), but RemoveAt does.
+        // Both Remove and RemoveAt remove connected links (removelinks is true).
         if (idx >= 0) InternalRemove(idx, true);
     }
 
@@ -2827,8 +2826,8 @@ public class Panel : GraphObject
         obj.Panel = null;
         if (_ItemElementMap != null)
         {
-            // When the item map exists, the removed element is assumed to be a Panel.
-            var d = (obj as Panel).Data;
+            // When the item map exists, only a removed Panel can carry item data.
+            var d = (obj as Panel)?.Data;
             if (d != null) _ItemElementMap.Remove(d);
         }
         els.RemoveAt(index);
@@ -4150,9 +4149,8 @@ public class Panel : GraphObject
     /// </remarks>
     public Panel ItemTemplate
     {
-        // This uses the indexer. A map that exists but has no "" entry makes this throw
-        // KeyNotFoundException.
-        get { return _ItemTemplateMap == null ? null : _ItemTemplateMap[""]; }
+        // A map that exists but has no "" entry yields null.
+        get { return _ItemTemplateMap == null ? null : (_ItemTemplateMap.TryGetValue("", out var t) ? t : null); }
         set
         {
             if (_ItemTemplateMap == null)
