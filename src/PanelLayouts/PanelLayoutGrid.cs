@@ -145,11 +145,11 @@ public sealed class PanelLayoutGrid : PanelLayout {
                     context.LineWidth = gridline.StrokeWidth;
                     if (dashed) context.EnableDash(dash, gridline.StrokeDashOffset, (float)gridline.StrokeWidth);
                     context.BeginPath();
-                    // Starting one cell before the origin's cell index guarantees the first line
-                    // at or left of x=0 is visited; with origin 25 and width 10, startidx is 1,
-                    // giving x=35 first, while negative indices come from origins that lie left of
+                    // Starting at the index of the last line at or left of x=0 guarantees that
+                    // line is visited; with origin 25 and width 10, startidx is -3,
+                    // giving x=-5 first, while positive indices come from origins that lie left of
                     // the panel.
-                    int startidx = (int)Math.Floor((gridorgx - gridcellwidth) / gridcellwidth);
+                    int startidx = (int)Math.Floor(-gridorgx / gridcellwidth);
                     int max = startidx + (int)actualnumcellswide;
                     for (int i = startidx; i <= max; i++) {
                         double curx = i * gridcellwidth + gridorgx;
@@ -170,7 +170,7 @@ public sealed class PanelLayoutGrid : PanelLayout {
                     context.LineWidth = gridline.StrokeWidth;
                     if (dashed) context.EnableDash(dash, gridline.StrokeDashOffset, (float)gridline.StrokeWidth);
                     context.BeginPath();
-                    int startidx = (int)Math.Floor((gridorgy - gridcellheight) / gridcellheight);
+                    int startidx = (int)Math.Floor(-gridorgy / gridcellheight);
                     int max = startidx + (int)actualnumcellshigh;
                     for (int j2 = startidx; j2 <= max; j2++) {
                         double cury = j2 * gridcellheight + gridorgy;
@@ -188,7 +188,7 @@ public sealed class PanelLayoutGrid : PanelLayout {
                     double barwid = gridline.Width;
                     // A bar with no explicit width spans a whole cell.
                     if (double.IsNaN(barwid)) barwid = gridcellwidth;
-                    int startidx = (int)Math.Floor((gridorgx - gridcellwidth) / gridcellwidth);
+                    int startidx = (int)Math.Floor(-gridorgx / gridcellwidth);
                     int max = startidx + (int)actualnumcellswide;
                     for (int k = startidx; k <= max; k++) {
                         double curx = k * gridcellwidth + gridorgx;
@@ -205,7 +205,7 @@ public sealed class PanelLayoutGrid : PanelLayout {
                     panel.SetBrush(context, gridline.Fill, true, natrect, actrect);
                     double barhgt = gridline.Height;
                     if (double.IsNaN(barhgt)) barhgt = gridcellheight;
-                    int startidx = (int)Math.Floor((gridorgy - gridcellheight) / gridcellheight);
+                    int startidx = (int)Math.Floor(-gridorgy / gridcellheight);
                     int max = startidx + (int)actualnumcellshigh;
                     for (int l = startidx; l <= max; l++) {
                         double cury = l * gridcellheight + gridorgy;
