@@ -73,7 +73,7 @@ public sealed class PanelLayoutLink : PanelLayout {
         double lw = routeBounds.Width;   // stretchable link
         double lh = routeBounds.Height;   // stretchable link
 
-        List<Rect> cb = link._ChildrenBounds;
+        List<Rect> cb = (ad != null) ? ad._ChildrenBounds : link._ChildrenBounds;
         cb.Clear();
 
         // The main path is added first so it is always cb[0], which Arrange assumes when a main
@@ -366,7 +366,7 @@ public sealed class PanelLayoutLink : PanelLayout {
         // Must match Measure's choice so cb[0] is applied to the same main element.
         Shape? mainElement = (part as Adornment != null) ? null : link.Path;
 
-        List<Rect> cb = link._ChildrenBounds;
+        List<Rect> cb = (ad != null) ? ad._ChildrenBounds : link._ChildrenBounds;
         if (cb.Count != 0) {
             int idx = 0;
             if (mainElement != null && idx < cb.Count) {
