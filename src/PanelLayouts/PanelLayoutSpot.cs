@@ -120,6 +120,7 @@ namespace Northwoods.Go.PanelLayouts
                     margin = child.Margin;
                     var childmarginLeft = margin.Left;
                     var childmarginRight = margin.Right;
+                    var childmarginTop = margin.Top;
                     mainwidth = margin.Right + margin.Left;
                     mainheight = margin.Top + margin.Bottom;
 
@@ -132,7 +133,7 @@ namespace Northwoods.Go.PanelLayouts
                             // Fill stretches to the main rect's size exactly, so all of this
                             // child's margins are dropped from its union extent and from the
                             // offset.
-                            mainwidth = mainheight = childmarginLeft = childmarginRight = 0;
+                            mainwidth = mainheight = childmarginLeft = childmarginRight = childmarginTop = 0;
                             break;
                         case Stretch.Horizontal:
                             childwidth = mainsizeWidth;
@@ -140,9 +141,9 @@ namespace Northwoods.Go.PanelLayouts
                             break;
                         case Stretch.Vertical:
                             childheight = mainsizeHeight;
-                            // Vertical stretch clears the horizontal margin terms, matching the
-                            // Horizontal case, and leaves the vertical margin in mainheight.
-                            mainwidth = childmarginLeft = 0;
+                            // Vertical stretch clears the vertical margin terms, mirroring the
+                            // Horizontal case, and leaves the horizontal margin in mainwidth.
+                            mainheight = childmarginTop = 0;
                             break;
                     }
                     child.Measure(childwidth, childheight, 0, 0);
@@ -164,8 +165,8 @@ namespace Northwoods.Go.PanelLayouts
                         if (elem == childpanel) elem = null;  // stop infinite recursion
                     }
                     var tmpx = mainrect.X - childmarginLeft;
-                    // The vertical start subtracts margin.Right, not margin.Top.
-                    var tmpy = mainrect.Y - childmarginRight;
+                    // The vertical start subtracts the top margin.
+                    var tmpy = mainrect.Y - childmarginTop;
                     if (elem != null)
                     {  // for "spot" panels, have to measure in order to find positions
                         // The child must be arranged at its measured size before the focus
@@ -196,8 +197,8 @@ namespace Northwoods.Go.PanelLayouts
                         // Worked example: main 100x60, Alignment Spot.Center, focus Center, child
                         // 20x10, no offsets or margins: tmpx = 0.5*100 - 0.5*20 = 40, tmpy =
                         // 0.5*60 - 0.5*10 = 25, so the child is centered.
-                        tmpx += spot.X * mainsizeWidth + spot.OffsetX - (focus.X * csize.Width + focus.OffsetX) - margin.Left;
-                        tmpy += spot.Y * mainsizeHeight + spot.OffsetY - (focus.Y * csize.Height + focus.OffsetY) - margin.Top;
+                        tmpx += spot.X * mainsizeWidth + spot.OffsetX - (focus.X * csize.Width + focus.OffsetX);
+                        tmpy += spot.Y * mainsizeHeight + spot.OffsetY - (focus.Y * csize.Height + focus.OffsetY);
                     }
                     // The first placed child starts the union instead of joining an empty rect, so
                     // the origin at 0,0 is never pulled in.
@@ -233,9 +234,9 @@ namespace Northwoods.Go.PanelLayouts
 
             // now possibly re-measure the main element
             stretch = main.Stretch;
-            // An explicit Stretch on the main element wins; only None falls back to the effective
+            // An explicit Stretch on the main element wins; only Default falls back to the effective
             // (possibly inherited) stretch.
-            if (stretch == Stretch.None) stretch = main.GetEffectiveStretch(false);
+            if (stretch == Stretch.Default) stretch = main.GetEffectiveStretch(false);
             switch (stretch)
             {
                 case Stretch.None: return;
