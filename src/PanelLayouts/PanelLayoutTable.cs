@@ -788,7 +788,7 @@ public sealed class PanelLayoutTable : PanelLayout {
 
         // Only a real move or resize of a row or column panel invalidates the containing group and
         // notifies ports.
-        if (!bnds.EqualsApproxClose(oact)) {
+        if (!child.ActualBounds.EqualsApproxClose(oact)) {
           if (pt != null) {
             pt.InvalidateContainingGroup();
             child._NotifyPorts(pt);
