@@ -331,7 +331,7 @@ namespace Northwoods.Go
                 {
                     if (list != null)
                     {
-                        foreach (var pic in list)
+                        foreach (var pic in new List<Picture>(list))
                         {
                             diag._PicturesToInvalidate.Add(pic);
                             diag.RequestUpdate(); 
