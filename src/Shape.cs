@@ -2160,7 +2160,7 @@ namespace Northwoods.Go
                         }
                         else if (type == SegmentType.QuadraticBezier)
                         {
-                            inter = Geo.BezierNearestIntersectionOnLine(lastx, lasty, lastx + 0 * (seg.Point1X - lastx), lasty + 0 * (seg.Point1Y - lasty), x + 0 * (seg.Point1X - x), y + 0 * (seg.Point1Y - y), x, y, figstartx, figstarty, end_x, end_y, btolerance, ref temp);
+                            inter = Geo.BezierNearestIntersectionOnLine(lastx, lasty, lastx + 2.0 / 3.0 * (seg.Point1X - lastx), lasty + 2.0 / 3.0 * (seg.Point1Y - lasty), x + 2.0 / 3.0 * (seg.Point1X - x), y + 2.0 / 3.0 * (seg.Point1Y - y), x, y, figstartx, figstarty, end_x, end_y, btolerance, ref temp);
                         }
                         else if (type == SegmentType.Arc || type == SegmentType.SvgArc)
                         {
