@@ -59,7 +59,7 @@ public class TextBlock : GraphObject, IGraduatedObject
     private IHostInfo? _TextEditor;
     private Func<TextBlock, string, string, bool>? _TextValidation;
     private Action<TextBlock, string, string>? _TextEdited;
-    private List<string>? _Choices;
+    private IList<string>? _Choices;
     private Action<TextEditingTool, string, string>? _ErrorFunction;
 
     private double _SpacingAbove = 0;
@@ -1180,9 +1180,9 @@ public class TextBlock : GraphObject, IGraduatedObject
                     t += stringheight;
                     this.LineCount++;
                 }
-                // This checks for an exact match. Wrapped segments can push LineCount past
-                // MaxLines, and then the loop continues.
-                if (this.LineCount == this._MaxLines) {
+                // Wrapped segments can push LineCount past MaxLines, so the loop stops once
+                // LineCount reaches or passes it.
+                if (this.LineCount >= this._MaxLines) {
                    done = true;
                 }
             }
@@ -1399,8 +1399,7 @@ public class TextBlock : GraphObject, IGraduatedObject
             var old = this._Choices;
             if (old != value)
             {
-                // This cast throws if the given IList is not a List<string>.
-                this._Choices = (List<string>?)value;
+                this._Choices = value;
                 this.RaiseChanged(nameof(Choices), old, value);
             }
         }
