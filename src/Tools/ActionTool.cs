@@ -194,8 +194,8 @@ namespace Northwoods.Go.Tools
             var obj = _ActElt; // ActionTools can be shared by many parts and panels, so remember target.
             if (obj == null)
             {
-                // Without a remembered target there is nothing to notify, and the tool is not
-                // stopped here.
+                // Without a remembered target there is nothing to notify.
+                StopTool();
                 return;
             }
 
