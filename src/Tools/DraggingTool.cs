@@ -527,9 +527,9 @@ namespace Northwoods.Go.Tools {
         var part = kvp.Key;
         if (part.IsNodeLike() && part.CanCopy()) {
           // Every dragged part was passed to CopyParts when CopiesEffectiveCollection is true;
-          // when it is false only the selection was copied, so this lookup depends on the
-          // dictionary returned by CopyParts holding the part.
-          var copy = copies[part];
+          // when it is false only the selection was copied, so the dictionary returned by
+          // CopyParts may not hold the part.
+          copies.TryGetValue(part, out var copy);
           if (copy != null) {
             copy.Location = part.Location;
             copy.EnsureBounds();
