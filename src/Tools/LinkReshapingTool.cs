@@ -705,6 +705,7 @@ namespace Northwoods.Go.Tools {
             }
           }
           // change the X and Y coordinates of this Point
+          Handle.SegmentIndex = shandle;
           link.SetPoint(shandle, newPoint.X, newPoint.Y);
         }
       }
