@@ -268,6 +268,12 @@ namespace Northwoods.Go.Tools
                 editor = tb.TextEditor;
             }
 
+            if (editor == null)
+            {
+                StopTool();
+                return;
+            }
+
             _TemporaryTextBlock = TextBlock.Copy() as TextBlock;
 
             var textArea = new Rect(TextBlock.GetDocumentPoint(Spot.TopLeft), TextBlock.GetDocumentPoint(Spot.BottomRight));
