@@ -140,14 +140,14 @@ public class ToolManager : Tool {
         return;
       }
     }
-    // Button 1 with no tool starting cycles the wheel mode: None becomes Zoom, Zoom becomes
-    // Scroll; Scroll stays Scroll.
+    // Button 1 with no tool starting toggles the wheel mode: Zoom becomes Scroll, Scroll becomes
+    // Zoom; None stays None.
     if (diagram.LastInput.Button == 1) {
-      if (this.MouseWheelBehavior == WheelMode.None) {
-        this.MouseWheelBehavior = WheelMode.Zoom;
-      }
-      else if (this.MouseWheelBehavior == WheelMode.Zoom) {
+      if (this.MouseWheelBehavior == WheelMode.Zoom) {
         this.MouseWheelBehavior = WheelMode.Scroll;
+      }
+      else if (this.MouseWheelBehavior == WheelMode.Scroll) {
+        this.MouseWheelBehavior = WheelMode.Zoom;
       }
     }
     // With no tool started, the manager itself becomes active, which is what later mouse-move and
