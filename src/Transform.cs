@@ -213,8 +213,8 @@ internal class Transform
     // infinities or NaN.
     var d = 1 / (t.M11 * t.M22 - t.M12 * t.M21);
     var tm11 = t.M22 * d;
-    var tm21 = -t.M12 * d;
-    var tm12 = -t.M21 * d;
+    var tm21 = -t.M21 * d;
+    var tm12 = -t.M12 * d;
     var tm22 = t.M11 * d;
     // These two are the translation of t's inverse.
     var tm12Dy = d * (t.M21 * t.Dy - t.M22 * t.Dx);
