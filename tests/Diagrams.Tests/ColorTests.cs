@@ -70,6 +70,7 @@ public class ColorTests
         Assert.True(new Brush(lin).IsDark());
         var three = new LinearGradientPaint(new Dictionary<float, string> { { 0f, "black" }, { 0.4f, "white" }, { 0.6f, "white" }, { 1f, "black" } });
         Assert.False(new Brush(three).IsDark());
+        Assert.True(new Brush(new LinearGradientPaint(new Dictionary<float, string> { { 0.2f, "navy" } })).IsDark());
         var rad = new RadialGradientPaint(new[] { (0f, "yellow"), (1f, "black") });
         Assert.False(new Brush(rad).IsDark());
         Assert.Equal(new Brush("radial", new[] { (0f, "yellow"), (1f, "black") }).Paint.GetType(), typeof(RadialGradientPaint));

@@ -45,6 +45,10 @@ public class ExportTests
         Assert.Equal(new SKColor(255, 0, 0), big.GetPixel(145, 45));
         Assert.Equal(new SKColor(255, 0, 0), big.GetPixel(1, 208));
         Assert.Equal(new SKColor(0, 0, 255), big.GetPixel(5 + 204, 5 + 124));
+
+        // a NaN scale with only a width: the height follows from the default scale
+        using var wide = Png(d, new ImageDataProperties { Scale = double.NaN, Size = new Size(200, double.NaN), Padding = new Margin(0) });
+        Assert.Equal((200, 100), (wide.Width, wide.Height));
     }
 
     [Fact]
@@ -55,6 +59,8 @@ public class ExportTests
         using var bmp = Png(d, new ImageDataProperties { Parts = new[] { blue }, Padding = new Margin(0) });
         Assert.Equal(40, bmp.Width);
         Assert.Equal(new SKColor(0, 0, 255), bmp.GetPixel(2, 2));
+        using var queried = Png(d, new ImageDataProperties { Parts = d.Nodes.Where(n => n == blue), Padding = new Margin(0) });
+        Assert.Equal(new SKColor(0, 0, 255), queried.GetPixel(2, 2));
     }
 
     [Fact]

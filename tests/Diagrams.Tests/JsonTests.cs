@@ -66,6 +66,8 @@ public class JsonTests
         Assert.Same(l, m.FindLinkDataForKey("L1"));
         Assert.Equal(("A", "B", "out", "x", "c"), (l.From, l.To, l.FromPort, l.Text, l.Category));
         Assert.Equal(json, m.ToJson());   // writing again gives the same text
+        // a property the reader does not know is skipped with its value
+        Assert.Equal(json, JModel.FromJson<JModel>("{\"Extra\": [1, {\"a\": 2}]," + json.Substring(1)).ToJson());
     }
 
     [Fact]
@@ -114,5 +116,14 @@ public class JsonTests
         Assert.Equal(("A", "C"), (dst.FindLinkDataForKey("L2").From, dst.FindLinkDataForKey("L2").To));
         Assert.NotNull(dst.FindLinkDataForKey("L1"));
         Assert.Equal(2, dst.LinkDataSource.Count());
+        Assert.Equal("T", dst.SharedData.Title);   // no change sent for it, so it is kept
+
+        // a transaction that changes no data gives no incremental JSON
+        var t = new TModel();
+        t.UndoManager.IsEnabled = true;
+        string? tj = "";
+        t.Changed += (s, e) => { if (e.IsTransactionFinished) tj = t.ToIncrementalJson(e); };
+        t.Commit(m => { }, "nothing");
+        Assert.Null(tj);
     }
 }

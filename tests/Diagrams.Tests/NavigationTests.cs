@@ -45,6 +45,10 @@ public class NavigationTests
         Assert.Empty(a.FindLinksOutOf("in"));
         Assert.Single(a.FindLinksConnected("in"));
         Assert.Equal(a.FindPort("out"), a.FindLinksOutOf().First().FromPort);
+        // removing a port removes the links at it
+        d.Commit(dd => a.Remove(a.FindPort("out")));
+        Assert.Equal(("C", "A"), ((string)d.Links.Single().FromNode!.Key!, (string)d.Links.Single().ToNode!.Key!));
+        Assert.Single(((GModel)d.Model).LinkDataSource);
     }
 
     [Fact]
@@ -81,6 +85,7 @@ public class NavigationTests
         Assert.Same(c, d.FindPartAt(new Point(30, 30)));  // C overlaps A and is drawn above it
         Assert.Same(a, d.FindPartAt(new Point(10, 10)));
         Assert.Same(d.Links.Single(), d.FindPartAt(new Point(120, 20)));
+        Assert.Empty(d.FindPartsAt<Node, HashSet<Node>>(new Point(120, 20)));   // only the link is there
         // a part that cannot be selected is only found when asked for any part
         c.Selectable = false;
         Assert.Same(a, d.FindPartAt(new Point(30, 30)));

@@ -126,6 +126,16 @@ public class PanelTests
         Near(new Rect(0, 200, 105, 55), spot.ActualBounds);
         Near(new Rect(95, 245, 10, 10), corner.GetDocumentBounds());
         Near(new Rect(5, 205, 10, 10), inside.GetDocumentBounds());
+
+        // a child's margins widen the Spot panel on their own sides only
+        var tl = Box(10, 10);
+        tl.Alignment = Spot.TopLeft;
+        tl.Margin = new Margin(2, 8, 2, 8);
+        var spot2 = new Node(PanelLayoutSpot.Instance) { Location = new Point(0, 300) };
+        spot2.Add(Box(100, 50), tl);
+        Show(spot2);
+        Near(new Rect(0, 300, 113, 57), spot2.ActualBounds);
+        Near(new Rect(8, 302, 10, 10), tl.GetDocumentBounds());
     }
 
     [Fact]

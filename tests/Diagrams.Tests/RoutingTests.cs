@@ -64,6 +64,15 @@ public class RoutingTests
         Assert.Equal(new[] { new Point(40, 30), new Point(200, 110) }, link.Points);  // along the line between the centres
         Near(new Point(120, 70), link.MidPoint);
 
+        // a clipping Spot node is met where the line crosses its main element
+        var clip = H.Headless(600, 400);
+        clip.NodeTemplate = new Node("Spot") { IsClipping = true }.BindTwoWay("Location")
+            .Add(new Shape("Rectangle") { Width = 40, Height = 40, StrokeWidth = 0 });
+        clip.Model = new GModel { NodeDataSource = new List<NodeData> { new() { Key = "A", Location = new Point(0, 0) }, new() { Key = "B", Location = new Point(200, 0) } },
+                                  LinkDataSource = new List<LinkData> { new() { From = "A", To = "B" } } };
+        clip.DoUpdate();
+        Assert.Equal(new[] { new Point(40, 20), new Point(200, 20) }, clip.Links.First().Points);
+
         // a Bezier with positive curviness bulges to the left of its direction: above a rightward link
         d = Show(new Link { Curve = LinkCurve.Bezier, Curviness = 40 }.Add(new Shape()), new[] { "A-B" }, ("A", 0, 0), ("B", 200, 0));
         link = d.Links.First();

@@ -341,6 +341,14 @@ public class ToolTests
         DragTo(d, new Point(35, 10), new Point(35, 250));
         Assert.Equal(2, M(d).LinkDataSource.Count());
         Assert.Equal(new Point(0, 240), M(d).FindNodeDataForKey("A").Location);
+
+        // with number port ids, a link between whole nodes gets the default port
+        var pd = H.Headless();
+        pd.Model = new PModel { LinkFromPortIdProperty = "FromPort", NodeDataSource = new List<NodeData> { new() { Key = "P" }, new() { Key = "Q" } } };
+        pd.DoUpdate();
+        Node p = pd.FindNodeForKey("P")!, q = pd.FindNodeForKey("Q")!;
+        var pl = pd.ToolManager.LinkingTool!.InsertLink(p, p.Port, q, q.Port);
+        Assert.Equal((0, "Q"), (((PLink)pl.Data!).FromPort, ((PLink)pl.Data!).To));
     }
 
     [Theory]
@@ -879,3 +887,6 @@ public class ToolTests
         Assert.Equal(new[] { "leave shape", "leave A" }, calls);
     }
 }
+
+public class PModel : GraphLinksModel<NodeData, string, object, PLink, string, int> { }
+public class PLink : PModel.LinkData { }

@@ -57,6 +57,11 @@ public class ViewportTests
         var v = d.TransformDocToView(new Point(30, 45));
         Assert.Equal(new Point(40, 50), v);
         Assert.Equal(new Point(30, 45), d.TransformViewToDoc(v));
+
+        // a turned transform times its own inverse leaves a point where it was
+        var t = new Transform().Rotate(30).Translate(5, 7);
+        var p = t.Copy().MultiplyInverted(t).TransformPoint(new Point(3, 4));
+        Assert.Equal((3.0, 4.0), (Math.Round(p.X, 6), Math.Round(p.Y, 6)));
     }
 
     [Fact]
