@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 42: animations, which run only in a diagram shown by its host control.
+// Animations, which run only in a diagram shown by its host control.
 public class AnimationTests
 {
     // Shows the diagram in a window while the body runs.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 16: colour strings, SolidPaint, Linear/RadialGradientPaint, Lighten/Darken/Mix/IsDark.
+// Colour strings, SolidPaint, Linear/RadialGradientPaint, Lighten/Darken/Mix/IsDark.
 public class ColorTests
 {
     [Theory]

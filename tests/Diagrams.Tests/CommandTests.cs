@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 28: commands of the CommandHandler and the keyboard map of CommandHandler.DoKeyDown.
+// Commands of the CommandHandler and the keyboard map of CommandHandler.DoKeyDown.
 // The clipboard is static, so every clipboard test stays in this class (xunit runs a class's tests one by one).
 public class CommandTests
 {

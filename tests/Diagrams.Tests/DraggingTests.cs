@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Jobs 30 (input dispatch), 31 (dragging tool), without a window.
+// Input dispatch and the dragging tool, without a window.
 public class DraggingTests
 {
     [Fact]
@@ -61,7 +61,7 @@ public class DraggingTests
         Assert.Equal(new Point(100, 50), d.FindNodeForKey("A").Location);
     }
 
-    // Job 30: each gesture starts the first tool of its list that can start.
+    // Each gesture starts the first tool of its list that can start.
     [Fact]
     public void ToolListsPickTheToolForTheGesture()
     {
@@ -101,7 +101,7 @@ public class DraggingTests
         public override void DoMouseUp() { Calls++; StopTool(); }
     }
 
-    // Job 30: the wheel scrolls or zooms as ToolManager.MouseWheelBehavior and the Control key say.
+    // The wheel scrolls or zooms as ToolManager.MouseWheelBehavior and the Control key say.
     [Theory]
     [InlineData(Northwoods.Go.Tools.WheelMode.Zoom, 0, "zoom")]
     [InlineData(Northwoods.Go.Tools.WheelMode.Zoom, 4, "scroll")]

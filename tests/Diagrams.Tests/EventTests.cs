@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 41: diagram events and model-change listeners.
+// Diagram events and model-change listeners.
 public class EventTests
 {
     // Records the names of the diagram events raised, with their subjects.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 43: image export through Diagram.GetImageData.
+// Image export through Diagram.GetImageData.
 public class ExportTests
 {
     internal static Node Square(string fill, double x, double y, double size = 40) =>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 8 (Point, Size, Rect, Margin, Spot with Parse/Stringify) and job 14 (path strings through Geometry).
+// Point, Size, Rect, Margin, Spot with Parse/Stringify, and path strings through Geometry.
 public class GeometryTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Jobs 21 (groups and placeholders), 22 (collapse and expand).
+// Groups and placeholders, collapse and expand.
 public class GroupTests
 {
     private static Node Box() => new Node("Auto").BindTwoWay("Location")
@@ -27,7 +27,7 @@ public class GroupTests
 
     private static NodeData N(string key, string? group, double x, double y) => new() { Key = key, Group = group, Location = new Point(x, y) };
 
-    // ---- job 21 ----
+    // ---- groups and placeholders ----
 
     [Fact]
     public void GroupBoundsHoldItsMembersAndMoveThem()
@@ -88,7 +88,7 @@ public class GroupTests
         Assert.Equal(new[] { "grouped", "ungrouped" }, raised);
     }
 
-    // ---- job 22 ----
+    // ---- collapse and expand ----
 
     [Fact]
     public void CollapsingASubGraphHidesItsMembersAndRaisesEvents()

@@ -19,7 +19,7 @@ public class TestApp : Avalonia.Application
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
-// Jobs 2 (the host control), 30 (input dispatch), 31 (drag from a Palette), 44 (Overview), 45 (Palette).
+// The host control, input dispatch, drag from a Palette, Overview and Palette.
 public class HostTests : IDisposable
 {
     // Each test's window is closed when the test ends (Dispose runs inside the test's Avalonia session). A window left
@@ -71,7 +71,7 @@ public class HostTests : IDisposable
         return d;
     }
 
-    // Job 2: the control draws the diagram's frames.
+    // The control draws the diagram's frames.
     [AvaloniaFact]
     public void FrameShowsTheNodeFill()
     {
@@ -102,7 +102,7 @@ public class HostTests : IDisposable
         Flush(win);
     }
 
-    // Jobs 2, 30, 31: pointer and key input reach the tools and the CommandHandler.
+    // Pointer and key input reach the tools and the CommandHandler.
     [AvaloniaFact]
     public void MouseDragMovesANodeAndDeleteKeyRemovesIt()
     {
@@ -122,7 +122,7 @@ public class HostTests : IDisposable
         Assert.Equal(new[] { d.FindNodeForKey("B") }, d.Selection);
     }
 
-    // Jobs 2, 30: the wheel scrolls; with Control it zooms around the pointer.
+    // The wheel scrolls; with Control it zooms around the pointer.
     [AvaloniaFact]
     public void WheelScrollsAndControlWheelZooms()
     {
@@ -146,7 +146,7 @@ public class HostTests : IDisposable
         Assert.Equal(p.Y, v.Y, 6);
     }
 
-    // Jobs 31, 45: a Palette item dragged into a Diagram in the same window.
+    // A Palette item dragged into a Diagram in the same window.
     [AvaloniaFact]
     public void DroppingAPaletteItemAddsItsDataToTheDiagram()
     {
@@ -182,7 +182,7 @@ public class HostTests : IDisposable
         Assert.Single(((GModel)d.Model).NodeDataSource);
     }
 
-    // Job 44: the Overview.
+    // The Overview.
     [AvaloniaFact]
     public void OverviewBoxFollowsTheViewportAndDraggingItScrolls()
     {
@@ -225,7 +225,7 @@ public class HostTests : IDisposable
         Assert.Equal(d.ViewportBounds.Center.X, ov.Box.ActualBounds.Center.X, 3);
     }
 
-    // Jobs 2 and 31: holding a dragged node in the edge of the view scrolls the diagram.
+    // Holding a dragged node in the edge of the view scrolls the diagram.
     [AvaloniaFact]
     public void DraggingIntoTheEdgeAutoscrolls()
     {
@@ -245,7 +245,7 @@ public class HostTests : IDisposable
         Assert.Equal(under.X - 25, d.FindNodeForKey("A").Location.X, 6);
     }
 
-    // Job 29 with a canvas: ZoomToFit and AutoScale fit the document into the control.
+    // With a canvas, ZoomToFit and AutoScale fit the document into the control.
     [AvaloniaFact]
     public void ZoomToFitAndAutoScaleFitTheContent()
     {
@@ -264,7 +264,7 @@ public class HostTests : IDisposable
         Assert.True(d.ViewportBounds.Contains(d.DocumentBounds), $"{d.ViewportBounds} holds {d.DocumentBounds}");
     }
 
-    // Job 30: resting the pointer on a node calls its MouseHover, holding the button down its MouseHold.
+    // Resting the pointer on a node calls its MouseHover, holding the button down its MouseHold.
     [AvaloniaFact]
     public void HoverAndHoldCallTheNodeHandlers()
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 25: layers and z-order.
+// Layers and z-order.
 public class LayerTests
 {
     private static SKColor Overlap(Diagram d)

@@ -27,7 +27,7 @@ public class ChainLayout : NetworkLayout<ChainNetwork, ChainVertex, ChainEdge, C
     }
 }
 
-// Job 24: automatic layout.
+// Automatic layout.
 public class LayoutTests
 {
     internal static Node Square(double size = 30) => new Node("Auto").BindTwoWay("Location")

@@ -12,7 +12,7 @@ using Size = Northwoods.Go.Size;
 
 namespace Diagrams.Tests;
 
-// Job 1: diagram life cycle.
+// Diagram life cycle.
 public class LifeCycleTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 23 (graph navigation and hit-testing).
+// Graph navigation and hit-testing.
 public class NavigationTests
 {
     // a node with two ports, "in" on its left and "out" on its right

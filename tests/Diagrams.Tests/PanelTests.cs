@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Jobs 8 (measuring and placement), 9 (panel layouts), 10 (Table), 11 (Grid), 12 (Graduated).
+// Measuring and placement, panel layouts, Table, Grid and Graduated panels.
 public class PanelTests
 {
     private static Shape Box(double w, double h, string name = "") =>
@@ -29,7 +29,7 @@ public class PanelTests
     private static void Near(Point expected, Point actual) =>
         Assert.True(expected.DistanceSquared(actual) < 0.0001, $"expected {expected}, got {actual}");
 
-    // ---- job 8 ----
+    // ---- measuring and placement ----
 
     [Fact]
     public void ElementsMeasureWithMarginsAndMapToDocument()
@@ -88,7 +88,7 @@ public class PanelTests
         Assert.Equal(10, small.ActualBounds.X);
     }
 
-    // ---- job 9 ----
+    // ---- panel layouts ----
 
     [Fact]
     public void PositionAutoAndSpotPanels()
@@ -164,7 +164,7 @@ public class PanelTests
         Near(new Rect(0, 210, 40, 20), inner.GetDocumentBounds());
     }
 
-    // ---- job 10 ----
+    // ---- Table panels ----
 
     [Fact]
     public void TableRowsColumnsSpansAndSeparators()
@@ -193,7 +193,7 @@ public class PanelTests
         Assert.Equal(2, t.FindRowForLocalY(40));
     }
 
-    // ---- job 11 ----
+    // ---- Grid panels ----
 
     [Fact]
     public void GridPanelsAndBackgroundGridAreDrawnInExportedImage()
@@ -230,7 +230,7 @@ public class PanelTests
         Assert.Equal(SKColors.Blue, bmp2.GetPixel(170, 25));
     }
 
-    // ---- job 12 ----
+    // ---- Graduated panels ----
 
     [Fact]
     public void GraduatedScaleTicksLabelsAndValues()

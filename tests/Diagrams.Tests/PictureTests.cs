@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 18: pictures: Source (bitmap file, SVG file), SourceRect, ImageStretch, Flip, ErrorFunction/SuccessFunction.
+// Pictures: Source (bitmap file, SVG file), SourceRect, ImageStretch, Flip, ErrorFunction/SuccessFunction.
 public class PictureTests : IDisposable
 {
     private readonly string _Dir = Path.Combine(Path.GetTempPath(), "pictests-" + Guid.NewGuid().ToString("N"));

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Jobs 13 (link panel and labels), 15 (arrowheads), 19 (routing), 20 (advanced routing).
+// Link panel and labels, arrowheads, routing and advanced routing.
 public class RoutingTests
 {
     // 40x40 boxes placed by their data's Location
@@ -34,7 +34,7 @@ public class RoutingTests
 
     private static List<PathSegment> Segments(Link l) => l.Path!.Geometry.Figures.SelectMany(f => f.Segments).ToList();
 
-    // ---- job 19 ----
+    // ---- routing ----
 
     [Fact]
     public void OrthogonalRouteIsAxisAlignedWithSpotsEndSegmentsAndCorners()
@@ -97,7 +97,7 @@ public class RoutingTests
         }
     }
 
-    // ---- job 13 ----
+    // ---- link panel and labels ----
 
     [Theory]
     [InlineData(double.NegativeInfinity, 0.25, 0, Orientation.None, 120, 120, 0)]  // no index: at the mid point, fraction unused
@@ -131,7 +131,7 @@ public class RoutingTests
         Near(new Point(120, 120), link.MidPoint);
     }
 
-    // ---- job 15 ----
+    // ---- arrowheads ----
 
     [Fact]
     public void DefaultLinkTemplateDrawsStandardArrowheadAtTheEnd()
@@ -165,7 +165,7 @@ public class RoutingTests
         Assert.Equal(20, to.GetDocumentBounds().Center.X, 1);
     }
 
-    // ---- job 20 ----
+    // ---- advanced routing ----
 
     [Fact]
     public void AvoidsNodesRoutesAroundANodeInTheWay()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 14: predefined figures, path strings through Geometry, GeometryStretch, strokes, dashes, hit-testing.
+// Predefined figures, path strings through Geometry, GeometryStretch, strokes, dashes, hit-testing.
 public class ShapeTests
 {
     [Theory]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 5: parts from the model through templates.
+// Parts from the model through templates.
 public class TemplateTests
 {
     private static Node Box(string fill) => new Node("Auto")

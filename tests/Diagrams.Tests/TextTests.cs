@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 17: text blocks: font, wrap, overflow/ellipsis, max lines, alignment, underline/strikethrough, measured bounds, LineCount.
+// Text blocks: font, wrap, overflow/ellipsis, max lines, alignment, underline/strikethrough, measured bounds, LineCount.
 public class TextTests
 {
     private static Diagram Show(params TextBlock[] tbs)

@@ -114,7 +114,7 @@ internal static class In
     }
 }
 
-// Jobs 26, 32-40: selection and adornments, and the standard tools driven through input events.
+// Selection and adornments, and the standard tools driven through input events.
 public class ToolTests
 {
     // Nodes 60x40 whose Location (top-left) is bound two-way; node i at (i * 100, 0) unless placed.
@@ -130,7 +130,7 @@ public class ToolTests
         d.DoUpdate();
     }
 
-    // ---- job 26 ----
+    // ---- selection and adornments ----
 
     [Fact]
     public void SelectionAdornmentFollowsIsSelectedAndCustomAdornmentsAreKeptByCategory()
@@ -180,7 +180,7 @@ public class ToolTests
         Assert.False(a.IsHighlighted);
     }
 
-    // ---- job 36 ----
+    // ---- click-creating, click-selecting and drag-selecting tools ----
 
     [Fact]
     public void ClickSelectingHonoursModifiers()
@@ -247,7 +247,7 @@ public class ToolTests
         Assert.Equal(new Point(280, 120), M(d).NodeDataSource.Last().Location);
     }
 
-    // ---- job 37 ----
+    // ---- panning tool ----
 
     [Fact]
     public void PanningMovesPositionByTheDrag()
@@ -282,7 +282,7 @@ public class ToolTests
         Assert.Equal(new Point(p0.X + 100, p0.Y + 130), d.Position);
     }
 
-    // ---- jobs 32, 33: linking, relinking, reshaping ----
+    // ---- linking, relinking, reshaping ----
 
     // Nodes with an "in" port on the left (ToLinkable) and an "out" port on the right (FromLinkable);
     // node i is at (i * 150, (i % 2) * 100). Links may be relinked at both ends.
@@ -477,7 +477,7 @@ public class ToolTests
         Assert.Equal(n, link.PointsCount);
     }
 
-    // ---- job 34 ----
+    // ---- rotating tool ----
 
     [Fact]
     public void DraggingTheRotateHandleTurnsThePartAroundItsLocation()
@@ -517,7 +517,7 @@ public class ToolTests
         Assert.Null(a.FindAdornment("Rotating"));
     }
 
-    // ---- job 35 ----
+    // ---- resizing tool ----
 
     [Fact]
     public void DraggingAResizeHandleResizesTheNamedElement()
@@ -575,7 +575,7 @@ public class ToolTests
         Assert.Equal(new Size(50, 50), shape.DesiredSize);
     }
 
-    // ---- job 38 ----
+    // ---- text editing ----
 
     /// <summary>A text editor a headless caller installs as TextEditingTool.DefaultTextEditor: it "types" Text.</summary>
     private class Editor : IHostInfo
@@ -723,7 +723,7 @@ public class ToolTests
         finally { win.Close(); }
     }
 
-    // ---- job 39 ----
+    // ---- context menus and tooltips ----
 
     [AvaloniaFact]
     public void RestingThePointerOnANodeShowsItsToolTipUntilThePointerLeaves()
@@ -800,7 +800,7 @@ public class ToolTests
         Assert.Same(N(d, "B"), menu.AdornedPart);
     }
 
-    // ---- job 40 ----
+    // ---- action tool and element handlers ----
 
     [Fact]
     public void ClickHandlersRunFromTheInnermostElementOutwards()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 46: trace logging and the licence key as the code has it.
+// Trace logging and the licence key as the code has it.
 public class TraceTests
 {
     private sealed class Recorder : System.Diagnostics.TraceListener

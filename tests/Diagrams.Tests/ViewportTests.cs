@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Diagrams.Tests;
 
-// Job 29: the viewport, on a headless diagram.
+// The viewport, on a headless diagram.
 public class ViewportTests
 {
     /// <summary>A 50x50 square whose Location and Fill come from the data.</summary>
