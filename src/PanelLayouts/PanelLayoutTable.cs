@@ -776,7 +776,6 @@ public sealed class PanelLayoutTable : PanelLayout {
         // the new bounds are compared.
         child._InvalidateTransform();  // so that ActualBounds.Position doesn't remain stale
         var oact = child.ActualBounds;
-        Rect bnds = oact;
         // A TableRow starts at the left padding and its row's Y; a TableColumn starts at the top
         // padding and its column's X.
         child.ActualBounds = new Rect(
