@@ -32,6 +32,7 @@ namespace Northwoods.Go
     internal bool _Bindskip;
     internal bool _IsTicking;
     internal bool _IsAnimating; // an animation is in progress
+    int _FrameLoops; // frame loops started; a step of an earlier loop ends that loop
     internal bool _PendingAnimation; // animation requested, structural changes finished
     internal bool _InitialAnimationOngoing; // initial animation is currently ongoing
 
@@ -377,6 +378,7 @@ namespace Northwoods.Go
       {
         _IsAnimating = true;
         animations.Add(animation);
+        int loop = ++_FrameLoops;
 
         AnimationManager am = this;
         // Step runs once per frame and keeps requesting the next frame while anything is
@@ -384,6 +386,7 @@ namespace Northwoods.Go
         // active set is never changed while it is being iterated.
         void Step()
         {
+          if (loop != am._FrameLoops) return; // a newer loop has started: this one ends, so none ticks twice a frame
           if (am._ToAddSoon.Count > 0)
           {
             animations.UnionWith(am._ToAddSoon);

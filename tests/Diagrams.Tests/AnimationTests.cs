@@ -60,7 +60,9 @@ public class AnimationTests
         Shown(d, () =>
         {
             var a = d.FindNodeForKey("A");
-            var anim = new Animation { Duration = 200, Easing = Animation.EaseLinear };
+            int calls = 0;   // two per tick, for x and y
+            EasingFunction counted = (t, b, c, dur) => { calls++; return Animation.EaseLinear(t, b, c, dur); };
+            var anim = new Animation { Duration = 200, Easing = counted };
             anim.Add(a, "Location", new Point(0, 0), new Point(100, 50));
             var seen = new List<Point>();
             anim.Start();
@@ -69,6 +71,16 @@ public class AnimationTests
             Assert.False(anim.IsAnimating);
             Assert.Equal(new Point(100, 50), a.Location);
             Assert.Contains(seen, p => p.X > 0 && p.X < 100);   // it went through the places between
+
+            // started again at once, before the frame that follows the end: one frame loop still ticks it once a frame
+            int first = calls;
+            calls = 0;
+            var again = new Animation { Duration = 200, Easing = counted };
+            again.Add(a, "Location", new Point(100, 50), new Point(0, 0));
+            again.Start();
+            Frames(() => !again.IsAnimating);
+            Assert.True(calls < first * 3 / 2, $"{calls} easing calls against {first} for the same time");
+            Assert.Equal(new Point(0, 0), a.Location);
         });
     }
 
